@@ -1,0 +1,211 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+
+namespace Lorrato.MergedEnemyMod
+{
+    // Belladonna. When the tricycle turns aggressive it rings a bell wave and sends
+    // boosted echo waves out from under the nearest valuables.
+    public class TricycleFusion : MonoBehaviour
+    {
+        internal static readonly Color AuraColor = new Color(0.85f, 0.15f, 0.6f); // plum bell glow
+        private EnemyHealth _health;
+        private EnemyTricycle _tricycle;
+        private PhotonView _pv;
+        private bool _hpDone, _dmgDone;
+        private float _glowTimer;
+        /// <summary>
+        /// Resolved by reflection once for all instances. A field that is absent stays null, and
+        /// every use checks for that.
+        /// </summary>
+        private static FieldInfo _f_bellRingDelay, _f_attackCooldown, _f_lastSeenPlayerTimer;
+        private static bool _timingFieldsResolved;
+        private bool _tellFired;
+        private bool _bellSequenceRunning;
+
+        void Awake()
+        {
+            _health = GetComponentInParent<EnemyHealth>() ?? GetComponentInChildren<EnemyHealth>();
+            _tricycle = GetComponent<EnemyTricycle>();
+            _pv = GetComponent<PhotonView>();
+            if (SemiFunc.IsMasterClientOrSingleplayer() && _health != null)
+                _health.health = Mathf.Max(1, Mathf.RoundToInt(_health.health * Plugin.CurrentHealthMultiplier()));
+            FusionShared.ApplyMutationGlow(transform, AuraColor);
+            ResolveTimingFields();
+        }
+        private static void ResolveTimingFields()
+        {
+            if (_timingFieldsResolved) return;
+            _timingFieldsResolved = true;
+            Type t = typeof(EnemyTricycle);
+            const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
+            _f_bellRingDelay = t.GetField("bellRingDelay", F);
+            _f_attackCooldown = t.GetField("attackCooldown", F);
+            _f_lastSeenPlayerTimer = t.GetField("lastSeenPlayerTimer", F);
+        }
+
+        void Update()
+        {
+            _glowTimer -= Time.deltaTime;
+            if (_glowTimer <= 0f) { _glowTimer = 2f; FusionShared.ApplyMutationGlow(transform, AuraColor); }
+            EnsureDamageBumped();
+            if (SemiFunc.IsMasterClientOrSingleplayer())
+            {
+                EnsureHpDoubled();
+                ApplyAngerTiming();
+                CheckTell();
+            }
+        }
+
+        private void ApplyAngerTiming()
+        {
+            if (_tricycle == null) return;
+            try
+            {
+                // The divisor is clamped to at least 1, so these timings can only shrink.
+                float a = Mathf.Max(1f, Plugin.BelladonnaAngerSpeedMultiplier.Value);
+                if (_f_bellRingDelay != null)
+                {
+                    float v = (float)_f_bellRingDelay.GetValue(_tricycle);
+                    // This runs every frame, so a delay above the floor is divided again on each
+                    // frame. With a = 3, 0.9 becomes 0.3 and then 0.15 on the next frame.
+                    if (v > 0.15f) _f_bellRingDelay.SetValue(_tricycle, Mathf.Max(0.15f, v / a));
+                }
+                if (_f_attackCooldown != null)
+                {
+                    float v = (float)_f_attackCooldown.GetValue(_tricycle);
+                    if (v > 0.3f) _f_attackCooldown.SetValue(_tricycle, Mathf.Max(0.3f, v / a));
+                }
+                if (_f_lastSeenPlayerTimer != null)
+                {
+                    float v = (float)_f_lastSeenPlayerTimer.GetValue(_tricycle);
+                    float memoryMultiplier = Mathf.Max(1f, Plugin.BelladonnaMemoryMultiplier.Value);
+                    // Each frame adds deltaTime × (multiplier − 1) while the timer is between 0
+                    // and 10, and the result is capped at 10. A multiplier of 1 adds nothing.
+                    if (v > 0f && v < 10f)
+                        _f_lastSeenPlayerTimer.SetValue(_tricycle, Mathf.Min(10f, v + Time.deltaTime * (memoryMultiplier - 1f)));
+                }
+            }
+            catch { }
+        }
+
+        private void CheckTell()
+        {
+            if (_tricycle == null) return;
+            EnemyTricycle.State s = _tricycle.currentState;
+            bool aggressive = s == EnemyTricycle.State.Turning || s == EnemyTricycle.State.Attack ||
+                              s == EnemyTricycle.State.Sleeping;
+            // The tell re-arms only after the state leaves all three aggressive states, so each
+            // aggressive spell rings once.
+            if (!aggressive) { _tellFired = false; return; }
+            if (_tellFired) return;
+            _tellFired = true;
+            // A tell that arrives while a sequence is still running is used up, not queued.
+            if (!_bellSequenceRunning) StartCoroutine(ResonantBellSequence());
+        }
+
+        private IEnumerator ResonantBellSequence()
+        {
+            _bellSequenceRunning = true;
+            Vector3 bellPosition = FusionShared.ProjectToGround(transform.position);
+            float radius = Mathf.Max(2f, Plugin.BelladonnaCargoRadius.Value);
+            // First wave at the bell, then a delayed echo wave under each of the nearest valuables.
+            float bellBoost = Mathf.Max(2f, Plugin.BelladonnaCargoImpactMultiplier.Value);
+            // The floor of 0.08 s keeps the echo waves from all starting on the same frame.
+            float launchInterval = Mathf.Max(0.08f, Plugin.BelladonnaCargoLaunchInterval.Value);
+            int damage = Mathf.Max(0, Plugin.BelladonnaBellWaveDamage.Value);
+            SendBellWave(bellPosition, 0f, radius, damage, false);
+            var cargo = new List<PhysGrabObject>();
+            int maxLaunches = Mathf.Clamp(Plugin.BelladonnaCargoCount.Value, 1, 10);
+            foreach (PhysGrabObject pgo in FusionShared.PhysObjectsInRadius(transform.position, radius))
+            {
+                if (pgo == null || pgo.rb == null || pgo.GetComponentInParent<ValuableObject>() == null) continue;
+                cargo.Add(pgo);
+            }
+            // The sort puts the nearest first and null entries last, so the cap keeps the closest
+            // valuables.
+            cargo.Sort((a, b) =>
+            {
+                float aa = a != null ? (a.transform.position - transform.position).sqrMagnitude : float.MaxValue;
+                float bb = b != null ? (b.transform.position - transform.position).sqrMagnitude : float.MaxValue;
+                return aa.CompareTo(bb);
+            });
+
+            int launched = Mathf.Min(maxLaunches, cargo.Count);
+            for (int i = 0; i < launched; i++)
+            {
+                PhysGrabObject obj = cargo[i];
+                if (obj == null) continue;
+                Vector3 origin = FusionShared.ProjectToGround(obj.transform.position);
+                // Echo i starts at 0.35 + i × interval. With an interval of 0.2 the echoes start
+                // at 0.35, 0.55 and 0.75 s.
+                SendBellWave(origin, 0.35f + i * launchInterval, bellBoost, damage, true);
+            }
+            // This waits past the last echo's start. Three launches at 0.2 gives 1.05 s, against a
+            // last start at 0.75 s.
+            yield return new WaitForSeconds(0.45f + launched * launchInterval);
+            _bellSequenceRunning = false;
+        }
+
+        private void SendBellWave(Vector3 origin, float delay, float radius, int damage, bool echo)
+        {
+            // In multiplayer the RPC goes to every client, including the master. In single player
+            // the method is called directly.
+            if (SemiFunc.IsMultiplayer() && _pv != null)
+                _pv.RPC(nameof(BellWaveRPC), RpcTarget.All, origin, delay, radius, damage, echo);
+            else
+                BellWaveRPC(origin, delay, radius, damage, echo);
+        }
+
+        [PunRPC]
+        private void BellWaveRPC(Vector3 origin, float delay, float radius,
+            int damage, bool echo, PhotonMessageInfo info = default)
+        {
+            // Any wave RPC not sent by the master is dropped.
+            if (SemiFunc.IsMultiplayer() && !SemiFunc.MasterOnlyRPC(info)) return;
+            GameObject go = new GameObject("LorratoBelladonnaFloorWave");
+            BelladonnaFloorWave wave = go.AddComponent<BelladonnaFloorWave>();
+            wave.Initialize(origin, GetComponent<Enemy>(), transform,
+                Mathf.Max(1f, radius), Mathf.Max(0, damage), Mathf.Max(0f, delay), echo);
+        }
+
+        private void EnsureDamageBumped()
+        {
+            // This runs once on every client, not only the master.
+            if (_dmgDone) return; _dmgDone = true;
+            try
+            {
+                EnemyParent ep = GetComponentInParent<EnemyParent>();
+                // Searches the EnableObject subtree, including inactive objects, so colliders that
+                // are hidden at that moment are also set.
+                Transform activeRoot = ep != null && ep.EnableObject != null
+                    ? ep.EnableObject.transform
+                    : transform;
+                foreach (HurtCollider hc in activeRoot.GetComponentsInChildren<HurtCollider>(true))
+                    hc.playerDamage = Plugin.BelladonnaAttackDamage.Value;
+            }
+            catch { }
+        }
+
+        void OnDisable()
+        {
+            StopAllCoroutines();
+            // The flag is cleared here because the stopped coroutine never reaches its own reset,
+            // and it would otherwise block every later sequence.
+            _bellSequenceRunning = false;
+        }
+
+        private void EnsureHpDoubled()
+        {
+            if (_hpDone || _health == null) return; _hpDone = true;
+            // Runs after Awake has scaled max health, so current health is filled to the scaled
+            // value.
+            FusionShared.SetHealthCurrent(_health, _health.health);
+        }
+    }
+}
