@@ -130,7 +130,7 @@ public sealed class DeathlightFusion : ReworkedMutation
             var caughtBody = FusionShared.GetPlayerPhysGrabObject(_caught);
             if (caughtBody?.rb == null) { Release(false); return; }
             var lift = ReworkRules.CarryHeight(elapsed, _lift);
-            var held = _carryBase + Vector3.up * lift, desired = held + _carryOffset;
+            Vector3 held = _carryBase + Vector3.up * lift, desired = held + _carryOffset;
             // If either body's move is blocked, the player is dropped without a slam.
             if (BlockedMove(caughtBody.rb.position, held, .35f) || BlockedMove(_oogly.rb.position, desired, .45f)) { Release(false); return; }
             caughtBody.OverrideKinematic(.15f);

@@ -292,6 +292,7 @@ internal sealed class MutationGenerationSettings
 internal static class MutationHostSync
 {
     internal const string RoomPropertyKey = "com.lorrato.repomutations.generation.v1";
+    internal const string ReworkPropertyKey = "com.lorrato.repomutations.rework.v1";
 
     private static Photon.Realtime.Room? _room;
     private static int _hostActor;
@@ -302,6 +303,7 @@ internal static class MutationHostSync
     private static bool _loggedGuestRules;
     private static bool _loggedLocalDifference;
     private static MutationHostSyncDriver? _driver;
+    private static float[]? _localRework;
 
     internal static void Install()
     {
@@ -353,6 +355,7 @@ internal static class MutationHostSync
             _loggedHostRules = false;
             _loggedGuestRules = false;
             _loggedLocalDifference = false;
+            RestoreLocalRework();
         }
 
         if (hostActor <= 0)
@@ -376,6 +379,12 @@ internal static class MutationHostSync
             MutationGenerationSettings.TryFromWire(raw, hostActor, out settings))
         {
             _effective = settings;
+            // The host's rework values replace the local ones while this room and host last.
+            if (room.CustomProperties.TryGetValue(ReworkPropertyKey, out object rework) && rework is float[] values)
+            {
+                _localRework ??= ReworkRules.Snapshot();
+                ReworkRules.ApplySnapshot(values);
+            }
             if (!_loggedGuestRules)
             {
                 _loggedGuestRules = true;
@@ -425,7 +434,8 @@ internal static class MutationHostSync
         Photon.Realtime.Room roomRef = room;
         ExitGames.Client.Photon.Hashtable properties = new()
         {
-            { RoomPropertyKey, settings.ToWire() }
+            { RoomPropertyKey, settings.ToWire() },
+            { ReworkPropertyKey, ReworkRules.Snapshot() }
         };
         if (roomRef.SetCustomProperties(properties) && !_loggedHostRules)
         {
@@ -448,7 +458,13 @@ internal static class MutationHostSync
         _loggedHostRules = false;
         _loggedGuestRules = false;
         _loggedLocalDifference = false;
+        RestoreLocalRework();
         MutationAttach.ClearPending();
+    }
+
+    private static void RestoreLocalRework()
+    {
+        if (_localRework != null && ReworkRules.ApplySnapshot(_localRework)) _localRework = null;
     }
 
     internal static void Tick()

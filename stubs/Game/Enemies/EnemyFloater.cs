@@ -1,0 +1,17 @@
+// Stand-in for the game's Mentalist enemy (EnemyFloater), written from the plug-in's calls only.
+using UnityEngine;
+
+public class EnemyFloater : MonoBehaviour
+{
+    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, ChargeAttack, Attack, Stun, Leave, Despawn }
+
+    public State currentState;
+    public Enemy enemy;
+    public FloaterAttackLogic attackLogic;
+
+    private void Awake()
+    {
+        enemy = GetComponent<Enemy>();
+        attackLogic = GetComponentInChildren<FloaterAttackLogic>(true);
+    }
+}

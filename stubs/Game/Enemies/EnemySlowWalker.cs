@@ -1,0 +1,15 @@
+// Stand-in for the game's Trudge enemy (EnemySlowWalker), written from the plug-in's calls only.
+using UnityEngine;
+
+public class EnemySlowWalker : MonoBehaviour
+{
+    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Attack, Blast, Stun, Leave, Despawn }
+
+    public State currentState;
+    public Enemy enemy;
+
+    private void Awake()
+    {
+        enemy = GetComponent<Enemy>();
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the game's Bella enemy (EnemyTricycle), written from the plug-in's calls only.
+using UnityEngine;
+
+public class EnemyTricycle : MonoBehaviour
+{
+    public enum State { Spawn, Idle, Roam, Investigate, Notice, Turning, Attack, Sleeping, Stun, Leave, Despawn }
+
+    public State currentState;
+    public Enemy enemy;
+    private float bellRingDelay = 0.9f;
+    private float attackCooldown = 2f;
+    private float lastSeenPlayerTimer;
+
+    private void Awake()
+    {
+        enemy = GetComponent<Enemy>();
+    }
+}
