@@ -94,6 +94,14 @@ public sealed class Host
             Console.WriteLine($"[Host] {Elapsed:0.00}s {enemy} state -> {state}");
             return;
         }
+        // A type without a state of its own (Headman) follows the Enemy's state.
+        Enemy body = Enemy(enemy).GetComponentInChildren<Enemy>(true);
+        if (body != null && Enum.TryParse(state, out EnemyState shared))
+        {
+            body.CurrentState = shared;
+            Console.WriteLine($"[Host] {Elapsed:0.00}s {enemy} enemy state -> {state}");
+            return;
+        }
         throw new ArgumentException($"{enemy} has no state {state}");
     }
 

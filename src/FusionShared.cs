@@ -29,7 +29,7 @@ namespace Lorrato.MergedEnemyMod
             player != null && (!SemiFunc.IsMultiplayer() || (player.photonView != null && player.photonView.IsMine));
 
         internal static bool IsPlayerDisabled(PlayerAvatar player) =>
-            player == null || !player.gameObject.activeInHierarchy || ReworkAccess.Read(player, "isDisabled", false);
+            player == null || player.isDisabled || !player.gameObject.activeInHierarchy;
 
         internal static PlayerAvatar NearestPlayer(Vector3 position, float maxDistance)
         {

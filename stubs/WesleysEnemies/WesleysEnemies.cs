@@ -19,7 +19,10 @@ namespace WesleysEnemies
             Logger.LogInfo("Registered 6 enemies.");
         }
 
-        private static void Register(string name, System.Type aiType) => GameHost.EnemySetups.Add(GameHost.CreateEnemySetup(name, aiType));
+        private static void Register(string name, System.Type aiType)
+        {
+            if (!GameHost.EnemySetups.Exists(s => s.name == name)) GameHost.EnemySetups.Add(GameHost.CreateEnemySetup(name, aiType));
+        }
     }
 }
 

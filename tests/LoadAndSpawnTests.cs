@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace Lorrato.MergedEnemyMod.Tests;
+
+/// Jobs 1 to 5: load, balance migration, mutation on spawn, the host's settings, BerserkerEnemies.
+public class LoadAndSpawnTests
+{
+    private static string ConfigFile(string folder) => Path.Combine(folder, Plugin.Guid + ".cfg");
+
+    [Fact]
+    public void LoadBindsWritesAndPatches()
+    {
+        string folder = Scene.NewConfigFolder();
+        var output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
+        try { Scene.Start(level: 1, config: folder); }
+        finally { Console.SetOut(console); }
+
+        string text = File.ReadAllText(ConfigFile(folder));
+        Assert.Contains("[Mutation]", text);
+        Assert.Contains("BalanceRevision = 2", text);
+        Assert.Contains("[HouseEdge]", text);
+        Assert.Contains("REPO Mutant Enemies 1.3.1 loaded with 31 built-in mutants", output.ToString());
+        Assert.Contains("[Mutation Sync] Persistent room-settings driver ready.", output.ToString());
+        Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyParent), "SpawnRPC")).Postfixes);
+        Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyHealth), "Hurt")).Prefixes);
+    }
+
+    [Fact]
+    public void MigrationRewritesOldDefaultsAndKeepsCustomValues()
+    {
+        string folder = Scene.NewConfigFolder();
+        Directory.CreateDirectory(folder);
+        // CoreDamage 40 is the first default (revision 1 makes it 35, revision 2 55); 33 is the user's.
+        File.WriteAllText(ConfigFile(folder),
+            "[BoomdayBoy]\nCoreDamage = 40\n\n[Mutation]\nBalanceRevision = 0\nHealthMultiplier = 3\n\n[Snatcher]\nDamage = 33\n");
+        Scene.Start(level: 1, config: folder);
+
+        Assert.Equal(55, Plugin.BoomdayCoreDamage.Value);
+        Assert.Equal(33, Plugin.SnatcherDamage.Value);
+        Assert.Equal(3f, Plugin.MutationHealthMultiplier.Value);
+        Assert.Equal(2, Plugin.MutationBalanceRevision.Value);
+        Assert.Contains("BalanceRevision = 2", File.ReadAllText(ConfigFile(folder)));
+    }
+
+    [Fact]
+    public void SurgeLevelMutatesRenamesAndScalesHealth()
+    {
+        var host = Scene.Start(level: 5);
+        host.AddPlayer(Vector3.zero, true);
+        EnemyParent bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0];
+        host.Run(0.1f);
+
+        Assert.Equal("Belladonna", bella.enemyName);
+        Assert.NotNull(bella.GetComponentInChildren<TricycleFusion>());
+        // Four completed levels: 2 + 4 x 0.05 = 2.2 times the base 100.
+        EnemyHealth health = bella.GetComponentInChildren<EnemyHealth>();
+        Assert.Equal(220, health.health);
+        Assert.Equal(220, health.healthCurrent);
+
+        // A respawn keeps the mutation and does not add a second fusion.
+        bella.SpawnRPC();
+        host.Run(0.1f);
+        Assert.Single(bella.GetComponentsInChildren<TricycleFusion>());
+        Assert.Equal("Belladonna", bella.enemyName);
+    }
+
+    [Fact]
+    public void DisabledMutantsAndLevelCapLimitMutations()
+    {
+        var host = Scene.Start(level: 5);
+        host.AddPlayer(Vector3.zero, true);
+        Plugin.MutationDisabledMutants.Value = "belladonna";
+        Plugin.MutationMaxMutantsPerLevel.Value = 4;
+        EnemyParent bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0];
+        EnemyParent chef = host.Spawn("Chef", new Vector3(4f, 0f, 6f))[0];
+        // The Gnome group needs four slots and only three are left.
+        var gnomes = host.Spawn("Gnome", new Vector3(-4f, 0f, 6f));
+        host.Run(0.1f);
+
+        Assert.Equal("Bella", bella.enemyName);
+        Assert.Null(bella.GetComponentInChildren<TricycleFusion>());
+        Assert.NotNull(chef.GetComponentInChildren<TumblerFusion>());
+        Assert.All(gnomes, g => Assert.Null(g.GetComponentInChildren<TricksterFusion>()));
+    }
+
+    [Fact]
+    public void ChanceGrowsPerLevelUpToTheCapAndSurgeIsCertain()
+    {
+        Assert.Equal(0.075f, MutationRules.Chance(3, 5, 0.025f, 0.25f), 5);
+        Assert.Equal(0.25f, MutationRules.Chance(14, 5, 0.025f, 0.25f), 5);
+        Assert.Equal(1f, MutationRules.Chance(10, 5, 0.025f, 0.25f));
+        Assert.False(MutationRules.IsSurge(10, 0));
+        var host = Scene.Start(level: 1);
+        host.AddPlayer(Vector3.zero, true);
+        Plugin.MutationMaxChance.Value = 0f;
+        EnemyParent bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0];
+        host.Run(0.1f);
+        Assert.Equal("Bella", bella.enemyName);
+    }
+
+    [Fact]
+    public void MasterPublishesFrozenSettingsAndReworkValues()
+    {
+        var host = Scene.Start(level: 5, room: "host");
+        host.AddPlayer(Vector3.zero, true);
+        host.Run(0.1f);
+
+        var room = PhotonNetwork.CurrentRoom.CustomProperties;
+        var wire = (object[])room[MutationHostSync.RoomPropertyKey];
+        Assert.Equal(6, wire[4]);
+        Assert.Equal(ReworkRules.Snapshot(), (float[])room[MutationHostSync.ReworkPropertyKey]);
+
+        // Later edits on the master do not change what the room was given.
+        Plugin.MutationMaxMutantsPerLevel.Value = 1;
+        host.Run(3f);
+        Assert.Equal(6, ((object[])PhotonNetwork.CurrentRoom.CustomProperties[MutationHostSync.RoomPropertyKey])[4]);
+    }
+
+    [Fact]
+    public void GuestQueuesSpawnsUntilTheMasterPublishes()
+    {
+        var host = Scene.Start(level: 5, room: "guest");
+        host.AddPlayer(Vector3.zero, true);
+        int localEcho = ReworkRules.EchoDamage;
+        EnemyParent bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0];
+        host.Run(0.5f);
+        Assert.Equal("Bella", bella.enemyName);
+
+        float[] rework = ReworkRules.Snapshot();
+        rework[15] = 99f;
+        var master = new MutationGenerationSettings(PhotonNetwork.MasterClient.ActorNumber, 0.025f, 0.25f, 6, 5, "");
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+        {
+            { MutationHostSync.RoomPropertyKey, master.ToWire() },
+            { MutationHostSync.ReworkPropertyKey, rework }
+        });
+        host.Run(0.1f);
+        Assert.Equal("Belladonna", bella.enemyName);
+        Assert.Equal(99, ReworkRules.EchoDamage);
+
+        // Leaving the room gives the local rework values back.
+        PhotonNetwork.HostLeaveRoom();
+        host.Run(0.1f);
+        Assert.Equal(localEcho, ReworkRules.EchoDamage);
+    }
+
+    [Fact]
+    public void GuestIgnoresSettingsOfAnotherHost()
+    {
+        var host = Scene.Start(level: 5, room: "guest");
+        host.AddPlayer(Vector3.zero, true);
+        EnemyParent bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0];
+        var stale = new MutationGenerationSettings(PhotonNetwork.MasterClient.ActorNumber + 7, 0.025f, 0.25f, 6, 5, "");
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { MutationHostSync.RoomPropertyKey, stale.ToWire() } });
+        host.Run(0.5f);
+        Assert.Equal("Bella", bella.enemyName);
+    }
+
+    [Fact]
+    public void BerserkerListGainsMutantNamesAndItsGuardSparesOnlyBerserkers()
+    {
+        var host = Scene.Start(level: 5, berserker: true);
+        host.AddPlayer(Vector3.zero, true);
+        var names = ModPatch.GetEnemyTypes();
+        Assert.Contains("Belladonna", names);
+        Assert.Contains("Boomday Boy", names);
+
+        EnemyParent plain = host.Spawn("Animal", new Vector3(0f, 0f, 6f))[0];
+        EnemyParent berserk = host.Spawn("Animal", new Vector3(3f, 0f, 6f))[0];
+        berserk.gameObject.AddComponent<BerserkerController>();
+        host.Run(0.1f);
+        HurtCollider hurt = plain.GetComponentInChildren<HurtCollider>(true);
+        Assert.True(Traverse.Create(hurt).Method("EnemyHurt", plain.GetComponentInChildren<Enemy>()).GetValue<bool>());
+        Assert.False(Traverse.Create(hurt).Method("EnemyHurt", berserk.GetComponentInChildren<Enemy>()).GetValue<bool>());
+    }
+}
