@@ -31,7 +31,8 @@ public static class Program
       hurt ENEMY DAMAGE | kill ENEMY
       move x,z | crouch | stand | jump | look x,z     the local player
       grab N | throw x,y,z                             the local player grabs valuable N / throws what it holds
-      publish CHANCE,MAXCHANCE,CAP,SURGE[,DISABLED]    the remote master publishes its settings (guest rooms)";
+      publish CHANCE,MAXCHANCE,CAP,SURGE[,DISABLED]    the remote master publishes its settings (guest rooms)
+      publish-rework V1,...,V22                        the remote master publishes its 22 rework values (ReworkRules.Snapshot order)";
 
     public static int Main(string[] args)
     {
@@ -147,6 +148,12 @@ public static class Program
                 PhotonNetwork.CurrentRoom.SetCustomProperties(properties);
                 break;
             }
+            case "publish-rework":
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+                {
+                    { "com.lorrato.repomutations.rework.v1", Numbers(w[1]) }
+                });
+                break;
             default: throw new ArgumentException("Unknown action " + w[0]);
         }
     }
