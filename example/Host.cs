@@ -17,6 +17,8 @@ public sealed class Host
     public readonly Dictionary<string, List<EnemyParent>> Enemies = new(StringComparer.OrdinalIgnoreCase);
     public readonly List<PlayerAvatar> Players = new();
     public readonly List<PhysGrabObject> Valuables = new();
+    public readonly List<Light> Lights = new();
+    private readonly Dictionary<Light, float> _lastIntensity = new();
     public PlayerAvatar LocalPlayer;
     public bool PrintLabels = true;
     private readonly List<(float At, string What, Action Act)> _timeline = new();
@@ -68,6 +70,18 @@ public sealed class Host
         return valuable;
     }
 
+    /// A level lamp 2.5 m above the floor point; changes of its intensity are printed.
+    public Light AddLight(Vector3 position, float intensity)
+    {
+        GameObject lamp = new GameObject("Lamp " + (Lights.Count + 1));
+        lamp.transform.position = position + Vector3.up * 2.5f;
+        Light light = lamp.AddComponent<Light>();
+        light.intensity = intensity;
+        Lights.Add(light);
+        _lastIntensity[light] = intensity;
+        return light;
+    }
+
     /// An enemy by its spawn name, "Name" or "Name#2" for the second of that name.
     public EnemyParent Enemy(string name)
     {
@@ -88,6 +102,7 @@ public sealed class Host
     {
         foreach (Component component in Enemy(enemy).GetComponentsInChildren<Component>(true))
         {
+            if (component is Enemy) continue;
             FieldInfo field = component.GetType().GetField("currentState", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (field == null || !field.FieldType.IsEnum || !Enum.IsDefined(field.FieldType, state)) continue;
             field.SetValue(component, Enum.Parse(field.FieldType, state));
@@ -186,6 +201,12 @@ public sealed class Host
                     if (!_lastLabels.Contains(label))
                         Console.WriteLine($"[HUD] {Elapsed:0.00}s {label.Replace('\n', ' ')}");
             _lastLabels = labels;
+            foreach (Light light in Lights)
+            {
+                if (light == null || Mathf.Approximately(_lastIntensity[light], light.intensity)) continue;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Light] {0:0.00}s {1} intensity {2:0.###} -> {3:0.###}", Elapsed, light.name, _lastIntensity[light], light.intensity));
+                _lastIntensity[light] = light.intensity;
+            }
         }
     }
 
@@ -203,8 +224,12 @@ public sealed class Host
             }
         foreach (PlayerAvatar player in Players)
             Console.WriteLine($"Player {player.name}: health {player.playerHealth.health}, position {Format(player.transform.position)}");
+        foreach (Light light in Lights)
+            Console.WriteLine(light == null ? "Light: removed" : string.Format(CultureInfo.InvariantCulture, "Light {0}: intensity {1:0.###}", light.name, light.intensity));
         foreach (PhysGrabObject valuable in Valuables)
             Console.WriteLine(valuable == null ? "Valuable: broken" : $"Valuable {valuable.name}: position {Format(valuable.transform.position)}, velocity {Format(valuable.rb.velocity)}");
+        foreach (ItemBattery battery in UnityEngine.Object.FindObjectsOfType<ItemBattery>())
+            Console.WriteLine($"Battery at {Format(battery.transform.position)}: {battery.batteryLife:0.#}%");
     }
 
     private static string StateOf(EnemyParent parent)

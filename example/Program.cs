@@ -24,6 +24,7 @@ public static class Program
   --valuable x,z[,size]    * a valuable (numbered from 1 in actions)
   --battery x,z[,equipped] * a battery
   --wall x,z,width,depth   * a wall on the Default layer
+  --light x,z[,intensity]  * a level lamp (default intensity 1); its intensity changes are printed
   --seconds S                how long to run (default 5)
   --at SECONDS ACTION...   * at that time:
       state ENEMY STATE          set the enemy's state
@@ -77,6 +78,12 @@ public static class Program
                     Vector3 p = Host.ParseVector(v[0] + "," + v[1]);
                     bool equipped = v.Length > 2 && (v[2] == "equipped" || v[2] == "true");
                     scene.Add(h => GameHost.AddBattery(p, equipped));
+                    break;
+                }
+                case "--light":
+                {
+                    float[] v = Numbers(Next());
+                    scene.Add(h => h.AddLight(new Vector3(v[0], 0f, v[1]), v.Length > 2 ? v[2] : 1f));
                     break;
                 }
                 case "--wall":

@@ -117,8 +117,10 @@ namespace Lorrato.MergedEnemyMod
         {
             UnityEngine.AI.NavMeshAgent agent = Agent();
             if (agent == null) return;
-            if (_baseSpeed < 0f) _baseSpeed = agent.speed;
+            bool first = _baseSpeed < 0f;
+            if (first) _baseSpeed = agent.speed;
             agent.speed = _baseSpeed * Mathf.Max(0.1f, Plugin.BlackoutSpeedMultiplier.Value);
+            if (first) Plugin.Log.LogInfo($"[Blackout] Pursuit speed {_baseSpeed:0.##} -> {agent.speed:0.##}.");
         }
 
         private void RestoreSpeed()

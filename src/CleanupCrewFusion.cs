@@ -71,6 +71,7 @@ namespace Lorrato.MergedEnemyMod
         private Rigidbody _rb;
         private PhotonView _pv;
         private float _factor, _flight;
+        private Vector3 _launchedAt;
         private bool _launched;
 
         private void Awake()
@@ -84,6 +85,7 @@ namespace Lorrato.MergedEnemyMod
             _factor = Mathf.Max(0.05f, factor);
             _flight = 0f;
             _launched = true;
+            _launchedAt = transform.position;
             // The head flies: the homing below steers it in all three directions.
             _rb.isKinematic = false;
             _rb.useGravity = false;
@@ -106,9 +108,11 @@ namespace Lorrato.MergedEnemyMod
             PlayerAvatar target = FusionShared.NearestPlayer(_rb.position, 100f);
             if (target != null)
             {
-                // Steers the velocity toward the player at most `homing` m/s per second.
+                // Steers the velocity toward the player at most `homing` m/s per second, slowing
+                // down in the last metres so that the head stays on the player until it goes off.
                 float homing = BaseHoming + Plugin.MeltdownHomingForce.Value * Mathf.Max(0f, _factor - 1f);
-                Vector3 desired = (ReworkAccess.Chest(target) - _rb.position).normalized * MaxSpeed;
+                Vector3 to = ReworkAccess.Chest(target) - _rb.position;
+                Vector3 desired = to.normalized * Mathf.Min(MaxSpeed, to.magnitude * 2f);
                 _rb.AddForce(Vector3.ClampMagnitude(desired - _rb.velocity, homing * Time.fixedDeltaTime), ForceMode.VelocityChange);
             }
             // The horizontal speed is capped at BaseHeadSpeed x factor.
@@ -120,7 +124,7 @@ namespace Lorrato.MergedEnemyMod
         private void Detonate()
         {
             Vector3 at = transform.position;
-            Plugin.Log.LogInfo($"[MeltdownCrew] Extra head (factor {_factor}) detonates at {at}.");
+            Plugin.Log.LogInfo($"[MeltdownCrew] Extra head (factor {_factor}) detonates at {at}, {Vector3.Distance(_launchedAt, at):0.0} m from its launch point.");
             if (SemiFunc.IsMultiplayer() && _pv != null)
                 _pv.RPC(nameof(MeltdownHeadExplodeRPC), RpcTarget.All, at);
             else

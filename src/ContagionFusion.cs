@@ -57,11 +57,11 @@ namespace Lorrato.MergedEnemyMod
                 if (!item.grabbed) continue;
                 _infected.RemoveAt(i);
                 int id = ObjectId(item);
+                Plugin.Log.LogInfo($"[Contagion] An infected valuable '{item.name}' was grabbed — toxic backlash.");
                 if (SemiFunc.IsMultiplayer() && _pv != null)
                     _pv.RPC(nameof(ContagionBacklashRPC), RpcTarget.All, id, item.transform.position);
                 else
                     ContagionBacklashRPC(id, item.transform.position);
-                Plugin.Log.LogInfo($"[Contagion] An infected valuable '{item.name}' was grabbed — toxic backlash.");
             }
         }
 

@@ -187,7 +187,7 @@ namespace Lorrato.MergedEnemyMod
             Vector3 away = player - center;
             away.y = 0f;
             away = away.sqrMagnitude < 0.01f ? Vector3.forward : away.normalized;
-            return colour == White ? away * 6f + Vector3.up * 6f : -away * 6f + Vector3.up * 3f;
+            return colour == White ? away * 2f + Vector3.up * 2.5f : -away * 2f + Vector3.up * 1f;
         }
 
         private bool Applies(PlayerAvatar player)
@@ -266,9 +266,10 @@ namespace Lorrato.MergedEnemyMod
                 { alignment = TextAnchor.MiddleCenter, fontSize = 22, fontStyle = FontStyle.Bold };
             _style.normal.textColor = _colour == Black ? Color.grey : Colors[_colour];
             // The count shows the grace left, then the time left in the rule.
-            float left = _age < _warning ? _warning - _age : _duration - _age;
-            GUI.Label(FusionShared.HudRect(4, 640f), String.Format("HOUSE EDGE: {0} — {1}  {2:0.0}",
-                Names[_colour].ToUpperInvariant(), Orders[_colour], Mathf.Max(0f, left)), _style);
+            string text = _age < _warning
+                ? String.Format("HOUSE EDGE: {0} IN {2:0.0} — {1}", Names[_colour].ToUpperInvariant(), Orders[_colour], _warning - _age)
+                : String.Format("HOUSE EDGE: {0} — {1}  {2:0.0}", Names[_colour].ToUpperInvariant(), Orders[_colour], Mathf.Max(0f, _duration - _age));
+            GUI.Label(FusionShared.HudRect(4, 640f), text, _style);
         }
 
         private void OnDestroy() { if (_material != null) Destroy(_material); }

@@ -34,7 +34,7 @@ namespace Lorrato.MergedEnemyMod
             if (!_struck && age >= 1.1)
             {
                 _struck = true;
-                _lane.widthMultiplier = 2f;
+                _lane.widthMultiplier = 2.2f;
                 ReworkVisual.Burst(_end, ParallaxFusion.AuraColor, 1.5f);
                 // One strike, so a player is hurt at most once. Each client tests only its own
                 // local player.

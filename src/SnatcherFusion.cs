@@ -34,7 +34,10 @@ namespace Lorrato.MergedEnemyMod
             if (_glowTimer <= 0f) { _glowTimer = 2f; FusionShared.ApplyMutationGlow(transform, AuraColor); }
             if (!SemiFunc.IsMasterClientOrSingleplayer() || _hidden == null) return;
             EnsureHealth();
-            PlayerAvatar held = _hidden.currentState == EnemyHidden.State.PlayerPickup ? _hidden.playerTarget : null;
+            // A snatch lasts from the pickup through the carry; the hit lands when it starts.
+            EnemyHidden.State state = _hidden.currentState;
+            PlayerAvatar held = state == EnemyHidden.State.PlayerPickup || state == EnemyHidden.State.PlayerMove
+                ? _hidden.playerTarget : null;
             if (held == _snatched) return;
             _snatched = held;
             if (held == null) return;

@@ -57,7 +57,7 @@ public static class GameHost
     }
 
     // The standard enemy body: EnemyParent (root, PhotonView) > EnableObject > Enemy (Enemy,
-    // EnemyHealth, PhotonView, Rigidbody, PhysGrabObject, EnemyRigidbody, EnemyStateInvestigate,
+    // EnemyHealth, PhotonView, Rigidbody, PhysGrabObject, EnemyRigidbody, EnemyStateInvestigate, NavMeshAgent,
     // a "Center" child, an inactive "Hurt Collider" child, the enemy-type component, then the
     // type's own parts).
     public static EnemySetup CreateEnemySetup(string name, Type enemyType, Action<GameObject> addParts = null)
@@ -89,6 +89,7 @@ public static class GameHost
                 enemy.CenterTransform = center;
                 body.AddComponent<EnemyHealth>();
                 body.AddComponent<EnemyStateInvestigate>();
+                body.AddComponent<UnityEngine.AI.NavMeshAgent>();
                 GameObject hurtObject = Child(body, "Hurt Collider", new Vector3(0f, 0.9f, 0.6f));
                 BoxCollider hurtBox = hurtObject.AddComponent<BoxCollider>();
                 hurtBox.isTrigger = true;

@@ -78,7 +78,8 @@ public class ItemBattery : MonoBehaviour
     // 0..100.
     public float batteryLife = 100f;
 
-    public void Drain(float amount) { batteryLife = Mathf.Max(0f, batteryLife - amount); }
+    // Called every frame with a rate in percentage points per second.
+    public void Drain(float amount) { batteryLife = Mathf.Max(0f, batteryLife - amount * Time.deltaTime); }
 }
 
 public class ItemGun : MonoBehaviour

@@ -48,7 +48,7 @@ public class PhysGrabObject : MonoBehaviour
         foreach (PhysGrabber grabber in playerGrabbing.ToArray()) grabber.ReleaseObject(-1, 0f);
         if (rb != null) rb.isKinematic = true;
     }
-    public void OverrideDeactivateReset() { overrideDeactivateTimer = 0f; }
+    public void OverrideDeactivateReset() { overrideDeactivateTimer = 0f; if (rb != null && overrideKinematicTimer <= 0f) rb.isKinematic = isKinematicOriginal; }
     public void OverrideIndestructible(float time) { overrideIndestructibleTimer = Mathf.Max(overrideIndestructibleTimer, time); }
     public void ResetIndestructible() { overrideIndestructibleTimer = 0f; }
     public void ResetMass() { if (rb != null) rb.mass = massOriginal; }

@@ -8,8 +8,18 @@ public class EnemyAnimal : MonoBehaviour
     public State currentState;
     public Enemy enemy;
 
+    private GameObject _hurtCollider;
+
     private void Awake()
     {
         enemy = GetComponent<Enemy>();
+        _hurtCollider = GameEnemyParts.Part(transform, "Hurt Collider")?.gameObject;
+    }
+
+    /// <summary>The Animal's bite hurts while it is in Attack.</summary>
+    private void Update()
+    {
+        bool attacking = currentState == State.Attack;
+        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
     }
 }

@@ -64,7 +64,8 @@ public static class EnemyBodies
         Add("Headgrab", typeof(EnemyHeadGrabber), null);
         Add("Headman", typeof(EnemyHeadController), body => Child(body, "Animation System", Vector3.zero).AddComponent<EnemyHeadAnimationSystem>());
         Add("Heart Hugger", typeof(EnemyHeartHugger), null);
-        Add("Oogly", typeof(EnemyOogly), null);
+        // The Oogly floats: its body hovers over the floor.
+        Add("Oogly", typeof(EnemyOogly), body => body.transform.localPosition = new Vector3(0f, 1.2f, 0f));
         Add("Loom", typeof(EnemyShadow), body => Child(body, "Hand Area", new Vector3(0f, 0.5f, 1.2f)));
         Add("Shadow Child", typeof(EnemyThinMan), null);
         Add("Elsa", typeof(EnemyElsa), null);

@@ -21,12 +21,12 @@ public class EnemyCeilingEye : MonoBehaviour
         if (eyeAnim == null) eyeAnim = GetComponentInChildren<EnemyCeilingEyeAnim>(true);
     }
 
-    /// <summary>In LowerWait the eye locks on the nearest player within 30 m and turns to it.</summary>
+    /// <summary>The eye locks on the nearest player within 30 m (before and in LowerWait); in LowerWait it turns to it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         RotationAnimation();
-        if (currentState != State.LowerWait || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         TargetFailSafe();
         if (targetPlayer == null) targetPlayer = GameEnemyParts.NearestPlayer(transform.position, 30f);
     }

@@ -25,7 +25,9 @@ public class EnemyThinMan : MonoBehaviour
         if (currentState == State.TeleportOut && _lastState != State.TeleportOut && SemiFunc.IsMasterClientOrSingleplayer())
         {
             Vector3 departure = transform.position;
-            _photonView.RPC("TeleportEffectRPC", RpcTarget.All, departure, false);
+            // The effect at the spot it leaves is the one sent with intro set (the plug-in reads
+            // intro as the departure).
+            _photonView.RPC("TeleportEffectRPC", RpcTarget.All, departure, true);
             PlayerAvatar target = GameEnemyParts.NearestPlayer(transform.position, 100f);
             if (target != null) enemy.EnemyTeleported(target.transform.position - target.transform.forward * 3f);
         }

@@ -10,9 +10,18 @@ public class EnemyTricycle : MonoBehaviour
     private float bellRingDelay = 0.9f;
     private float attackCooldown = 2f;
     private float lastSeenPlayerTimer;
+    private GameObject _hurtCollider;
 
     private void Awake()
     {
         enemy = GetComponent<Enemy>();
+        _hurtCollider = GameEnemyParts.Part(transform, "Hurt Collider")?.gameObject;
+    }
+
+    /// <summary>Bella's ram hurts while it is in Attack.</summary>
+    private void Update()
+    {
+        bool attacking = currentState == State.Attack;
+        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
     }
 }
