@@ -35,6 +35,7 @@ namespace Lorrato.MergedEnemyMod
             }
             path.Add(FusionShared.ClipToDefaultCover(from, d, LegLength, Root, .08f, .18f));
             Send(1, path.ToArray(), null, Mathf.Max(.1f, Plugin.RicochetWarningSeconds.Value));
+            Plugin.Log.LogInfo($"[Ricochet] Firing path with {path.Count - 2} bounces: {string.Join(" -> ", path)}.");
         }
         // The nearest Default-layer surface along the ray, skipping the hunter's own body and
         // players.
@@ -43,7 +44,7 @@ namespace Lorrato.MergedEnemyMod
             wall = default;
             float best = LegLength;
             bool found = false;
-            foreach (var h in Physics.RaycastAll(from, direction, LegLength, LayerMask.GetMask("Default")))
+            foreach (var h in Physics.RaycastAll(from, direction, LegLength, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
             {
                 if (!h.collider || h.collider.transform.IsChildOf(Root) || h.distance >= best ||
                     h.collider.GetComponentInParent<PlayerAvatar>()) continue;

@@ -239,19 +239,18 @@ public static class GameHost
         return avatar;
     }
 
-    // A valuable box of the given size, resting on the floor at position.
+    // A valuable box of the given size, resting on the floor at position (its pivot at its middle).
     public static PhysGrabObject AddValuable(Vector3 position, float size = 1f)
     {
         _valuables++;
         GameObject go = new GameObject("Valuable " + _valuables);
         go.layer = LayerMask.NameToLayer("PhysGrabObject");
-        go.transform.position = position;
+        go.transform.position = position + Vector3.up * (size * 0.5f);
         go.AddComponent<PhotonView>();
         Rigidbody rb = go.AddComponent<Rigidbody>();
         rb.mass = Mathf.Max(0.5f, size * 2f);
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = Vector3.one * size;
-        box.center = new Vector3(0f, size * 0.5f, 0f);
         PhysGrabObject grab = go.AddComponent<PhysGrabObject>();
         ValuableObject valuable = go.AddComponent<ValuableObject>();
         valuable.dollarValueOriginal = valuable.dollarValueCurrent = Mathf.Round(1000f * size);

@@ -91,11 +91,13 @@ public class PhysGrabObject : MonoBehaviour
         Vector3 position = rb.position;
         Vector3 velocity = rb.velocity;
         if (!GetComponentInParent<PlayerAvatar>() && !GetComponentInParent<EnemyParent>()) HurtPlayers(position, velocity);
-        // The floor: objects below y = 0 (down to 2 m under it) are set on it.
-        if (position.y <= 0f && position.y > -2f)
+        // The floor: objects whose bottom is below y = 0 (down to 2 m under it) are set on it.
+        Collider body = GetComponent<Collider>();
+        float rest = body != null ? position.y - body.bounds.min.y : 0f;
+        if (position.y <= rest && position.y > rest - 2f)
         {
             if (velocity.y < -impactHurtSpeed) GetComponent<ValuableObject>()?.Impact(-velocity.y);
-            position.y = 0f;
+            position.y = rest;
             if (velocity.y < 0f) velocity.y = 0f;
             velocity.x *= 0.9f;
             velocity.z *= 0.9f;

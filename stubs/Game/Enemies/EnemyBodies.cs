@@ -17,6 +17,8 @@ public static class EnemyBodies
             head.AddComponent<SphereCollider>().radius = 0.3f;
             head.AddComponent<Rigidbody>().isKinematic = true;
             head.AddComponent<ParticleScriptExplosion>();
+            // The thrown head is a networked object of its own.
+            head.AddComponent<Photon.Pun.PhotonView>();
             body.GetComponent<EnemyBombThrower>().head = head.AddComponent<EnemyBombThrowerHead>();
         });
         Add("Hidden", typeof(EnemyHidden), null);

@@ -11,6 +11,7 @@ public class EnemyGnome : MonoBehaviour
     public Sound soundImpactHeavy = new Sound();
     private Vector3 moveBackPosition;
     private PhysGrabObject _body;
+    private GameObject _hurtCollider;
 
     private void Awake()
     {
@@ -19,11 +20,18 @@ public class EnemyGnome : MonoBehaviour
         EnemyGnomeDirector.Join(this);
     }
 
-    private void Start() { _body = GetComponent<PhysGrabObject>(); }
+    private void Start()
+    {
+        _body = GetComponent<PhysGrabObject>();
+        _hurtCollider = GameEnemyParts.Part(transform, "Hurt Collider")?.gameObject;
+    }
 
+    /// <summary>The gnome's hit hurts while it is in Attack.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        bool attacking = currentState == State.Attack;
+        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
     }
 
     /// <summary>In MoveBack the gnome walks to moveBackPosition.</summary>
