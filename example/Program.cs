@@ -120,7 +120,8 @@ public static class Program
     private static void Do(Host host, string[] w)
     {
         PlayerAvatar me = host.LocalPlayer;
-        Console.WriteLine($"[Host] {host.Elapsed:0.00}s {string.Join(" ", w)}");
+        // The enemy actions print themselves.
+        if (w[0] is not ("state" or "call" or "hurt" or "kill")) Console.WriteLine($"[Host] {host.Elapsed:0.00}s {string.Join(" ", w)}");
         switch (w[0])
         {
             case "state": host.SetState(w[1], w[2]); break;
