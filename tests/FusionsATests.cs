@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
@@ -14,36 +12,12 @@ public class FusionsATests
 {
     private static Host Start(string cfg = null, string room = null)
     {
-        string folder = Scene.NewConfigFolder();
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), cfg);
-        }
-        // The extra-head template is built once per process and a host reset destroys it, so the
-        // cached build is dropped as a fresh process would have none.
-        typeof(Plugin).GetField("_meltdownHeadBuilt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        typeof(Plugin).GetField("_meltdownHeadRef", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        var registered = (Dictionary<string, PrefabRef>)typeof(REPOLib.Modules.NetworkPrefabs)
-            .GetField("Registered", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        registered.Remove("Lorrato/MeltdownExtraHead");
-        Host host = Scene.Start(config: folder, room: room);
+        Host host = Scene.Start(room: room, cfg: cfg);
         host.PrintLabels = false;
         return host;
     }
 
     private static int Hp(Host host) => host.LocalPlayer.playerHealth.health;
-
-    /// Runs the host while the console is captured; returns what was printed.
-    private static string Printed(Action run)
-    {
-        var output = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(output);
-        try { run(); }
-        finally { Console.SetOut(console); }
-        return output.ToString();
-    }
 
     private static int Explosions(string printed) => printed.Split('\n').Count(l => l.StartsWith("[Game] Explosion at"));
 
@@ -78,7 +52,7 @@ public class FusionsATests
         host.AddPlayer(new Vector3(0f, 0f, player ? 3.6f : 30f), true);
         EnemyBirthdayBoy boy = host.Spawn("Birthday Boy", new Vector3(0f, 0f, 3f))[0].GetComponentInChildren<EnemyBirthdayBoy>();
         if (!player) host.Spawn("Animal", new Vector3(-0.5f, 0f, 3.5f));
-        string printed = Printed(() => host.Run(0.5f));
+        string printed = Scene.Printed(() => host.Run(0.5f));
         Assert.Equal(player ? 1 : 0, Explosions(printed));
         Assert.Equal(health, Hp(host));
         Assert.Equal(balloonsLeft, boy.balloons.Count);
@@ -92,7 +66,7 @@ public class FusionsATests
         EnemyBirthdayBoy boy = host.Spawn("Birthday Boy", new Vector3(0f, 0f, 3f))[0].GetComponentInChildren<EnemyBirthdayBoy>();
         host.Run(0.5f);
         List<GameObject> balloons = boy.balloons.Values.ToList();
-        string printed = Printed(() => { host.Kill("Birthday Boy"); host.Run(0.5f); });
+        string printed = Scene.Printed(() => { host.Kill("Birthday Boy"); host.Run(0.5f); });
         // The core blast and then the three balloons, one after another.
         Assert.Equal(4, Explosions(printed));
         Assert.Equal(45, Hp(host));
@@ -133,7 +107,7 @@ public class FusionsATests
         host.Spawn("Cleanup Crew", new Vector3(0f, 0f, 10f));
         host.Run(0.1f);
         host.SetState("Cleanup Crew", "Throw");
-        string printed = Printed(() => host.Run(7.5f));
+        string printed = Scene.Printed(() => host.Run(7.5f));
         // The vanilla head and the two extra heads.
         Assert.Equal(3, Explosions(printed));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<MeltdownExtraHead>());

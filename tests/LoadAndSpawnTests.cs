@@ -17,18 +17,14 @@ public class LoadAndSpawnTests
     public void LoadBindsWritesAndPatches()
     {
         string folder = Scene.NewConfigFolder();
-        var output = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(output);
-        try { Scene.Start(level: 1, config: folder); }
-        finally { Console.SetOut(console); }
+        string printed = Scene.Printed(() => Scene.Start(level: 1, config: folder));
 
         string text = File.ReadAllText(ConfigFile(folder));
         Assert.Contains("[Mutation]", text);
         Assert.Contains("BalanceRevision = 2", text);
         Assert.Contains("[HouseEdge]", text);
-        Assert.Contains("REPO Mutant Enemies 1.3.1 loaded with 31 built-in mutants", output.ToString());
-        Assert.Contains("[Mutation Sync] Persistent room-settings driver ready.", output.ToString());
+        Assert.Contains("REPO Mutant Enemies 1.3.1 loaded with 31 built-in mutants", printed);
+        Assert.Contains("[Mutation Sync] Persistent room-settings driver ready.", printed);
         Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyParent), "SpawnRPC")).Postfixes);
         Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyHealth), "Hurt")).Prefixes);
     }
@@ -37,11 +33,9 @@ public class LoadAndSpawnTests
     public void MigrationRewritesOldDefaultsAndKeepsCustomValues()
     {
         string folder = Scene.NewConfigFolder();
-        Directory.CreateDirectory(folder);
         // CoreDamage 40 is the first default (revision 1 makes it 35, revision 2 55); 33 is the user's.
-        File.WriteAllText(ConfigFile(folder),
+        Scene.Start(level: 1, config: folder, cfg:
             "[BoomdayBoy]\nCoreDamage = 40\n\n[Mutation]\nBalanceRevision = 0\nHealthMultiplier = 3\n\n[Snatcher]\nDamage = 33\n");
-        Scene.Start(level: 1, config: folder);
 
         Assert.Equal(55, Plugin.BoomdayCoreDamage.Value);
         Assert.Equal(33, Plugin.SnatcherDamage.Value);

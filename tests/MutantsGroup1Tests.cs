@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
@@ -11,13 +10,7 @@ public class MutantsGroup1Tests
 {
     private static Host Start(string cfg = null)
     {
-        string folder = Scene.NewConfigFolder();
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), cfg);
-        }
-        Host host = Scene.Start(config: folder);
+        Host host = Scene.Start(cfg: cfg);
         host.PrintLabels = false;
         return host;
     }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
@@ -13,11 +12,7 @@ public class MutantsGroup3Tests
 
     private static (Host, PlayerAvatar, EnemyParent) Mutant(string enemy, Vector3 at, string disabled = null)
     {
-        string config = Scene.NewConfigFolder();
-        Directory.CreateDirectory(config);
-        if (disabled != null)
-            File.WriteAllText(Path.Combine(config, Plugin.Guid + ".cfg"), "[Mutation]\nDisabledMutants = " + disabled + "\n");
-        Host host = Scene.Start(level: 5, config: config);
+        Host host = Scene.Start(level: 5, cfg: disabled != null ? "[Mutation]\nDisabledMutants = " + disabled + "\n" : null);
         PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
         EnemyParent parent = host.Spawn(enemy, at)[0];
         return (host, me, parent);

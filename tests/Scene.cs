@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Lorrato.MergedEnemyMod.Example;
@@ -12,13 +13,39 @@ namespace Lorrato.MergedEnemyMod.Tests;
 /// Starts the plug-in through the example's host with a fresh config folder.
 internal static class Scene
 {
+    private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+
     internal static string NewConfigFolder() =>
         Path.Combine(Path.GetTempPath(), "mutant-tests", Guid.NewGuid().ToString("N"));
 
-    internal static Host Start(int level = 5, bool wesley = false, bool berserker = false, string room = null, string config = null)
+    /// cfg, when given, is the text of the config file that the plug-in finds on load.
+    internal static Host Start(int level = 5, bool wesley = false, bool berserker = false, string room = null, string config = null, string cfg = null)
     {
-        // The optional-mod check runs once per process, as BepInEx loads a plug-in once.
-        typeof(OptionalModCompatibility).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        return Host.Start(level, config ?? NewConfigFolder(), wesley, berserker, room);
+        config ??= NewConfigFolder();
+        if (cfg != null)
+        {
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, Plugin.Guid + ".cfg"), cfg);
+        }
+        // What the plug-in keeps for the whole process is dropped, as a fresh process has none:
+        // the optional-mod check runs once, as BepInEx loads a plug-in once, and the Meltdown
+        // head template is built once, while a host reset destroys it.
+        typeof(OptionalModCompatibility).GetField("_initialized", Hidden).SetValue(null, false);
+        typeof(Plugin).GetField("_meltdownHeadBuilt", Hidden).SetValue(null, false);
+        typeof(Plugin).GetField("_meltdownHeadRef", Hidden).SetValue(null, null);
+        ((Dictionary<string, PrefabRef>)typeof(REPOLib.Modules.NetworkPrefabs).GetField("Registered", Hidden).GetValue(null))
+            .Remove("Lorrato/MeltdownExtraHead");
+        return Host.Start(level, config, wesley, berserker, room);
+    }
+
+    /// Runs while the console is captured; returns what was printed.
+    internal static string Printed(Action run)
+    {
+        var output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
+        try { run(); }
+        finally { Console.SetOut(console); }
+        return output.ToString();
     }
 }
