@@ -220,7 +220,7 @@ public sealed class Host
                 if (parent == null) { Console.WriteLine($"Enemy {pair.Key}#{i + 1}: removed"); continue; }
                 EnemyHealth health = parent.GetComponentInChildren<EnemyHealth>(true);
                 Enemy enemy = parent.GetComponentInChildren<Enemy>(true);
-                Console.WriteLine($"Enemy {pair.Key}#{i + 1} \"{parent.enemyName}\": health {(health != null ? health.healthCurrent + "/" + health.health : "-")}, state {StateOf(parent)}, position {Format(enemy != null ? enemy.transform.position : parent.transform.position)}");
+                Console.WriteLine($"Enemy {pair.Key}#{i + 1} \"{parent.enemyName}\": health {(health != null ? health.healthCurrent + "/" + health.health : "-")}, state {StateOf(parent)}, AI state {(enemy != null ? enemy.CurrentState.ToString() : "-")}, position {Format(enemy != null ? enemy.transform.position : parent.transform.position)}");
             }
         foreach (PlayerAvatar player in Players)
             Console.WriteLine($"Player {player.name}: health {player.playerHealth.health}, position {Format(player.transform.position)}");

@@ -30,6 +30,7 @@ public static class Program
       state ENEMY STATE          set the enemy's state
       call ENEMY METHOD [ARGS]   call a method of the enemy's components (args: numbers, x,y,z, local, remote)
       hurt ENEMY DAMAGE | kill ENEMY
+      berserk ENEMY              the enemy goes berserk as BerserkerEnemies makes it (a BerserkerController)
       move x,z | crouch | stand | jump | look x,z     the local player
       grab N | throw x,y,z                             the local player grabs valuable N / throws what it holds
       publish CHANCE,MAXCHANCE,CAP,SURGE[,DISABLED]    the remote master publishes its settings (guest rooms)
@@ -128,6 +129,7 @@ public static class Program
             case "call": host.Call(w[1], w[2], w.Skip(3).ToArray()); break;
             case "hurt": host.Hurt(w[1], int.Parse(w[2], CultureInfo.InvariantCulture)); break;
             case "kill": host.Kill(w[1]); break;
+            case "berserk": host.Enemy(w[1]).gameObject.AddComponent<BerserkerController>(); break;
             case "move": me.transform.position = Host.ParseVector(w[1]); break;
             case "crouch": SetFlag(me, "isCrouching", true); break;
             case "stand": SetFlag(me, "isCrouching", false); break;

@@ -86,11 +86,14 @@ namespace Lorrato.MergedEnemyMod
                 ids.Add(id);
                 _infected.Add(loose[i]);
             }
+            // The RPC runs here at once; a cloud was made when the count grew.
+            _clouds.RemoveAll(cloud => cloud == null);
+            int clouds = _clouds.Count;
             if (SemiFunc.IsMultiplayer() && _pv != null)
                 _pv.RPC(nameof(ContagionPukeRPC), RpcTarget.All, center, ids.ToArray());
             else
                 ContagionPukeRPC(center, ids.ToArray());
-            Plugin.Log.LogInfo($"[Contagion] Puke left a spore cloud and infected {ids.Count} valuables.");
+            if (_clouds.Count > clouds) Plugin.Log.LogInfo($"[Contagion] Puke left a spore cloud and infected {ids.Count} valuables.");
         }
 
         [PunRPC]

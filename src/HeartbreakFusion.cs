@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Lorrato.MergedEnemyMod
 {
     /// <summary>
-    /// The native hug deals no damage (DeathlightRework.cs). Instead the host casts a heart on the
+    /// The native hug deals no damage (DeathlightRework.cs). Instead the host casts a ring on the
     /// floor under the nearest player in clear view within 12 units, every 8 s, first 3 s after
     /// spawn. All clients then show it, and it breaks 1.4 s later.
     /// </summary>
@@ -48,19 +48,10 @@ namespace Lorrato.MergedEnemyMod
         internal void Initialize(HeartbreakFusion source, Vector3 center, double time)
         {
             _source = source; _center = center; _time = time;
-            // The ring is the area that hurts; the heart inside it is its sign.
+            // The ring is the area that hurts.
             Vector3[] ring = new Vector3[33];
             for (int i = 0; i < ring.Length; i++) { float angle = i * Mathf.PI * 2f / 32f; ring[i] = center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * HeartbreakRules.Radius; }
             _ring = ReworkVisual.Line(transform, HeartbreakFusion.AuraColor, 0.1f, ring);
-            Vector3[] heart = new Vector3[33];
-            for (int i = 0; i < heart.Length; i++)
-            {
-                float t = i * Mathf.PI * 2f / 32f;
-                float x = 16f * Mathf.Pow(Mathf.Sin(t), 3f);
-                float z = 13f * Mathf.Cos(t) - 5f * Mathf.Cos(2f * t) - 2f * Mathf.Cos(3f * t) - Mathf.Cos(4f * t);
-                heart[i] = center + new Vector3(x, 0f, z + 2.5f) * (HeartbreakRules.Radius * 0.8f / 17f);
-            }
-            ReworkVisual.Line(transform, Color.white, 0.07f, heart);
         }
 
         private void Update()
@@ -83,10 +74,6 @@ namespace Lorrato.MergedEnemyMod
 
         private void Break()
         {
-            // The crack splits the heart from top to tip.
-            float s = HeartbreakRules.Radius * 0.8f / 17f;
-            ReworkVisual.Line(transform, Color.white, 0.12f, _center + new Vector3(0f, 0f, 7.5f) * s, _center + new Vector3(-2.5f, 0f, 2.5f) * s,
-                _center + new Vector3(2.5f, 0f, -2.5f) * s, _center + new Vector3(0f, 0f, -14.5f) * s);
             ReworkVisual.Burst(_center, HeartbreakFusion.AuraColor, 2f);
             foreach (PlayerAvatar target in FusionShared.AllPlayers())
             {

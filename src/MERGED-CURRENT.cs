@@ -302,6 +302,7 @@ internal static class MutationHostSync
     private static bool _loggedHostRules;
     private static bool _loggedGuestRules;
     private static bool _loggedLocalDifference;
+    private static bool _loggedGuestRework;
     private static MutationHostSyncDriver? _driver;
     private static float[]? _localRework;
 
@@ -355,6 +356,7 @@ internal static class MutationHostSync
             _loggedHostRules = false;
             _loggedGuestRules = false;
             _loggedLocalDifference = false;
+            _loggedGuestRework = false;
             RestoreLocalRework();
         }
 
@@ -383,7 +385,11 @@ internal static class MutationHostSync
             if (room.CustomProperties.TryGetValue(ReworkPropertyKey, out object rework) && rework is float[] values)
             {
                 _localRework ??= ReworkRules.Snapshot();
-                ReworkRules.ApplySnapshot(values);
+                if (ReworkRules.ApplySnapshot(values) && !_loggedGuestRework)
+                {
+                    _loggedGuestRework = true;
+                    Plugin.Log.LogInfo($"[Mutation Sync] Using host {hostActor}'s attack-tuning values.");
+                }
             }
             if (!_loggedGuestRules)
             {
@@ -458,6 +464,7 @@ internal static class MutationHostSync
         _loggedHostRules = false;
         _loggedGuestRules = false;
         _loggedLocalDifference = false;
+        _loggedGuestRework = false;
         RestoreLocalRework();
         MutationAttach.ClearPending();
     }

@@ -136,9 +136,10 @@ public class LoadAndSpawnTests
             { MutationHostSync.RoomPropertyKey, master.ToWire() },
             { MutationHostSync.ReworkPropertyKey, rework }
         });
-        host.Run(0.1f);
+        string printed = Scene.Printed(() => host.Run(0.1f));
         Assert.Equal("Belladonna", bella.enemyName);
         Assert.Equal(99, ReworkRules.EchoDamage);
+        Assert.Contains($"Using host {PhotonNetwork.MasterClient.ActorNumber}'s attack-tuning values.", printed);
 
         // Leaving the room gives the local rework values back.
         PhotonNetwork.HostLeaveRoom();
@@ -162,17 +163,20 @@ public class LoadAndSpawnTests
     public void BerserkerListGainsMutantNamesAndItsGuardSparesOnlyBerserkers()
     {
         var host = Scene.Start(level: 5, berserker: true);
-        host.AddPlayer(Vector3.zero, true);
+        host.AddPlayer(new Vector3(0f, 0f, -4f), true);
         var names = ModPatch.GetEnemyTypes();
         Assert.Contains("Belladonna", names);
         Assert.Contains("Boomday Boy", names);
 
-        EnemyParent plain = host.Spawn("Animal", new Vector3(0f, 0f, 6f))[0];
-        EnemyParent berserk = host.Spawn("Animal", new Vector3(3f, 0f, 6f))[0];
+        // A Big Bang's blast reaches a berserk Belladonna and a plain Faultline.
+        host.Spawn("Banger", new Vector3(0f, 0f, 1f));
+        EnemyParent berserk = host.Spawn("Bella", new Vector3(0.5f, 0f, 1f))[0];
+        EnemyParent plain = host.Spawn("Trudge", new Vector3(-0.5f, 0f, 1f))[0];
+        host.Run(0.5f);
         berserk.gameObject.AddComponent<BerserkerController>();
-        host.Run(0.1f);
-        HurtCollider hurt = plain.GetComponentInChildren<HurtCollider>(true);
-        Assert.True(Traverse.Create(hurt).Method("EnemyHurt", plain.GetComponentInChildren<Enemy>()).GetValue<bool>());
-        Assert.False(Traverse.Create(hurt).Method("EnemyHurt", berserk.GetComponentInChildren<Enemy>()).GetValue<bool>());
+        host.Kill("Banger");
+        host.Run(0.5f);
+        Assert.Equal(220, berserk.GetComponentInChildren<EnemyHealth>().healthCurrent);
+        Assert.True(plain.GetComponentInChildren<EnemyHealth>().healthCurrent < 220);
     }
 }
