@@ -4,21 +4,13 @@ using System.Linq;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
 /// Boomday Boy, Meltdown Crew, Snatcher and Ricochet at a surge level.
 public class FusionsATests
 {
-    private static Host Start(string cfg = null, string room = null)
-    {
-        Host host = Scene.Start(room: room, cfg: cfg);
-        host.PrintLabels = false;
-        return host;
-    }
-
-    private static int Hp(Host host) => host.LocalPlayer.playerHealth.health;
-
     private static int Explosions(string printed) => printed.Split('\n').Count(l => l.StartsWith("[Game] Explosion at"));
 
     [Fact]
@@ -116,7 +108,7 @@ public class FusionsATests
     [Fact]
     public void SnatcherHurtsTheSnatchedPlayerOncePerSnatch()
     {
-        Host host = Start("[Snatcher]\nDamage = 30\n");
+        Host host = Start(cfg: "[Snatcher]\nDamage = 30\n");
         host.AddPlayer(Vector3.zero, true);
         host.Spawn("Hidden", new Vector3(0f, 0f, 2f));
         host.Run(0.1f);
@@ -141,7 +133,7 @@ public class FusionsATests
     [InlineData(-6.4f, 100)]
     public void RicochetHitsAPlayerOnAReflectedLegOnly(float x, int health)
     {
-        Host host = Start(RicochetOnly);
+        Host host = Start(cfg: RicochetOnly);
         // The remote player behind the wall is the target; the shot bounces off the wall at z 5.
         host.AddPlayer(new Vector3(3f, 0f, 6f), false);
         host.AddPlayer(new Vector3(x, 0f, -3.05f), true);
@@ -160,7 +152,7 @@ public class FusionsATests
     [Fact]
     public void RicochetVanillaShotDoesNoDamageOfItsOwn()
     {
-        Host host = Start(RicochetOnly);
+        Host host = Start(cfg: RicochetOnly);
         host.AddPlayer(new Vector3(0f, 0f, 6f), true);
         host.Spawn("Huntsman", Vector3.zero);
         host.Run(0.1f);

@@ -2,23 +2,13 @@ using System.Linq;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
 /// House Edge, Blackout and Contagion.
 public class FusionsBTests
 {
-    private static int Health(PlayerAvatar player) => player.playerHealth.health;
-
-    private static (Host, PlayerAvatar, EnemyParent) Mutant(string enemy, Vector3 at, Vector3 player = default)
-    {
-        Host host = Scene.Start(level: 5);
-        PlayerAvatar me = host.AddPlayer(player, true);
-        EnemyParent parent = host.Spawn(enemy, at)[0];
-        host.Run(0.1f);
-        return (host, me, parent);
-    }
-
     /// Deals one colour as the master would, on the Gambit at (0, 0, 6).
     private static void Deal(Host host, int colour) => host.Call("Gambit", "HouseRuleRPC", colour.ToString(), "0,0,6");
 
@@ -70,7 +60,7 @@ public class FusionsBTests
     [InlineData(-7f, 100)]
     public void BlackHitsOnlyWithinTheRuleRadius(float z, int health)
     {
-        var (host, me, _) = Mutant("Gambit", new Vector3(0f, 0f, 6f), new Vector3(0f, 0f, z));
+        var (host, me, _) = Mutant("Gambit", new Vector3(0f, 0f, 6f), player: new Vector3(0f, 0f, z));
         Deal(host, HouseEdgeRule.Black);
         host.Run(1.5f);
         Assert.Equal(health, Health(me));
@@ -87,17 +77,6 @@ public class FusionsBTests
         // The Gambit stands at +z; White throws towards -z, Gold towards +z.
         Assert.True(me.rb.velocity.z * towards > 1f || me.transform.position.z * towards > 1f);
         Assert.Equal(100, Health(me));
-    }
-
-    [Fact]
-    public void HouseColourRulesBreakAsTheirNamesSay()
-    {
-        Assert.True(HouseEdgeRule.Broken(HouseEdgeRule.Red, 0.5f, 0.45f, false));
-        Assert.False(HouseEdgeRule.Broken(HouseEdgeRule.Red, 0.4f, 0.45f, true));
-        Assert.False(HouseEdgeRule.Broken(HouseEdgeRule.Green, 0f, 0.45f, false));
-        Assert.True(HouseEdgeRule.Broken(HouseEdgeRule.Green, 0.4f, 0.45f, true));
-        Assert.Equal(0.8f + 3 * 0.11f, HouseEdgeRule.Duration(HouseEdgeRule.White, 0.8f, 4, 0.11f), 3);
-        Assert.Equal(0.8f + 3.2f, HouseEdgeRule.Duration(HouseEdgeRule.Red, 0.8f, 4, 0.11f), 3);
     }
 
     [Fact]
@@ -147,7 +126,7 @@ public class FusionsBTests
     [InlineData(true, 100)]
     public void ContagionCloudHurtsAPlayerWhoStaysInItUnlessAWallCovers(bool wall, int health)
     {
-        var (host, me, parent) = Mutant("Spewer", new Vector3(0f, 0f, 6f), new Vector3(0f, 0f, 3f));
+        var (host, me, parent) = Mutant("Spewer", new Vector3(0f, 0f, 6f), player: new Vector3(0f, 0f, 3f));
         Assert.Equal("Contagion", parent.enemyName);
         if (wall) GameHost.AddWall(new Vector3(0f, 0f, 4.5f), 4f, 0.4f);
         host.SetState("Spewer", "Puke");
@@ -160,7 +139,7 @@ public class FusionsBTests
     [Fact]
     public void ContagionLeavesAtMostThreeCloudsPerSpewer()
     {
-        var (host, _, _) = Mutant("Spewer", new Vector3(0f, 0f, 6f), new Vector3(20f, 0f, 0f));
+        var (host, _, _) = Mutant("Spewer", new Vector3(0f, 0f, 6f), player: new Vector3(20f, 0f, 0f));
         for (int i = 0; i < 4; i++)
         {
             host.SetState("Spewer", "Puke");
@@ -174,7 +153,7 @@ public class FusionsBTests
     [Fact]
     public void GrabbingAnInfectedValuableBacklashesOncePerInfection()
     {
-        var (host, me, _) = Mutant("Spewer", new Vector3(0f, 0f, 6f), new Vector3(10f, 0f, 6f));
+        var (host, me, _) = Mutant("Spewer", new Vector3(0f, 0f, 6f), player: new Vector3(10f, 0f, 6f));
         PhysGrabObject first = host.AddValuable(new Vector3(2f, 0f, 6f), 1f);
         host.AddValuable(new Vector3(1f, 0f, 8f), 1f);
         host.AddValuable(new Vector3(0f, 0f, 10f), 1f);

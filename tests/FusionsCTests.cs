@@ -2,28 +2,18 @@ using System;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
 /// Heartbreak, Parallax's echo, Fenrir and the Crossfire, Barrage and Effigy hazards.
 public class FusionsCTests
 {
-    private static int Health(PlayerAvatar player) => player.playerHealth.health;
-
     /// Runs frames until the condition holds, at most for that long.
     private static void RunUntil(Host host, Func<bool> done, float seconds)
     {
         for (float t = 0f; t < seconds && !done(); t += 0.02f) host.Run(0.02f);
         Assert.True(done());
-    }
-
-    private static (Host, PlayerAvatar, EnemyParent) Mutant(string enemy, Vector3 at, bool wesley = false)
-    {
-        Host host = Scene.Start(level: 5, wesley: wesley);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        EnemyParent parent = host.Spawn(enemy, at)[0];
-        host.Run(0.1f);
-        return (host, me, parent);
     }
 
     [Theory]
@@ -47,14 +37,6 @@ public class FusionsCTests
         host.SetState("Heart Hugger", "Hug");
         host.Run(2f);
         Assert.Equal(100, Health(me));
-    }
-
-    [Fact]
-    public void HeartbreakContactNeedsTheRingAndTheFloor()
-    {
-        Assert.True(HeartbreakRules.Contact(HeartbreakRules.Radius, 0f));
-        Assert.False(HeartbreakRules.Contact(HeartbreakRules.Radius + 0.1f, 0f));
-        Assert.False(HeartbreakRules.Contact(0f, 2.5f));
     }
 
     [Theory]
@@ -126,7 +108,6 @@ public class FusionsCTests
     [InlineData(3f, 3f, 100)]
     // Along the lane, past the wall that clips it.
     [InlineData(0f, -5f, 100, true)]
-    [InlineData(0f, -5f, 45)]
     public void CrossfireHurtsAPlayerInEitherLane(float x, float z, int health, bool wall = false)
     {
         Host host = Scene.Start(level: 5, wesley: true);

@@ -2,21 +2,13 @@ using System.Linq;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
 /// Poltergeist, Deathgaze, Deadeye, Trickster, Big Bang, Glutton and Alpha at a surge level.
 public class MutantsGroup1Tests
 {
-    private static Host Start(string cfg = null)
-    {
-        Host host = Scene.Start(cfg: cfg);
-        host.PrintLabels = false;
-        return host;
-    }
-
-    private static int Hp(Host host) => host.LocalPlayer.playerHealth.health;
-
     [Fact]
     public void PoltergeistHoversTheThreeNearestObjectsThenRamsThePlayer()
     {
@@ -64,7 +56,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void DeathgazeFlashesAfterTheClosedWarningAndIsShieldedUntilThen()
     {
-        Host host = Start("[Deathgaze]\nClosedEyeWarningSeconds = 0.8\nOpeningFlashDamage = 45\n");
+        Host host = Start(cfg: "[Deathgaze]\nClosedEyeWarningSeconds = 0.8\nOpeningFlashDamage = 45\n");
         host.AddPlayer(Vector3.zero, true);
         host.Spawn("Peeper", new Vector3(0f, 3f, 6f));
         EnemyHealth health = host.Enemy("Peeper").GetComponentInChildren<EnemyHealth>(true);
@@ -95,7 +87,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void DeadeyeShotLeavesABlasterBeamForBeamSeconds()
     {
-        Host host = Start(DeadeyeOnly);
+        Host host = Start(cfg: DeadeyeOnly);
         host.AddPlayer(Vector3.zero, true);
         host.Spawn("Huntsman", new Vector3(0f, 0f, 10f));
         Assert.NotNull(host.Enemy("Huntsman").GetComponentInChildren<DeadeyeFusion>());
@@ -110,7 +102,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void DeadeyeBeamStopsAtAWall()
     {
-        Host host = Start(DeadeyeOnly);
+        Host host = Start(cfg: DeadeyeOnly);
         host.AddPlayer(Vector3.zero, true);
         GameHost.AddWall(new Vector3(0f, 0f, 5f), 4f, 0.3f);
         host.Spawn("Huntsman", new Vector3(0f, 0f, 10f));
@@ -122,7 +114,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void TricksterTowerStrikesForTowerDamageAfterItsWindup()
     {
-        Host host = Start("[Trickster]\nTowerStrikeDamage = 40\n");
+        Host host = Start(cfg: "[Trickster]\nTowerStrikeDamage = 40\n");
         host.AddPlayer(Vector3.zero, true);
         host.Spawn("Gnome", new Vector3(0f, 0f, 3f));
         host.Run(3.7f);
@@ -162,7 +154,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void BigBangSummonsItsSquadAndBurstsWithTheConfiguredBlast()
     {
-        Host host = Start("[BigBang]\nPackSize = 3\nPlayerDamage = 30\n");
+        Host host = Start(cfg: "[BigBang]\nPackSize = 3\nPlayerDamage = 30\n");
         host.AddPlayer(Vector3.zero, true);
         host.Spawn("Banger", new Vector3(0f, 0f, 1f));
         host.Run(0.1f);
@@ -192,7 +184,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void GluttonSwallowsUpToItsCapGrowsAndCoughsEverythingUpWhenKilled()
     {
-        Host host = Start("[Glutton]\nMaxSwallowed = 2\n");
+        Host host = Start(cfg: "[Glutton]\nMaxSwallowed = 2\n");
         host.AddPlayer(Vector3.zero, true);
         PhysGrabObject[] items = { host.AddValuable(new Vector3(1f, 0f, 6f), 1f), host.AddValuable(new Vector3(0f, 0f, 7.5f), 0.3f), host.AddValuable(new Vector3(-1f, 0f, 5f), 0.3f) };
         PhysGrabObject outside = host.AddValuable(new Vector3(5f, 0f, 6f), 1f);
@@ -225,7 +217,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void AlphaCountsDownThenSwapsWithAnotherEnemyAndSendsThePackToThePrey()
     {
-        Host host = Start("[Alpha]\nCountdownSeconds = 2\nHuntSeconds = 3\n");
+        Host host = Start(cfg: "[Alpha]\nCountdownSeconds = 2\nHuntSeconds = 3\n");
         host.AddPlayer(new Vector3(1f, 0f, 0f), true);
         host.Spawn("Apex Predator", new Vector3(0f, 0f, 6f));
         host.Spawn("Trudge", new Vector3(8f, 0f, 8f));
@@ -249,7 +241,7 @@ public class MutantsGroup1Tests
     [Fact]
     public void AlphaAloneSwapsWithANearbyValuable()
     {
-        Host host = Start("[Alpha]\nCountdownSeconds = 1\n");
+        Host host = Start(cfg: "[Alpha]\nCountdownSeconds = 1\n");
         host.AddPlayer(Vector3.zero, true);
         PhysGrabObject item = host.AddValuable(new Vector3(10f, 0f, 10f), 1f);
         host.Spawn("Apex Predator", new Vector3(0f, 0f, 6f));

@@ -3,6 +3,7 @@ using Lorrato.MergedEnemyMod.Example;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
@@ -17,8 +18,6 @@ public class MutantsGroup2Tests
         me.playerHealth.health = health;
         return (host, me);
     }
-
-    private static int Health(PlayerAvatar player) => player.playerHealth.health;
 
     [Theory]
     [InlineData(false, 55)]

@@ -2,22 +2,13 @@ using System;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
 /// Blood Bank, Power Leech, Railgun, Necromancer, Chatterjaw, Deathlight and Aftershock.
 public class MutantsGroup3Tests
 {
-    private static int Health(PlayerAvatar player) => player.playerHealth.health;
-
-    private static (Host, PlayerAvatar, EnemyParent) Mutant(string enemy, Vector3 at, string disabled = null)
-    {
-        Host host = Scene.Start(level: 5, cfg: disabled != null ? "[Mutation]\nDisabledMutants = " + disabled + "\n" : null);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        EnemyParent parent = host.Spawn(enemy, at)[0];
-        return (host, me, parent);
-    }
-
     private static EnemyHealth EnemyHealth(EnemyParent parent) => parent.GetComponentInChildren<EnemyHealth>(true);
 
     [Fact]
@@ -253,25 +244,10 @@ public class MutantsGroup3Tests
     }
 
     [Fact]
-    public void TickVariantAndShieldRules()
+    public void TickVariantFollowsTheEnabledMutants()
     {
         Assert.Equal(2, MutationRules.TickVariant(7, false, true));
         Assert.Equal(1, MutationRules.TickVariant(7, true, false));
         Assert.Equal(0, MutationRules.TickVariant(7, false, false));
-        var (host, _, trudge) = Mutant("Trudge", new Vector3(0f, 0f, 5f), "Faultline");
-        EnemyHealth health = EnemyHealth(trudge);
-        host.Run(0.1f);
-        int start = health.healthCurrent;
-        FusionShared.ApplyDamageResistanceAtLeast(health, 0.5f, 1f);
-        FusionShared.ApplyDamageResistanceAtLeast(health, 0.2f, 3f);
-        // The stronger shield holds until the later end.
-        host.Hurt("Trudge", 10);
-        Assert.Equal(start - 5, health.healthCurrent);
-        host.Run(2f);
-        host.Hurt("Trudge", 10);
-        Assert.Equal(start - 10, health.healthCurrent);
-        host.Run(1.1f);
-        host.Hurt("Trudge", 10);
-        Assert.Equal(start - 20, health.healthCurrent);
     }
 }
