@@ -6,7 +6,8 @@ using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
-/// Heartbreak, Parallax's echo, Fenrir and the Crossfire, Barrage and Effigy hazards.
+/// Heartbreak, Parallax's echo, Fenrir and the Hydroshock, Flashpoint, Scrambler, Crossfire, Barrage
+/// and Effigy hazards.
 public class FusionsCTests
 {
     /// Runs frames until the condition holds, at most for that long.
@@ -101,6 +102,51 @@ public class FusionsCTests
         Assert.Equal(neighbourBefore, neighbourHealth.healthCurrent);
         Assert.Equal(elsa.GetComponentInChildren<EnemyHealth>().health, elsa.GetComponentInChildren<EnemyHealth>().healthCurrent);
         Assert.DoesNotContain(GUI.FrameLabels, label => label.StartsWith("FLEE"));
+    }
+
+    [Theory]
+    [InlineData(0f, 28)]
+    [InlineData(-5f, 100)]
+    public void HydroshockWavesEachHurtAPlayerInReach(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Hydroshock", host.Spawn("Gusher", new Vector3(0f, 0f, 6f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyHydroshockHazard>().Length > 0, 8f);
+        me.transform.position = new Vector3(0f, 0f, z);
+        // Three waves of 9 m from the Gusher, 0.5 s apart, each hurts once.
+        host.Run(3.5f);
+        Assert.Equal(health, Health(me));
+    }
+
+    [Theory]
+    [InlineData(0f, 45)]
+    [InlineData(-6f, 100)]
+    public void FlashpointBurnsAPlayerLeftInTheZone(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Flashpoint", host.Spawn("Roaster", new Vector3(0f, 0f, 10f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyFlashpointHazard>().Length > 0, 8f);
+        // The 4.5 m zone lies where the player stood when it was cast.
+        me.transform.position = new Vector3(0f, 0f, z);
+        host.Run(2f);
+        Assert.Equal(health, Health(me));
+    }
+
+    [Theory]
+    [InlineData(0f, 55)]
+    [InlineData(-4f, 100)]
+    public void ScramblerEmpHurtsAPlayerInItsRadius(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Scrambler", host.Spawn("Lost droid", new Vector3(0f, 0f, 10f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyScramblerHazard>().Length > 0, 8f);
+        // The EMP reaches 12 m around the droid.
+        me.transform.position = new Vector3(0f, 0f, z);
+        host.Run(2f);
+        Assert.Equal(health, Health(me));
     }
 
     [Theory]
