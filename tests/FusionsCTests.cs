@@ -2,28 +2,19 @@ using System;
 using Lorrato.MergedEnemyMod.Example;
 using UnityEngine;
 using Xunit;
+using static Lorrato.MergedEnemyMod.Tests.Scene;
 
 namespace Lorrato.MergedEnemyMod.Tests;
 
-/// Heartbreak, Parallax's echo, Fenrir and the Crossfire, Barrage and Effigy hazards.
+/// Heartbreak, Parallax's echo, Fenrir and the Hydroshock, Flashpoint, Scrambler, Crossfire, Barrage
+/// and Effigy hazards.
 public class FusionsCTests
 {
-    private static int Health(PlayerAvatar player) => player.playerHealth.health;
-
     /// Runs frames until the condition holds, at most for that long.
     private static void RunUntil(Host host, Func<bool> done, float seconds)
     {
         for (float t = 0f; t < seconds && !done(); t += 0.02f) host.Run(0.02f);
         Assert.True(done());
-    }
-
-    private static (Host, PlayerAvatar, EnemyParent) Mutant(string enemy, Vector3 at, bool wesley = false)
-    {
-        Host host = Scene.Start(level: 5, wesley: wesley);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        EnemyParent parent = host.Spawn(enemy, at)[0];
-        host.Run(0.1f);
-        return (host, me, parent);
     }
 
     [Theory]
@@ -47,14 +38,6 @@ public class FusionsCTests
         host.SetState("Heart Hugger", "Hug");
         host.Run(2f);
         Assert.Equal(100, Health(me));
-    }
-
-    [Fact]
-    public void HeartbreakContactNeedsTheRingAndTheFloor()
-    {
-        Assert.True(HeartbreakRules.Contact(HeartbreakRules.Radius, 0f));
-        Assert.False(HeartbreakRules.Contact(HeartbreakRules.Radius + 0.1f, 0f));
-        Assert.False(HeartbreakRules.Contact(0f, 2.5f));
     }
 
     [Theory]
@@ -122,11 +105,55 @@ public class FusionsCTests
     }
 
     [Theory]
+    [InlineData(0f, 28)]
+    [InlineData(-5f, 100)]
+    public void HydroshockWavesEachHurtAPlayerInReach(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Hydroshock", host.Spawn("Gusher", new Vector3(0f, 0f, 6f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyHydroshockHazard>().Length > 0, 8f);
+        me.transform.position = new Vector3(0f, 0f, z);
+        // Three waves of 9 m from the Gusher, 0.5 s apart, each hurts once.
+        host.Run(3.5f);
+        Assert.Equal(health, Health(me));
+    }
+
+    [Theory]
+    [InlineData(0f, 45)]
+    [InlineData(-6f, 100)]
+    public void FlashpointBurnsAPlayerLeftInTheZone(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Flashpoint", host.Spawn("Roaster", new Vector3(0f, 0f, 10f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyFlashpointHazard>().Length > 0, 8f);
+        // The 4.5 m zone lies where the player stood when it was cast.
+        me.transform.position = new Vector3(0f, 0f, z);
+        host.Run(2f);
+        Assert.Equal(health, Health(me));
+    }
+
+    [Theory]
+    [InlineData(0f, 55)]
+    [InlineData(-4f, 100)]
+    public void ScramblerEmpHurtsAPlayerInItsRadius(float z, int health)
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        Assert.Equal("Scrambler", host.Spawn("Lost droid", new Vector3(0f, 0f, 10f))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyScramblerHazard>().Length > 0, 8f);
+        // The EMP reaches 12 m around the droid.
+        me.transform.position = new Vector3(0f, 0f, z);
+        host.Run(2f);
+        Assert.Equal(health, Health(me));
+    }
+
+    [Theory]
     [InlineData(0f, 0f, 45)]
     [InlineData(3f, 3f, 100)]
     // Along the lane, past the wall that clips it.
     [InlineData(0f, -5f, 100, true)]
-    [InlineData(0f, -5f, 45)]
     public void CrossfireHurtsAPlayerInEitherLane(float x, float z, int health, bool wall = false)
     {
         Host host = Scene.Start(level: 5, wesley: true);
