@@ -140,14 +140,19 @@ public class FusionsBTests
     public void ContagionLeavesAtMostThreeCloudsPerSpewer()
     {
         var (host, _, _) = Mutant("Spewer", new Vector3(0f, 0f, 6f), player: new Vector3(20f, 0f, 0f));
-        for (int i = 0; i < 4; i++)
+        string printed = Scene.Printed(() =>
         {
-            host.SetState("Spewer", "Puke");
-            host.Run(0.1f);
-            host.SetState("Spewer", "Idle");
-            host.Run(0.1f);
-        }
+            for (int i = 0; i < 4; i++)
+            {
+                host.SetState("Spewer", "Puke");
+                host.Run(0.1f);
+                host.SetState("Spewer", "Idle");
+                host.Run(0.1f);
+            }
+        });
         Assert.Equal(3, Object.FindObjectsOfType<ContagionSporeCloud>().Length);
+        // The log tells of each cloud made, and of no puke past the cap.
+        Assert.Equal(3, printed.Split("Puke left a spore cloud").Length - 1);
     }
 
     [Fact]
