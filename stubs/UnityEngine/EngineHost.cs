@@ -27,11 +27,12 @@ namespace UnityEngine
             GUI.ClearLabels();
         }
 
-        // One frame: FixedUpdate and the physics step, Start, Update, coroutines, LateUpdate, OnGUI, then pending destroys.
+        // One frame: gravity, FixedUpdate and the physics step, Start, Update, coroutines, LateUpdate, OnGUI, then pending destroys.
         public static void Step()
         {
             Engine.frame++;
             Engine.RunStarts();
+            Physics.ApplyGravity(Time.fixedDeltaTime);
             Engine.Broadcast("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
             Coroutines.ResumeFixed();

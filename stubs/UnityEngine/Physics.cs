@@ -133,14 +133,19 @@ namespace UnityEngine
         }
         public void MovePosition(Vector3 p) => movePosition = p;
 
-        // One fixed step: forces and gravity change the velocity, the velocity moves the body (no collision response).
+        // Gravity comes before FixedUpdate, so a body that the game sets on the floor there ends the step at rest.
+        internal void ApplyGravity(float dt)
+        {
+            if (!isKinematic && useGravity) velocity += Physics.gravity * dt;
+        }
+
+        // One fixed step: forces change the velocity, the velocity moves the body (no collision response).
         internal void Integrate(float dt)
         {
             if (movePosition.HasValue) { transform.position = movePosition.Value; movePosition = null; }
             if (!isKinematic)
             {
                 Vector3 v = velocity + force * dt + impulse;
-                if (useGravity) v += Physics.gravity * dt;
                 velocity = v;
                 Vector3 w = angularVelocity + torque * dt + angularImpulse;
                 angularVelocity = w;
@@ -158,6 +163,11 @@ namespace UnityEngine
         const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         internal static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
+
+        internal static void ApplyGravity(float dt)
+        {
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>()) if (!rb.isDestroyed) rb.ApplyGravity(dt);
+        }
 
         internal static void Simulate(float dt)
         {
