@@ -23,8 +23,6 @@ public class GameDirector : MonoBehaviour
 {
     public static GameDirector instance;
     public CameraShake CameraShake;
-    // Every player in the level, disabled ones included.
-    public List<PlayerAvatar> PlayerList => PlayerAvatar.all;
 
     private void Awake()
     {

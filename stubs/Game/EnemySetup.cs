@@ -32,10 +32,7 @@ public class Item
 
 public class Sound
 {
-    public string name;
-
     public Sound() { }
-    public Sound(string name) { this.name = name; }
 
     public void Play(Vector3 position, float volumeMultiplier = 1f, float falloffMultiplier = 1f, float offscreenVolumeMultiplier = 1f, float offscreenFalloffMultiplier = 1f)
     {

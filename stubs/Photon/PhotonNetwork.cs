@@ -4,7 +4,7 @@ using Photon.Realtime;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All = 0, Others = 1, MasterClient = 2, AllBuffered = 3 }
+    public enum RpcTarget { All = 0, Others = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }

@@ -1,6 +1,5 @@
 // Stand-in for Photon Realtime (Photon.Realtime): Player and Room with its custom properties.
 using ExitGames.Client.Photon;
-using Photon.Pun;
 
 namespace Photon.Realtime
 {
@@ -9,8 +8,6 @@ namespace Photon.Realtime
         internal Player(int actorNumber) { ActorNumber = actorNumber; }
 
         public int ActorNumber { get; }
-        public bool IsMasterClient => PhotonNetwork.MasterClient == this;
-        public bool IsLocal => PhotonNetwork.LocalPlayer == this;
 
         public override string ToString() => "#" + ActorNumber;
     }

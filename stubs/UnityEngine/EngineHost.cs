@@ -45,14 +45,6 @@ namespace UnityEngine
             Engine.ProcessDestroys();
         }
 
-        // Step() until that much time has passed.
-        public static void Run(float seconds)
-        {
-            int frames = (int)Math.Round(seconds / FrameTime);
-            if (frames < 1 && seconds > 0f) frames = 1;
-            for (int i = 0; i < frames; i++) Step();
-        }
-
         // A new active scene: objects not kept with DontDestroyOnLoad are destroyed, then SceneManager.sceneLoaded is raised.
         public static void LoadScene(string name)
         {
@@ -265,7 +257,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene
     {

@@ -50,7 +50,6 @@ namespace UnityEngine
 
         public static GUISkin skin { get => skinValue ??= new GUISkin(); set => skinValue = value; }
 
-        public static void Label(Rect position, string text) => drawing.Add(text);
         public static void Label(Rect position, string text, GUIStyle style) => drawing.Add(text);
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
             transform.CopyLocal(source);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => activeFlag;
         public bool activeInHierarchy => !isDestroyed && activeFlag && (transform.parent == null || transform.parent.go.activeInHierarchy);
 
@@ -71,8 +70,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Collect(typeof(T), true, false, includeInactive).Cast<T>().ToArray();
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+        public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T), false);
         internal Component GetComponentInParent(Type type, bool includeInactive) => Collect(type, false, true, includeInactive).FirstOrDefault();
 
         // Self first, then children depth first (or parents upward); inactive objects only when asked.
@@ -124,11 +122,9 @@ namespace UnityEngine
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

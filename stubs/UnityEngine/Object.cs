@@ -34,13 +34,10 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => Alive(o);
 
         // ---------- Instantiate ----------
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, position, rotation);
 
-        static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+        static Object Clone(Object original, Vector3? position, Quaternion? rotation)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is GameObject || original is Component)
@@ -52,8 +49,8 @@ namespace UnityEngine
                 root.objectName = source.objectName + "(Clone)";
                 foreach (var p in pairs) CopyFields(p.Key, p.Value, map);
                 Transform t = root.transform;
-                if (parent != null) t.SetParentSilently(parent, false);
-                if (parent == null || worldStays) { t.position = source.transform.position; t.rotation = source.transform.rotation; }
+                t.position = source.transform.position;
+                t.rotation = source.transform.rotation;
                 if (position.HasValue) t.position = position.Value;
                 if (rotation.HasValue) t.rotation = rotation.Value;
                 Engine.Activate(root);

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine): inert rendering data (renderers, materials, lights, text, particles) and Camera.
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -22,14 +21,11 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        public void SetColor(string property, Color value) { colors[property] = value; if (property == "_Color") color = value; }
     }
 
     public class Renderer : Component
     {
         Material sharedMat;
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial { get => sharedMat; set => sharedMat = value; }
@@ -62,7 +58,6 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
     }
@@ -88,7 +83,6 @@ namespace UnityEngine
         public float characterSize { get; set; } = 1f;
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
-        public FontStyle fontStyle { get; set; }
     }
 
     public class ParticleSystem : Component
