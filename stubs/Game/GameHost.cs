@@ -47,7 +47,7 @@ public static class GameHost
         return go;
     }
 
-    private static GameObject Child(GameObject parent, string name, Vector3 localPosition)
+    internal static GameObject Child(GameObject parent, string name, Vector3 localPosition)
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(parent.transform, false);
