@@ -19,7 +19,6 @@ public class EnemyAnimal : MonoBehaviour
     /// <summary>The Animal's bite hurts while it is in Attack.</summary>
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 }

@@ -30,8 +30,7 @@ public class EnemyGnome : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 
     /// <summary>In MoveBack the gnome walks to moveBackPosition.</summary>

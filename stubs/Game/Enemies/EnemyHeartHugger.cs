@@ -18,7 +18,6 @@ public class EnemyHeartHugger : MonoBehaviour
     /// <summary>The hug hurts whoever is in it while the state is Hug.</summary>
     private void Update()
     {
-        bool hugging = currentState == State.Hug;
-        if (hurtCollider.gameObject.activeSelf != hugging) hurtCollider.gameObject.SetActive(hugging);
+        GameEnemyParts.SetHurtColliderActive(hurtCollider.gameObject, currentState == State.Hug);
     }
 }

@@ -36,8 +36,7 @@ public class EnemyOogly : MonoBehaviour
     {
         if ((currentState == State.Stare || currentState == State.StareTell) && !GameEnemyParts.Alive(targetPlayer))
             targetPlayer = GameEnemyParts.NearestPlayer(transform.position, 25f);
-        bool attacking = currentState == State.StareAttack;
-        if (hurtCollider.gameObject.activeSelf != attacking) hurtCollider.gameObject.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(hurtCollider.gameObject, currentState == State.StareAttack);
     }
 
     /// <summary>Wrestling drags its body to the target player.</summary>

@@ -24,8 +24,7 @@ public class EnemyRunner : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        bool attacking = currentState == State.AttackPlayer || currentState == State.AttackPlayerOver;
-        if (hurtCollider.gameObject.activeSelf != attacking) hurtCollider.gameObject.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(hurtCollider.gameObject, currentState == State.AttackPlayer || currentState == State.AttackPlayerOver);
     }
 
     private void UpdateState(State _state) { currentState = _state; }

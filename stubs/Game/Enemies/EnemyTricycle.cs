@@ -21,7 +21,6 @@ public class EnemyTricycle : MonoBehaviour
     /// <summary>Bella's ram hurts while it is in Attack.</summary>
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 }

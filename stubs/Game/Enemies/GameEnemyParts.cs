@@ -70,6 +70,12 @@ internal static class GameEnemyParts
         return null;
     }
 
+    /// <summary>An enemy's hurt collider: on while the enemy attacks, off otherwise.</summary>
+    internal static void SetHurtColliderActive(GameObject hurtCollider, bool attacking)
+    {
+        if (hurtCollider != null && hurtCollider.activeSelf != attacking) hurtCollider.SetActive(attacking);
+    }
+
     /// <summary>A Birthday Boy balloon, named "Balloon".</summary>
     internal static GameObject Balloon(Transform parent, Vector3 position)
     {
