@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyAnimal : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, Attack }
 
     public State currentState;
     public Enemy enemy;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class EnemyBang : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Move, Fuse, Explode, Stun, Despawn }
+    public enum State { Spawn, Explode }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyBeamer : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, AimTrain, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, AimTrain }
 
     public State currentState;
     public Enemy enemy;

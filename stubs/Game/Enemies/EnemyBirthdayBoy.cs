@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class EnemyBirthdayBoy : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, PlaceBalloon, Notice, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, PlaceBalloon }
 
     public State currentState;
     public Enemy enemy;

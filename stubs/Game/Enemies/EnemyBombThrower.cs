@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyBombThrower : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Throw, ThrowWait, Stun, Leave, Despawn }
+    public enum State { Spawn, Throw }
 
     public State currentState;
     public Enemy enemy;

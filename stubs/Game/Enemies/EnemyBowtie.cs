@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyBowtie : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Yell, HornFX, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Yell, HornFX }
 
     public State currentState;
     public Enemy enemy;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyCeilingEye : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Moving, LowerWait, Stun, Despawn }
+    public enum State { Spawn, Moving, LowerWait }
 
     public State currentState;
     public Enemy enemy;

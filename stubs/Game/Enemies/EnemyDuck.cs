@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyDuck : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, GoToPlayerOver, GoToPlayerUnder, MoveBackToNavmesh, AttackStart, Transform, ChaseNavmesh, ChaseTowards, ChaseMoveBack, DeTransform, Stun, Leave, Despawn }
+    public enum State { Spawn, Notice, GoToPlayer, GoToPlayerOver, GoToPlayerUnder, AttackStart, Transform, ChaseNavmesh, ChaseTowards, ChaseMoveBack, DeTransform }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyElsa : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Transform, Attack, DeTransform, Stun, Leave, Despawn }
+    public enum State { Spawn, Notice, Transform, Attack }
 
     public State currentState;
     public Enemy enemy;

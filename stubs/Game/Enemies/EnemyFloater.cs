@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyFloater : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, ChargeAttack, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, Attack }
 
     public State currentState;
     public Enemy enemy;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyGnome : MonoBehaviour
 {
-    public enum State { Spawn, Idle, NoticeDelay, Notice, Move, MoveUnder, MoveOver, MoveBack, AttackMove, Attack, AttackDone, Stun, Despawn }
+    public enum State { Spawn, Idle, MoveBack, Attack }
 
     public State currentState;
     public Enemy enemy;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyHeadGrabber : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, GoToHead, GrabHead, HoldHead, Stun, Leave, Despawn }
+    public enum State { Spawn, GrabHead }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyHeartHugger : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Hug, Stun, Leave, Despawn }
+    public enum State { Spawn, Hug }
 
     public State currentState;
     public Enemy enemy;

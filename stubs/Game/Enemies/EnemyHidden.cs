@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyHidden : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, PlayerNotice, PlayerGoTo, PlayerPickup, PlayerMove, PlayerRelease, PlayerReleaseWait, Stun, Leave, Despawn }
+    public enum State { Spawn, PlayerPickup, PlayerMove, PlayerRelease }
 
     public State currentState;
     public Enemy enemy;

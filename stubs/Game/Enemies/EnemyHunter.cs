@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class EnemyHunter : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Aim, Shoot, ShootEnd, Leave, Despawn }
+    public enum State { Spawn, Shoot }
 
     public State currentState;
     public Enemy enemy;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyOogly : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Stare, StareTell, StareAttack, StareStunned, Wrestle, UnloadItem, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Stare, StareTell, StareAttack, StareStunned, Wrestle, UnloadItem }
 
     public State currentState;
     public Enemy enemy;

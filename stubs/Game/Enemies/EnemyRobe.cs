@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyRobe : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, TargetPlayer, LookUnder, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, Roam, TargetPlayer, LookUnder, Attack }
 
     public State currentState;
     public Enemy enemy;

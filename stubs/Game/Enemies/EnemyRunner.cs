@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyRunner : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Detecting, Notice, AttackPlayer, AttackPlayerOver, Stun, Leave, Despawn }
+    public enum State { Spawn, Detecting, AttackPlayer, AttackPlayerOver, Despawn }
 
     public State currentState;
     public Enemy enemy;

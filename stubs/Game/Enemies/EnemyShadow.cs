@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyShadow : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Attack, Grab, Stun, Leave, Despawn }
+    public enum State { Spawn, Attack, Grab }
 
     public State currentState;
     public Enemy enemy;

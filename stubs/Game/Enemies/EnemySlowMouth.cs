@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemySlowMouth : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Attached, Puke, Detach, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Puke }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemySlowWalker : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Attack, Blast, Stun, Leave, Despawn }
+    public enum State { Spawn, Blast }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemySpinny : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Spin, Result, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, Spin, Result }
 
     public State currentState;
     public Enemy enemy;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class EnemyThinMan : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Stand, OnScreen, Notice, Attack, TeleportOut, Stun, Despawn }
+    public enum State { Spawn, TeleportOut }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyTick : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Attach, Suck, Transform, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Suck, Transform, Despawn }
 
     public State currentState;
     public Enemy enemy;

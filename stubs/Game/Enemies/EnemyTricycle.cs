@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyTricycle : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Turning, Attack, Sleeping, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Turning, Attack, Sleeping }
 
     public State currentState;
     public Enemy enemy;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyTumbler : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Tell, Tumble, GrenadeVolley, Stun, Leave, Despawn }
+    public enum State { Spawn, GrenadeVolley }
 
     public State currentState;
     public Enemy enemy;

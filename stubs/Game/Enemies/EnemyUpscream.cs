@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyUpscream : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, PlayerNotice, GoToPlayer, Upscream, Stun, Leave, Despawn }
+    public enum State { Spawn, Upscream }
 
     public State currentState;
     public Enemy enemy;

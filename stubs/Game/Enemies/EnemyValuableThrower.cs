@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyValuableThrower : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GetValuable, GoToTarget, PickUpTarget, Throw, Stun, Leave, Despawn }
+    public enum State { Spawn, PickUpTarget, Throw }
 
     public State currentState;
     public Enemy enemy;
