@@ -27,11 +27,12 @@ namespace UnityEngine
             GUI.ClearLabels();
         }
 
-        // One frame: FixedUpdate and the physics step, Start, Update, coroutines, LateUpdate, OnGUI, then pending destroys.
+        // One frame: gravity, FixedUpdate and the physics step, Start, Update, coroutines, LateUpdate, OnGUI, then pending destroys.
         public static void Step()
         {
             Engine.frame++;
             Engine.RunStarts();
+            Physics.ApplyGravity(Time.fixedDeltaTime);
             Engine.Broadcast("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
             Coroutines.ResumeFixed();
@@ -42,14 +43,6 @@ namespace UnityEngine
             GUI.BeginFrame();
             Engine.Broadcast("OnGUI");
             Engine.ProcessDestroys();
-        }
-
-        // Step() until that much time has passed.
-        public static void Run(float seconds)
-        {
-            int frames = (int)Math.Round(seconds / FrameTime);
-            if (frames < 1 && seconds > 0f) frames = 1;
-            for (int i = 0; i < frames; i++) Step();
         }
 
         // A new active scene: objects not kept with DontDestroyOnLoad are destroyed, then SceneManager.sceneLoaded is raised.
@@ -264,7 +257,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene
     {

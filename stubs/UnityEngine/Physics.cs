@@ -109,7 +109,6 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.position;
 
-        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
         public void AddForce(Vector3 f, ForceMode mode)
         {
             switch (mode)
@@ -120,7 +119,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: impulse += f; break;
             }
         }
-        public void AddTorque(Vector3 t) => AddTorque(t, ForceMode.Force);
         public void AddTorque(Vector3 t, ForceMode mode)
         {
             switch (mode)
@@ -133,14 +131,19 @@ namespace UnityEngine
         }
         public void MovePosition(Vector3 p) => movePosition = p;
 
-        // One fixed step: forces and gravity change the velocity, the velocity moves the body (no collision response).
+        // Gravity comes before FixedUpdate, so a body that the game sets on the floor there ends the step at rest.
+        internal void ApplyGravity(float dt)
+        {
+            if (!isKinematic && useGravity) velocity += Physics.gravity * dt;
+        }
+
+        // One fixed step: forces change the velocity, the velocity moves the body (no collision response).
         internal void Integrate(float dt)
         {
             if (movePosition.HasValue) { transform.position = movePosition.Value; movePosition = null; }
             if (!isKinematic)
             {
                 Vector3 v = velocity + force * dt + impulse;
-                if (useGravity) v += Physics.gravity * dt;
                 velocity = v;
                 Vector3 w = angularVelocity + torque * dt + angularImpulse;
                 angularVelocity = w;
@@ -158,6 +161,11 @@ namespace UnityEngine
         const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         internal static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
+
+        internal static void ApplyGravity(float dt)
+        {
+            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>()) if (!rb.isDestroyed) rb.ApplyGravity(dt);
+        }
 
         internal static void Simulate(float dt)
         {
@@ -242,8 +250,6 @@ namespace UnityEngine
         }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out _);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

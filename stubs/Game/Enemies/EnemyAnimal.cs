@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyAnimal : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, GoToPlayer, Attack, Stun, Leave, Despawn }
+    public enum State { Spawn, Attack }
 
     public State currentState;
     public Enemy enemy;
@@ -19,7 +19,6 @@ public class EnemyAnimal : MonoBehaviour
     /// <summary>The Animal's bite hurts while it is in Attack.</summary>
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 }

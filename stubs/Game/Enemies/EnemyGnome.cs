@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyGnome : MonoBehaviour
 {
-    public enum State { Spawn, Idle, NoticeDelay, Notice, Move, MoveUnder, MoveOver, MoveBack, AttackMove, Attack, AttackDone, Stun, Despawn }
+    public enum State { Spawn, Idle, MoveBack, Attack }
 
     public State currentState;
     public Enemy enemy;
@@ -30,8 +30,7 @@ public class EnemyGnome : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 
     /// <summary>In MoveBack the gnome walks to moveBackPosition.</summary>

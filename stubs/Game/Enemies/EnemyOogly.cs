@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class EnemyOogly : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Stare, StareTell, StareAttack, StareStunned, Wrestle, UnloadItem, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Stare, StareTell, StareAttack, StareStunned, Wrestle, UnloadItem }
 
     public State currentState;
     public Enemy enemy;
@@ -36,8 +36,7 @@ public class EnemyOogly : MonoBehaviour
     {
         if ((currentState == State.Stare || currentState == State.StareTell) && !GameEnemyParts.Alive(targetPlayer))
             targetPlayer = GameEnemyParts.NearestPlayer(transform.position, 25f);
-        bool attacking = currentState == State.StareAttack;
-        if (hurtCollider.gameObject.activeSelf != attacking) hurtCollider.gameObject.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(hurtCollider.gameObject, currentState == State.StareAttack);
     }
 
     /// <summary>Wrestling drags its body to the target player.</summary>

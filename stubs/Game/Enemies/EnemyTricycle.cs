@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class EnemyTricycle : MonoBehaviour
 {
-    public enum State { Spawn, Idle, Roam, Investigate, Notice, Turning, Attack, Sleeping, Stun, Leave, Despawn }
+    public enum State { Spawn, Idle, Turning, Attack, Sleeping }
 
     public State currentState;
     public Enemy enemy;
@@ -21,7 +21,6 @@ public class EnemyTricycle : MonoBehaviour
     /// <summary>Bella's ram hurts while it is in Attack.</summary>
     private void Update()
     {
-        bool attacking = currentState == State.Attack;
-        if (_hurtCollider != null && _hurtCollider.activeSelf != attacking) _hurtCollider.SetActive(attacking);
+        GameEnemyParts.SetHurtColliderActive(_hurtCollider, currentState == State.Attack);
     }
 }
