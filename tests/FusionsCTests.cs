@@ -17,6 +17,18 @@ public class FusionsCTests
         Assert.True(done());
     }
 
+    /// A Wesley enemy 'at' metres ahead mutates; runs until its first hazard stands. A wall, when
+    /// given, is 4 m wide and 0.5 m deep.
+    private static (Host, PlayerAvatar) Hazard<T>(string enemy, float at, string mutant, Vector3? wall = null) where T : UnityEngine.Object
+    {
+        Host host = Scene.Start(level: 5, wesley: true);
+        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
+        if (wall.HasValue) GameHost.AddWall(wall.Value, 4f, 0.5f);
+        Assert.Equal(mutant, host.Spawn(enemy, new Vector3(0f, 0f, at))[0].enemyName);
+        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<T>().Length > 0, 8f);
+        return (host, me);
+    }
+
     [Theory]
     [InlineData(false, 40)]
     [InlineData(true, 100)]
@@ -109,10 +121,7 @@ public class FusionsCTests
     [InlineData(-5f, 100)]
     public void HydroshockWavesEachHurtAPlayerInReach(float z, int health)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        Assert.Equal("Hydroshock", host.Spawn("Gusher", new Vector3(0f, 0f, 6f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyHydroshockHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyHydroshockHazard>("Gusher", 6f, "Hydroshock");
         me.transform.position = new Vector3(0f, 0f, z);
         // Three waves of 9 m from the Gusher, 0.5 s apart, each hurts once.
         host.Run(3.5f);
@@ -124,10 +133,7 @@ public class FusionsCTests
     [InlineData(-6f, 100)]
     public void FlashpointBurnsAPlayerLeftInTheZone(float z, int health)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        Assert.Equal("Flashpoint", host.Spawn("Roaster", new Vector3(0f, 0f, 10f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyFlashpointHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyFlashpointHazard>("Roaster", 10f, "Flashpoint");
         // The 4.5 m zone lies where the player stood when it was cast.
         me.transform.position = new Vector3(0f, 0f, z);
         host.Run(2f);
@@ -139,10 +145,7 @@ public class FusionsCTests
     [InlineData(-4f, 100)]
     public void ScramblerEmpHurtsAPlayerInItsRadius(float z, int health)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        Assert.Equal("Scrambler", host.Spawn("Lost droid", new Vector3(0f, 0f, 10f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyScramblerHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyScramblerHazard>("Lost droid", 10f, "Scrambler");
         // The EMP reaches 12 m around the droid.
         me.transform.position = new Vector3(0f, 0f, z);
         host.Run(2f);
@@ -156,11 +159,7 @@ public class FusionsCTests
     [InlineData(0f, -5f, 100, true)]
     public void CrossfireHurtsAPlayerInEitherLane(float x, float z, int health, bool wall = false)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        if (wall) GameHost.AddWall(new Vector3(0f, 0f, -2f), 4f, 0.5f);
-        Assert.Equal("Crossfire", host.Spawn("Lost Destroyer", new Vector3(0f, 0f, 10f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyCrossfireHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyCrossfireHazard>("Lost Destroyer", 10f, "Crossfire", wall ? new Vector3(0f, 0f, -2f) : null);
         me.transform.position = new Vector3(x, 0f, z);
         host.Run(2f);
         Assert.Equal(health, Health(me));
@@ -172,11 +171,7 @@ public class FusionsCTests
     [InlineData(0f, true, 100)]
     public void BarrageHurtsOncePerBarrageAPlayerInTheFiringLine(float x, bool wall, int health)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        if (wall) GameHost.AddWall(new Vector3(0f, 0f, 5f), 4f, 0.5f);
-        Assert.Equal("Barrage", host.Spawn("Soldier", new Vector3(0f, 0f, 10f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyBarrageHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyBarrageHazard>("Soldier", 10f, "Barrage", wall ? new Vector3(0f, 0f, 5f) : null);
         me.transform.position = new Vector3(x, 0f, 0f);
         // All three shots have fired within 2 s; a player in all of them is hurt once.
         host.Run(2f);
@@ -188,10 +183,7 @@ public class FusionsCTests
     [InlineData(-8f, 100)]
     public void EffigyHurtsTheCursedPlayerUnlessFarEnough(float z, int health)
     {
-        Host host = Scene.Start(level: 5, wesley: true);
-        PlayerAvatar me = host.AddPlayer(Vector3.zero, true);
-        Assert.Equal("Effigy", host.Spawn("Voodoo", new Vector3(0f, 0f, 10f))[0].enemyName);
-        RunUntil(host, () => UnityEngine.Object.FindObjectsOfType<WesleyEffigyHazard>().Length > 0, 8f);
+        var (host, me) = Hazard<WesleyEffigyHazard>("Voodoo", 10f, "Effigy");
         me.transform.position = new Vector3(0f, 0f, z);
         host.Run(2f);
         Assert.Equal(health, Health(me));
