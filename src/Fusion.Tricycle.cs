@@ -25,6 +25,7 @@ namespace Lorrato.MergedEnemyMod
         /// </summary>
         private static FieldInfo _f_bellRingDelay, _f_attackCooldown, _f_lastSeenPlayerTimer;
         private static bool _timingFieldsResolved;
+        private float _bellRingDelaySeen, _attackCooldownSeen;
         private bool _tellFired;
         private bool _bellSequenceRunning;
 
@@ -72,14 +73,16 @@ namespace Lorrato.MergedEnemyMod
                 if (_f_bellRingDelay != null)
                 {
                     float v = (float)_f_bellRingDelay.GetValue(_tricycle);
-                    // This runs every frame, so a delay above the floor is divided again on each
-                    // frame. With a = 3, 0.9 becomes 0.3 and then 0.15 on the next frame.
-                    if (v > 0.15f) _f_bellRingDelay.SetValue(_tricycle, Mathf.Max(0.15f, v / a));
+                    // This runs every frame, so only a value that rose since the last frame (a new
+                    // roll) is divided, once. With a = 3, 0.9 becomes 0.3 and stays there.
+                    if (v > _bellRingDelaySeen && v > 0.15f) _f_bellRingDelay.SetValue(_tricycle, v = Mathf.Max(0.15f, v / a));
+                    _bellRingDelaySeen = v;
                 }
                 if (_f_attackCooldown != null)
                 {
                     float v = (float)_f_attackCooldown.GetValue(_tricycle);
-                    if (v > 0.3f) _f_attackCooldown.SetValue(_tricycle, Mathf.Max(0.3f, v / a));
+                    if (v > _attackCooldownSeen && v > 0.3f) _f_attackCooldown.SetValue(_tricycle, v = Mathf.Max(0.3f, v / a));
+                    _attackCooldownSeen = v;
                 }
                 if (_f_lastSeenPlayerTimer != null)
                 {

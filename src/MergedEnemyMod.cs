@@ -549,7 +549,8 @@ namespace Lorrato.MergedEnemyMod
                         else Plugin.Log.LogInfo("[Alpha] No safe swap or relocation anchor — normal transform attack.");
                     }
                 }
-                else if (_countdown <= 0f) _counting = false; // visual sync finished regardless
+                // A client's countdown ends with the master's transformation, so it does not restart.
+                else if (_countdown <= 0f) { _counting = false; _transformed = true; }
             }
             else if (!inAlert && st != EnemyDuck.State.DeTransform)
             {

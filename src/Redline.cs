@@ -71,10 +71,10 @@ public sealed class RedlineFusion : ReworkedMutation
         var blocked = Physics.SphereCast(position + Vector3.up * .6f, .4f, _direction, out var hit, distance + .1f, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
         // Stops 0.1 m short of the obstacle, but never behind the start.
         var next = position + _direction * (blocked ? Mathf.Max(0f, hit.distance - .1f) : distance);
-        // A destination with no Default-layer floor within 1.3 m below it counts as blocked, so
-        // the charge stops at ledges instead of running off them.
-        if (!Physics.Raycast(next + Vector3.up * .5f, Vector3.down, 1.8f, LayerMask.GetMask("Default"))) blocked = true;
-        if (!blocked)
+        // A destination with no Default-layer floor within 1.3 m below it is not taken, so the
+        // charge stops at ledges instead of running off them.
+        var grounded = Physics.Raycast(next + Vector3.up * .5f, Vector3.down, 1.8f, LayerMask.GetMask("Default"));
+        if (grounded)
         {
             Body.rb.MovePosition(next);
             transform.position = next;
@@ -82,7 +82,7 @@ public sealed class RedlineFusion : ReworkedMutation
             if (_route.Count < 200) _route.Add(ReworkAccess.Floor(next));
             Send(2, [position, next]);
         }
-        if (blocked || ReworkRules.ChargeFinished(elapsed + Time.fixedDeltaTime) || _route.Count >= 200) EndCharge();
+        if (blocked || !grounded || ReworkRules.ChargeFinished(elapsed + Time.fixedDeltaTime) || _route.Count >= 200) EndCharge();
     }
 
     private void EndCharge()

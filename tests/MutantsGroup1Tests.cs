@@ -239,6 +239,21 @@ public class MutantsGroup1Tests
     }
 
     [Fact]
+    public void AlphaCountdownOnAGuestEndsWithTheTransformation()
+    {
+        Host host = Start(room: "guest", cfg: "[Alpha]\nCountdownSeconds = 1\n");
+        host.AddPlayer(Vector3.zero, true);
+        var master = new MutationGenerationSettings(Photon.Pun.PhotonNetwork.MasterClient.ActorNumber, 1f, 1f, 6, 5, "");
+        Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { MutationHostSync.RoomPropertyKey, master.ToWire() } });
+        Assert.Equal("Alpha", host.Spawn("Apex Predator", new Vector3(0f, 0f, 6f))[0].enemyName);
+        host.SetState("Apex Predator", "Notice");
+        host.Run(0.5f);
+        Assert.Contains("1", GUI.FrameLabels);
+        host.Run(1f);
+        Assert.Empty(GUI.FrameLabels);
+    }
+
+    [Fact]
     public void AlphaAloneSwapsWithANearbyValuable()
     {
         Host host = Start(cfg: "[Alpha]\nCountdownSeconds = 1\n");
