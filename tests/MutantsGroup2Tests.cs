@@ -68,12 +68,11 @@ public class MutantsGroup2Tests
         var (host, _) = Level5(new Vector3(0f, 0f, 1.8f));
         EnemyTricycle bella = host.Spawn("Bella", new Vector3(0f, 0f, 6f))[0].GetComponentInChildren<EnemyTricycle>();
         host.Run(0.5f);
-        Assert.Equal(0.9f / 2.5f, (float)HarmonyLib.AccessTools.Field(typeof(EnemyTricycle), "bellRingDelay").GetValue(bella), 3);
-        var cooldown = HarmonyLib.AccessTools.Field(typeof(EnemyTricycle), "attackCooldown");
-        Assert.Equal(2f / 2.5f, (float)cooldown.GetValue(bella), 3);
-        cooldown.SetValue(bella, 3f);
+        Assert.Equal(0.9f / 2.5f, ReworkAccess.Read(bella, "bellRingDelay", 0f), 3);
+        Assert.Equal(2f / 2.5f, ReworkAccess.Read(bella, "attackCooldown", 0f), 3);
+        ReworkAccess.Write(bella, "attackCooldown", 3f);
         host.Run(0.5f);
-        Assert.Equal(3f / 2.5f, (float)cooldown.GetValue(bella), 3);
+        Assert.Equal(3f / 2.5f, ReworkAccess.Read(bella, "attackCooldown", 0f), 3);
     }
 
     [Fact]
