@@ -199,7 +199,7 @@ namespace Lorrato.MergedEnemyMod
     public class BangSquadMemberMarker : MonoBehaviour { }
 
     // ══════════════════════════════════════════════════════════════════════
-    // FUSION 2 — The Glutton
+    // The Glutton
     //   Swallows valuables around it: every valuable it gulps in makes it
     //   STRONGER (+damage, +mass, +HP). When it is killed it coughs
     //   everything up and its growth is reset.
@@ -462,7 +462,7 @@ namespace Lorrato.MergedEnemyMod
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    // FUSION 3 - The Alpha Duck
+    // The Alpha Duck
     //   A countdown starts once the Duck notices a player. When it runs out the
     //   Duck swaps places with another enemy (or a nearby valuable, or relocates
     //   to a safe floor point) and transforms. After a successful swap, every
