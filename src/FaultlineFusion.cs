@@ -80,7 +80,7 @@ namespace Lorrato.MergedEnemyMod
             Vector3 center = ClipBranchToCover(origin, direction, crackLength);
             Vector3 right = ClipBranchToCover(origin,
                 Quaternion.Euler(0f, 38f, 0f) * direction, crackLength);
-            float warning = Mathf.Max(0.2f, Plugin.FaultlineEruptionDelay.Value);
+            float warning = Mathf.Max(0.2f, Plugin.FaultlineCrackWarningSeconds.Value);
 
             if (SemiFunc.IsMultiplayer() && _pv != null)
                 _pv.RPC(nameof(FaultlineCracksRPC), RpcTarget.All, origin, left, center, right, warning);
@@ -118,7 +118,7 @@ namespace Lorrato.MergedEnemyMod
             GameObject go = new GameObject("LorratoFaultlinePersistentCracks");
             FaultlineCrackField field = go.AddComponent<FaultlineCrackField>();
             field.Initialize(origin, endpoints, warning, 7.5f,
-                Mathf.Max(0.15f, Plugin.FaultlineEruptionSize.Value),
+                Mathf.Max(0.15f, Plugin.FaultlineCrackWidth.Value),
                 Mathf.Max(0, Plugin.FaultlineEruptionDamage.Value),
                 _enemy);
         }

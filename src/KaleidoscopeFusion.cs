@@ -69,7 +69,7 @@ public class KaleidoscopeFusion : MonoBehaviour
         }
         // With warning 1.5 and interval 3, the next volley comes 4.9 seconds later (1.5 + 3 +
         // 0.4).
-        _volleyTimer = Mathf.Max(0.4f, Plugin.KaleidoscopeWarningSeconds.Value) + Mathf.Max(1f, Plugin.KaleidoscopeVolleyInterval.Value) + 0.4f;
+        _volleyTimer = Mathf.Max(0.4f, Plugin.KaleidoscopeWarningSeconds.Value) + Mathf.Max(1f, Plugin.KaleidoscopeSweepSeconds.Value) + 0.4f;
         FireVolley();
     }
 
@@ -148,10 +148,10 @@ public class KaleidoscopeFusion : MonoBehaviour
             center,
             forward,
             Mathf.Max(0.1f, warning),
-            Mathf.Max(1f, Plugin.KaleidoscopeVolleyInterval.Value),
-            Mathf.Max(1f, Plugin.KaleidoscopeMarkSpacing.Value),
-            Mathf.Max(0.1f, Plugin.KaleidoscopeBlastSize.Value),
-            Mathf.Max(0, Plugin.KaleidoscopeBlastDamage.Value),
+            Mathf.Max(1f, Plugin.KaleidoscopeSweepSeconds.Value),
+            Mathf.Max(1f, Plugin.KaleidoscopeSweepRadius.Value),
+            Mathf.Max(0.1f, Plugin.KaleidoscopeBladeHalfWidth.Value),
+            Mathf.Max(0, Plugin.KaleidoscopeBladeDamage.Value),
             _enemy);
         _prisms.Add(prism);
     }

@@ -97,11 +97,11 @@ public class Plugin : BaseUnityPlugin
     public static ConfigEntry<float> AlphaHuntSeconds = null!;
 
     // --- Belladonna ---
-    public static ConfigEntry<int> BelladonnaCargoCount = null!;
+    public static ConfigEntry<int> BelladonnaEchoCount = null!;
     public static ConfigEntry<int> BelladonnaBellWaveDamage = null!;
-    public static ConfigEntry<float> BelladonnaCargoRadius = null!;
-    public static ConfigEntry<float> BelladonnaCargoLaunchInterval = null!;
-    public static ConfigEntry<float> BelladonnaCargoImpactMultiplier = null!;
+    public static ConfigEntry<float> BelladonnaPrimaryRingRadius = null!;
+    public static ConfigEntry<float> BelladonnaEchoInterval = null!;
+    public static ConfigEntry<float> BelladonnaEchoRingRadius = null!;
     public static ConfigEntry<int> BelladonnaAttackDamage = null!;
     public static ConfigEntry<float> BelladonnaAngerSpeedMultiplier = null!;
     public static ConfigEntry<float> BelladonnaMemoryMultiplier = null!;
@@ -126,24 +126,24 @@ public class Plugin : BaseUnityPlugin
     // --- Faultline ---
     public static ConfigEntry<int> FaultlineEruptionCount = null!;
     public static ConfigEntry<float> FaultlineEruptionSpacing = null!;
-    public static ConfigEntry<float> FaultlineEruptionDelay = null!;
-    public static ConfigEntry<float> FaultlineEruptionSize = null!;
+    public static ConfigEntry<float> FaultlineCrackWarningSeconds = null!;
+    public static ConfigEntry<float> FaultlineCrackWidth = null!;
     public static ConfigEntry<int> FaultlineEruptionDamage = null!;
     public static ConfigEntry<float> FaultlineHitCooldown = null!;
 
     // --- Kaleidoscope ---
-    public static ConfigEntry<float> KaleidoscopeVolleyInterval = null!;
-    public static ConfigEntry<float> KaleidoscopeMarkSpacing = null!;
+    public static ConfigEntry<float> KaleidoscopeSweepSeconds = null!;
+    public static ConfigEntry<float> KaleidoscopeSweepRadius = null!;
     public static ConfigEntry<float> KaleidoscopeWarningSeconds = null!;
-    public static ConfigEntry<float> KaleidoscopeBlastSize = null!;
-    public static ConfigEntry<int> KaleidoscopeBlastDamage = null!;
+    public static ConfigEntry<float> KaleidoscopeBladeHalfWidth = null!;
+    public static ConfigEntry<int> KaleidoscopeBladeDamage = null!;
 
     // --- House Edge ---
-    public static ConfigEntry<int> HouseEdgeBlastCount = null!;
-    public static ConfigEntry<float> HouseEdgeRingRadius = null!;
+    public static ConfigEntry<int> HouseEdgeRuleStrength = null!;
+    public static ConfigEntry<float> HouseEdgeRuleRadius = null!;
     public static ConfigEntry<float> HouseEdgeWarningSeconds = null!;
-    public static ConfigEntry<float> HouseEdgeBlastSize = null!;
-    public static ConfigEntry<int> HouseEdgeBlastDamage = null!;
+    public static ConfigEntry<float> HouseEdgeMovementTolerance = null!;
+    public static ConfigEntry<int> HouseEdgeRuleDamage = null!;
     public static ConfigEntry<float> HouseEdgeStepDelay = null!;
 
     // --- Contagion ---
@@ -354,20 +354,19 @@ public class Plugin : BaseUnityPlugin
         BelladonnaBellWaveDamage = Config.Bind("Belladonna",
             "RingDamage", 45,
             "Damage from each floor-level bell ring. Jump over the visible ring or let solid cover stop it.");
-        BelladonnaCargoCount = Config.Bind("Belladonna",
+        BelladonnaEchoCount = Config.Bind("Belladonna",
             "EchoCount", 4,
             "Belladonna (mutated Bella): maximum nearby valuables that answer a bell with a delayed echo ring.");
-        BelladonnaCargoRadius = Config.Bind("Belladonna",
+        BelladonnaPrimaryRingRadius = Config.Bind("Belladonna",
             "PrimaryRingRadius", 10f,
             "Belladonna: radius of her primary ring and search radius for resonating valuables.");
-        BelladonnaCargoLaunchInterval = Config.Bind("Belladonna",
+        BelladonnaEchoInterval = Config.Bind("Belladonna",
             "EchoInterval", 0.18f,
             "Belladonna: extra delay between consecutive valuable echo rings.");
-        // Several field names don't match their section/key strings, for example this field is
-        // stored under "EchoRingRadius". Only the section and key pair ties an entry to the user's
-        // file. Renaming the C# field is harmless, but changing the key string starts a fresh
-        // entry at its default and leaves the old value unused.
-        BelladonnaCargoImpactMultiplier = Config.Bind("Belladonna",
+        // Only the section and key pair ties an entry to the user's file. Renaming the C# field is
+        // harmless, but changing the key string starts a fresh entry at its default and leaves the
+        // old value unused.
+        BelladonnaEchoRingRadius = Config.Bind("Belladonna",
             "EchoRingRadius", 6f,
             "Belladonna: maximum radius of each ring echoed from a nearby valuable.");
         BelladonnaAttackDamage = Config.Bind("Belladonna",
@@ -409,10 +408,10 @@ public class Plugin : BaseUnityPlugin
         FaultlineEruptionSpacing = Config.Bind("Faultline",
             "EruptionSpacing", 2.1f,
             "Faultline: metres of branch length per length-multiplier step.");
-        FaultlineEruptionDelay = Config.Bind("Faultline",
+        FaultlineCrackWarningSeconds = Config.Bind("Faultline",
             "CrackWarningSeconds", 0.8f,
             "Faultline: warning time before its three persistent cracks become dangerous.");
-        FaultlineEruptionSize = Config.Bind("Faultline",
+        FaultlineCrackWidth = Config.Bind("Faultline",
             "CrackWidth", 0.75f,
             "Faultline: damaging width of each persistent floor crack.");
         FaultlineEruptionDamage = Config.Bind("Faultline",
@@ -422,35 +421,35 @@ public class Plugin : BaseUnityPlugin
             "CrackHitCooldown", 1.25f,
             "Faultline: minimum seconds between repeated hits from the same persistent crack field.");
 
-        KaleidoscopeVolleyInterval = Config.Bind("Kaleidoscope",
+        KaleidoscopeSweepSeconds = Config.Bind("Kaleidoscope",
             "SweepSeconds", 2.4f,
             "Kaleidoscope (mutated Clown): duration of one rotating three-blade prism sweep.");
-        KaleidoscopeMarkSpacing = Config.Bind("Kaleidoscope",
+        KaleidoscopeSweepRadius = Config.Bind("Kaleidoscope",
             "SweepRadius", 7f,
             "Kaleidoscope: length of each rotating prism blade from the laser impact point.");
         KaleidoscopeWarningSeconds = Config.Bind("Kaleidoscope",
             "WarningSeconds", 0.65f,
             "Kaleidoscope: warning time before the three rotating blades become dangerous.");
-        KaleidoscopeBlastSize = Config.Bind("Kaleidoscope",
+        KaleidoscopeBladeHalfWidth = Config.Bind("Kaleidoscope",
             "BladeHalfWidth", 0.6f,
             "Kaleidoscope: damaging half-width of each rotating prism blade.");
-        KaleidoscopeBlastDamage = Config.Bind("Kaleidoscope",
+        KaleidoscopeBladeDamage = Config.Bind("Kaleidoscope",
             "BladeDamage", 40,
             "Kaleidoscope: damage dealt once when a rotating prism blade catches a player.");
 
-        HouseEdgeBlastCount = Config.Bind("HouseEdge",
+        HouseEdgeRuleStrength = Config.Bind("HouseEdge",
             "RuleStrength", 4,
             "Count/strength of the restored 1.1.0 five colour rules.");
-        HouseEdgeRingRadius = Config.Bind("HouseEdge",
+        HouseEdgeRuleRadius = Config.Bind("HouseEdge",
             "RuleRadius", 12f,
             "Radius of the colour-specific house rule, blocked by walls.");
         HouseEdgeWarningSeconds = Config.Bind("HouseEdge",
             "WarningSeconds", 0.8f,
             "Grace period before Red Light checks horizontal movement for 3.2 seconds.");
-        HouseEdgeBlastSize = Config.Bind("HouseEdge",
+        HouseEdgeMovementTolerance = Config.Bind("HouseEdge",
             "MovementTolerance", 0.45f,
             "Horizontal movement allowed during Red Light.");
-        HouseEdgeBlastDamage = Config.Bind("HouseEdge",
+        HouseEdgeRuleDamage = Config.Bind("HouseEdge",
             "RuleDamage", 55,
             "Damage once for violating Red Light.");
         HouseEdgeStepDelay = Config.Bind("HouseEdge",
@@ -716,10 +715,10 @@ public class Plugin : BaseUnityPlugin
         MigrateOldDefault(GluttonDamagePerPoint, 4, 1);
         MigrateOldDefault(GluttonMassPerPoint, 0.6f, 0.4f);
         MigrateOldDefault(AlphaHuntSeconds, 12f, 9f);
-        MigrateOldDefault(BelladonnaCargoCount, 4, 3);
-        MigrateOldDefault(BelladonnaCargoRadius, 10f, 9f);
-        MigrateOldDefault(BelladonnaCargoLaunchInterval, 0.18f, 0.25f);
-        MigrateOldDefault(BelladonnaCargoImpactMultiplier, 6f, 4f);
+        MigrateOldDefault(BelladonnaEchoCount, 4, 3);
+        MigrateOldDefault(BelladonnaPrimaryRingRadius, 10f, 9f);
+        MigrateOldDefault(BelladonnaEchoInterval, 0.18f, 0.25f);
+        MigrateOldDefault(BelladonnaEchoRingRadius, 6f, 4f);
         MigrateOldDefault(BelladonnaAttackDamage, 60, 35);
         MigrateOldDefault(BelladonnaAngerSpeedMultiplier, 2.5f, 1.75f);
         MigrateOldDefault(BelladonnaMemoryMultiplier, 2f, 1.5f);
@@ -732,13 +731,13 @@ public class Plugin : BaseUnityPlugin
         MigrateOldDefault(SingularityImpactMultiplier, 7f, 5f);
         MigrateOldDefault(FaultlineEruptionCount, 4, 3);
         MigrateOldDefault(FaultlineEruptionSpacing, 2.1f, 2f);
-        MigrateOldDefault(FaultlineEruptionDelay, 0.8f, 1.1f);
-        MigrateOldDefault(FaultlineEruptionSize, 0.75f, 0.65f);
+        MigrateOldDefault(FaultlineCrackWarningSeconds, 0.8f, 1.1f);
+        MigrateOldDefault(FaultlineCrackWidth, 0.75f, 0.65f);
         MigrateOldDefault(FaultlineEruptionDamage, 32, 22);
-        MigrateOldDefault(KaleidoscopeVolleyInterval, 2.4f, 3f);
+        MigrateOldDefault(KaleidoscopeSweepSeconds, 2.4f, 3f);
         MigrateOldDefault(KaleidoscopeWarningSeconds, 0.65f, 0.9f);
-        MigrateOldDefault(KaleidoscopeBlastSize, 0.6f, 0.55f);
-        MigrateOldDefault(KaleidoscopeBlastDamage, 28, 22);
+        MigrateOldDefault(KaleidoscopeBladeHalfWidth, 0.6f, 0.55f);
+        MigrateOldDefault(KaleidoscopeBladeDamage, 28, 22);
         MigrateOldDefault(ContagionInfectRadius, 9f, 8f);
         MigrateOldDefault(ContagionInfectCount, 3, 2);
         MigrateOldDefault(ContagionTrapSize, 0.9f, 0.75f);
@@ -811,10 +810,10 @@ public class Plugin : BaseUnityPlugin
         MigrateOldDefault(GluttonDamagePerPoint, 1, 4);
         MigrateOldDefault(GluttonMassPerPoint, 0.4f, 0.6f);
         MigrateOldDefault(AlphaHuntSeconds, 9f, 15f);
-        MigrateOldDefault(BelladonnaCargoCount, 3, 4);
-        MigrateOldDefault(BelladonnaCargoRadius, 9f, 10f);
-        MigrateOldDefault(BelladonnaCargoLaunchInterval, 0.25f, 0.18f);
-        MigrateOldDefault(BelladonnaCargoImpactMultiplier, 4f, 6f);
+        MigrateOldDefault(BelladonnaEchoCount, 3, 4);
+        MigrateOldDefault(BelladonnaPrimaryRingRadius, 9f, 10f);
+        MigrateOldDefault(BelladonnaEchoInterval, 0.25f, 0.18f);
+        MigrateOldDefault(BelladonnaEchoRingRadius, 4f, 6f);
         MigrateOldDefault(BelladonnaAttackDamage, 35, 60);
         MigrateOldDefault(BelladonnaAngerSpeedMultiplier, 1.75f, 2.5f);
         MigrateOldDefault(BelladonnaMemoryMultiplier, 1.5f, 2f);
@@ -827,14 +826,14 @@ public class Plugin : BaseUnityPlugin
         MigrateOldDefault(SingularityImpactMultiplier, 5f, 8f);
         MigrateOldDefault(FaultlineEruptionCount, 3, 4);
         MigrateOldDefault(FaultlineEruptionSpacing, 2f, 2.1f);
-        MigrateOldDefault(FaultlineEruptionDelay, 1.1f, 0.8f);
-        MigrateOldDefault(FaultlineEruptionSize, 0.65f, 0.75f);
+        MigrateOldDefault(FaultlineCrackWarningSeconds, 1.1f, 0.8f);
+        MigrateOldDefault(FaultlineCrackWidth, 0.65f, 0.75f);
         MigrateOldDefault(FaultlineEruptionDamage, 22, 40);
         MigrateOldDefault(FaultlineHitCooldown, 1.75f, 1.25f);
-        MigrateOldDefault(KaleidoscopeVolleyInterval, 3f, 2.4f);
+        MigrateOldDefault(KaleidoscopeSweepSeconds, 3f, 2.4f);
         MigrateOldDefault(KaleidoscopeWarningSeconds, 0.9f, 0.65f);
-        MigrateOldDefault(KaleidoscopeBlastSize, 0.55f, 0.6f);
-        MigrateOldDefault(KaleidoscopeBlastDamage, 22, 40);
+        MigrateOldDefault(KaleidoscopeBladeHalfWidth, 0.55f, 0.6f);
+        MigrateOldDefault(KaleidoscopeBladeDamage, 22, 40);
         MigrateOldDefault(ContagionInfectRadius, 8f, 9f);
         MigrateOldDefault(ContagionInfectCount, 2, 3);
         MigrateOldDefault(ContagionTrapSize, 0.75f, 0.9f);

@@ -48,13 +48,13 @@ namespace Lorrato.MergedEnemyMod
             ReworkRules.EchoDamage = config.Bind("Parallax", "DepartureEchoDamage", 65,
                 new ConfigDescription("Player damage for the 1.3.0 reworked attack. Host setting is synchronized.", new AcceptableValueRange<int>(0, 500))).Value;
             // The House values come from Plugin entries bound elsewhere and are clamped here.
-            // Blast count is 1 to 6, radius 1 to 50, warning 0.1 to 30, size 0.05 to 5, damage 0
-            // to 500 and step delay 0.05 to 10.
-            ReworkRules.HouseStrength = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeBlastCount.Value, 1, 6);
-            ReworkRules.HouseRadius = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeRingRadius.Value, 1f, 50f);
+            // Rule strength is 1 to 6, radius 1 to 50, warning 0.1 to 30, movement tolerance 0.05
+            // to 5, damage 0 to 500 and step delay 0.05 to 10.
+            ReworkRules.HouseStrength = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeRuleStrength.Value, 1, 6);
+            ReworkRules.HouseRadius = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeRuleRadius.Value, 1f, 50f);
             ReworkRules.HouseWarning = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeWarningSeconds.Value, 0.1f, 30f);
-            ReworkRules.HouseTolerance = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeBlastSize.Value, 0.05f, 5f);
-            ReworkRules.HouseDamage = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeBlastDamage.Value, 0, 500);
+            ReworkRules.HouseTolerance = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeMovementTolerance.Value, 0.05f, 5f);
+            ReworkRules.HouseDamage = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeRuleDamage.Value, 0, 500);
             ReworkRules.HouseStepDelay = UnityEngine.Mathf.Clamp(Plugin.HouseEdgeStepDelay.Value, 0.05f, 10f);
         }
     }

@@ -116,15 +116,15 @@ namespace Lorrato.MergedEnemyMod
         {
             _bellSequenceRunning = true;
             Vector3 bellPosition = FusionShared.ProjectToGround(transform.position);
-            float radius = Mathf.Max(2f, Plugin.BelladonnaCargoRadius.Value);
+            float radius = Mathf.Max(2f, Plugin.BelladonnaPrimaryRingRadius.Value);
             // First wave at the bell, then a delayed echo wave under each of the nearest valuables.
-            float bellBoost = Mathf.Max(2f, Plugin.BelladonnaCargoImpactMultiplier.Value);
+            float bellBoost = Mathf.Max(2f, Plugin.BelladonnaEchoRingRadius.Value);
             // The floor of 0.08 s keeps the echo waves from all starting on the same frame.
-            float launchInterval = Mathf.Max(0.08f, Plugin.BelladonnaCargoLaunchInterval.Value);
+            float launchInterval = Mathf.Max(0.08f, Plugin.BelladonnaEchoInterval.Value);
             int damage = Mathf.Max(0, Plugin.BelladonnaBellWaveDamage.Value);
             SendBellWave(bellPosition, 0f, radius, damage, false);
             var cargo = new List<PhysGrabObject>();
-            int maxLaunches = Mathf.Clamp(Plugin.BelladonnaCargoCount.Value, 1, 10);
+            int maxLaunches = Mathf.Clamp(Plugin.BelladonnaEchoCount.Value, 1, 10);
             foreach (PhysGrabObject pgo in FusionShared.PhysObjectsInRadius(transform.position, radius))
             {
                 if (pgo == null || pgo.rb == null || pgo.GetComponentInParent<ValuableObject>() == null) continue;
