@@ -63,7 +63,7 @@ namespace Lorrato.MergedEnemyMod
                 FusionShared.ApplyMutationGlow(transform, AuraColor);
             }
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            EnsureHpDoubled();
+            EnsureHealth();
             if (!_packDone)
             {
                 // Set before the checks, so the top-up is tried only once per component, even when
@@ -186,7 +186,7 @@ namespace Lorrato.MergedEnemyMod
             return count;
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return;
             _hpDone = true;
@@ -244,7 +244,7 @@ namespace Lorrato.MergedEnemyMod
             }
             HookDeath();
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            EnsureHpDoubled();
+            EnsureHealth();
 
             // keep the belly's contents bodily gone (nothing physics-dragged can escape)
             for (int i = _belly.Count - 1; i >= 0; i--)
@@ -453,7 +453,7 @@ namespace Lorrato.MergedEnemyMod
             if (n > 0) Plugin.Log.LogInfo($"[Glutton] Coughed up {n} valuables (killed={_killed}).");
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return;
             _hpDone = true;
@@ -559,7 +559,7 @@ namespace Lorrato.MergedEnemyMod
             }
 
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            EnsureHpDoubled();
+            EnsureHealth();
 
             // While the Alpha hunt runs: keep the other enemies coming to the prey.
             if (Time.time < _huntUntil && _prey != null && _prey.playerTransform != null)
@@ -684,7 +684,7 @@ namespace Lorrato.MergedEnemyMod
             }
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return;
             _hpDone = true;

@@ -79,7 +79,7 @@ namespace Lorrato.MergedEnemyMod
             }
 
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            EnsureHpDoubled();
+            EnsureHealth();
         }
 
         [PunRPC]
@@ -124,7 +124,7 @@ namespace Lorrato.MergedEnemyMod
             catch (Exception e) { Plugin.Log.LogError($"[Fenrir] UpdateState error: {e}"); }
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return;
             _hpDone = true;

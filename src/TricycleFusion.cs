@@ -57,7 +57,7 @@ namespace Lorrato.MergedEnemyMod
             EnsureDamageBumped();
             if (SemiFunc.IsMasterClientOrSingleplayer())
             {
-                EnsureHpDoubled();
+                EnsureHealth();
                 ApplyAngerTiming();
                 CheckTell();
             }
@@ -203,7 +203,7 @@ namespace Lorrato.MergedEnemyMod
             _bellSequenceRunning = false;
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return; _hpDone = true;
             // Runs after Awake has scaled max health, so current health is filled to the scaled

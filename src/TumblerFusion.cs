@@ -41,7 +41,7 @@ namespace Lorrato.MergedEnemyMod
             if (_glowTimer <= 0f) { _glowTimer = 2f; FusionShared.ApplyMutationGlow(transform, AuraColor); }
             if (SemiFunc.IsMasterClientOrSingleplayer())
             {
-                EnsureHpDoubled();
+                EnsureHealth();
             }
             // Leaving GrenadeVolley re-arms the flag, so each entry into the state throws exactly
             // one volley.
@@ -149,7 +149,7 @@ namespace Lorrato.MergedEnemyMod
             catch { }
         }
 
-        private void EnsureHpDoubled()
+        private void EnsureHealth()
         {
             if (_hpDone || _health == null) return; _hpDone = true;
             FusionShared.SetHealthCurrent(_health, _health.health);
