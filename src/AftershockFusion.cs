@@ -172,7 +172,7 @@ namespace Lorrato.MergedEnemyMod
             _lane = CreateLine("ShadowClapLane", 2, 0.05f);
             if (_lane != null)
             {
-                // The lane begins 1.5 behind the center, matching the hit test's a >= -1.5.
+                // The lane begins 1.5 behind the center, matching the hit test's along >= -1.5.
                 _lane.SetPosition(0, _center - _forward * 1.5f + Vector3.up * 0.04f);
                 _lane.SetPosition(1, _center + _forward * _length + Vector3.up * 0.04f);
             }
@@ -250,11 +250,11 @@ namespace Lorrato.MergedEnemyMod
                 // The RPC reaches every client, and each one hurts only its own local player.
                 if (!FusionShared.IsLocalPlayer(player) || FusionShared.IsPlayerDisabled(player)) continue;
                 Vector3 delta = player.transform.position - _center;
-                float a = Vector3.Dot(delta, _forward);
-                float l = Vector3.Dot(delta, _right);
+                float along = Vector3.Dot(delta, _forward);
+                float lateral = Vector3.Dot(delta, _right);
                 // The hit box uses the full start width, not the closed width, so escaping means
                 // getting beyond startWidth/2 sideways. The height band is ±3.3.
-                if (a < -1.5f || a > _length || Mathf.Abs(l) > _startWidth * 0.5f || Mathf.Abs(delta.y) > 3.3f) continue;
+                if (along < -1.5f || along > _length || Mathf.Abs(lateral) > _startWidth * 0.5f || Mathf.Abs(delta.y) > 3.3f) continue;
                 if (FusionShared.HasDefaultCover(_center + Vector3.up * 0.7f, player.transform.position + Vector3.up * 0.7f, _sourceRoot, 0.08f, 0.18f)) continue;
                 FusionShared.HurtOwnedPlayer(player, _damage, _center, _source);
                 // A failure in the grab release or the fling is swallowed, so later players are
@@ -263,9 +263,9 @@ namespace Lorrato.MergedEnemyMod
                 {
                     player.physGrabber?.ReleaseObject(-1, _grabDisable);
                     player.physGrabber?.OverrideGrabDisable(_grabDisable);
-                    // The push goes opposite the player's side, e.g. l = +2 pushes along -right. A
-                    // player on the centerline is pushed along +right.
-                    float side = Mathf.Approximately(l, 0f) ? 1f : -Mathf.Sign(l);
+                    // The push goes opposite the player's side, e.g. lateral = +2 pushes along
+                    // -right. A player on the centerline is pushed along +right.
+                    float side = Mathf.Approximately(lateral, 0f) ? 1f : -Mathf.Sign(lateral);
                     player.ForceImpulse(_right * side * 9f + Vector3.up * 5f);
                 }
                 catch { }
@@ -281,11 +281,11 @@ namespace Lorrato.MergedEnemyMod
             {
                 if (player == null || !FusionShared.IsLocalPlayer(player) || FusionShared.IsPlayerDisabled(player)) continue;
                 Vector3 delta = player.transform.position - _center;
-                float a = Vector3.Dot(delta, _forward);
-                float l = Vector3.Dot(delta, _right);
+                float along = Vector3.Dot(delta, _forward);
+                float lateral = Vector3.Dot(delta, _right);
                 // The warning band is wider than the hit band: with start width 10, the countdown
                 // shows within 6.5 but hits land only within 5.
-                if (a >= -1.5f && a <= _length && Mathf.Abs(l) <= _startWidth * 0.65f && Mathf.Abs(delta.y) <= 3.3f)
+                if (along >= -1.5f && along <= _length && Mathf.Abs(lateral) <= _startWidth * 0.65f && Mathf.Abs(delta.y) <= 3.3f)
                 {
                     local = player;
                     break;

@@ -71,9 +71,9 @@ namespace Lorrato.MergedEnemyMod
             direction.Normalize();
 
             origin = FusionShared.ProjectToGround(origin + direction * 0.8f);
-            int crackCount = Mathf.Clamp(Plugin.FaultlineEruptionCount.Value, 1, 8);
-            // For example, 4 cracks at a spacing of 1.5 give 6 m branches.
-            float crackLength = crackCount * Mathf.Max(0.5f, Plugin.FaultlineEruptionSpacing.Value);
+            int lengthSteps = Mathf.Clamp(Plugin.FaultlineEruptionCount.Value, 1, 8);
+            // For example, 4 steps at a spacing of 1.5 give 6 m branches.
+            float crackLength = lengthSteps * Mathf.Max(0.5f, Plugin.FaultlineEruptionSpacing.Value);
             // The side branches fan out at ±38° from the centre line.
             Vector3 left = ClipBranchToCover(origin,
                 Quaternion.Euler(0f, -38f, 0f) * direction, crackLength);
@@ -104,8 +104,7 @@ namespace Lorrato.MergedEnemyMod
             Vector3 hit = FusionShared.ClipToDefaultCover(rayOrigin, direction, length, ignore, 0.08f, 0.18f);
             // Projects the hit distance along the direction from the ground-level origin, so the
             // end stays on the floor line.
-            Vector3 progress = origin + direction * Vector3.Dot(hit - rayOrigin, direction);
-            return FusionShared.ProjectToGround(progress);
+            return FusionShared.ProjectToGround(origin + direction * Vector3.Dot(hit - rayOrigin, direction));
         }
 
         [PunRPC]

@@ -69,29 +69,29 @@ namespace Lorrato.MergedEnemyMod
             try
             {
                 // The divisor is clamped to at least 1, so these timings can only shrink.
-                float a = Mathf.Max(1f, Plugin.BelladonnaAngerSpeedMultiplier.Value);
+                float angerSpeedMultiplier = Mathf.Max(1f, Plugin.BelladonnaAngerSpeedMultiplier.Value);
                 if (_f_bellRingDelay != null)
                 {
-                    float v = (float)_f_bellRingDelay.GetValue(_tricycle);
+                    float bellRingDelay = (float)_f_bellRingDelay.GetValue(_tricycle);
                     // This runs every frame, so only a value that rose since the last frame (a new
-                    // roll) is divided, once. With a = 3, 0.9 becomes 0.3 and stays there.
-                    if (v > _bellRingDelaySeen && v > 0.15f) _f_bellRingDelay.SetValue(_tricycle, v = Mathf.Max(0.15f, v / a));
-                    _bellRingDelaySeen = v;
+                    // roll) is divided, once. With a multiplier of 3, 0.9 becomes 0.3 and stays there.
+                    if (bellRingDelay > _bellRingDelaySeen && bellRingDelay > 0.15f) _f_bellRingDelay.SetValue(_tricycle, bellRingDelay = Mathf.Max(0.15f, bellRingDelay / angerSpeedMultiplier));
+                    _bellRingDelaySeen = bellRingDelay;
                 }
                 if (_f_attackCooldown != null)
                 {
-                    float v = (float)_f_attackCooldown.GetValue(_tricycle);
-                    if (v > _attackCooldownSeen && v > 0.3f) _f_attackCooldown.SetValue(_tricycle, v = Mathf.Max(0.3f, v / a));
-                    _attackCooldownSeen = v;
+                    float attackCooldown = (float)_f_attackCooldown.GetValue(_tricycle);
+                    if (attackCooldown > _attackCooldownSeen && attackCooldown > 0.3f) _f_attackCooldown.SetValue(_tricycle, attackCooldown = Mathf.Max(0.3f, attackCooldown / angerSpeedMultiplier));
+                    _attackCooldownSeen = attackCooldown;
                 }
                 if (_f_lastSeenPlayerTimer != null)
                 {
-                    float v = (float)_f_lastSeenPlayerTimer.GetValue(_tricycle);
+                    float lastSeenTimer = (float)_f_lastSeenPlayerTimer.GetValue(_tricycle);
                     float memoryMultiplier = Mathf.Max(1f, Plugin.BelladonnaMemoryMultiplier.Value);
                     // Each frame adds deltaTime × (multiplier − 1) while the timer is between 0
                     // and 10, and the result is capped at 10. A multiplier of 1 adds nothing.
-                    if (v > 0f && v < 10f)
-                        _f_lastSeenPlayerTimer.SetValue(_tricycle, Mathf.Min(10f, v + Time.deltaTime * (memoryMultiplier - 1f)));
+                    if (lastSeenTimer > 0f && lastSeenTimer < 10f)
+                        _f_lastSeenPlayerTimer.SetValue(_tricycle, Mathf.Min(10f, lastSeenTimer + Time.deltaTime * (memoryMultiplier - 1f)));
                 }
             }
             catch { }
@@ -100,9 +100,9 @@ namespace Lorrato.MergedEnemyMod
         private void CheckTell()
         {
             if (_tricycle == null) return;
-            EnemyTricycle.State s = _tricycle.currentState;
-            bool aggressive = s == EnemyTricycle.State.Turning || s == EnemyTricycle.State.Attack ||
-                              s == EnemyTricycle.State.Sleeping;
+            EnemyTricycle.State state = _tricycle.currentState;
+            bool aggressive = state == EnemyTricycle.State.Turning || state == EnemyTricycle.State.Attack ||
+                              state == EnemyTricycle.State.Sleeping;
             // The tell re-arms only after the state leaves all three aggressive states, so each
             // aggressive spell rings once.
             if (!aggressive) { _tellFired = false; return; }
@@ -118,40 +118,40 @@ namespace Lorrato.MergedEnemyMod
             Vector3 bellPosition = FusionShared.ProjectToGround(transform.position);
             float radius = Mathf.Max(2f, Plugin.BelladonnaPrimaryRingRadius.Value);
             // First wave at the bell, then a delayed echo wave under each of the nearest valuables.
-            float bellBoost = Mathf.Max(2f, Plugin.BelladonnaEchoRingRadius.Value);
+            float echoRadius = Mathf.Max(2f, Plugin.BelladonnaEchoRingRadius.Value);
             // The floor of 0.08 s keeps the echo waves from all starting on the same frame.
-            float launchInterval = Mathf.Max(0.08f, Plugin.BelladonnaEchoInterval.Value);
+            float echoInterval = Mathf.Max(0.08f, Plugin.BelladonnaEchoInterval.Value);
             int damage = Mathf.Max(0, Plugin.BelladonnaBellWaveDamage.Value);
             SendBellWave(bellPosition, 0f, radius, damage, false);
-            var cargo = new List<PhysGrabObject>();
-            int maxLaunches = Mathf.Clamp(Plugin.BelladonnaEchoCount.Value, 1, 10);
+            var valuables = new List<PhysGrabObject>();
+            int maxEchoes = Mathf.Clamp(Plugin.BelladonnaEchoCount.Value, 1, 10);
             foreach (PhysGrabObject pgo in FusionShared.PhysObjectsInRadius(transform.position, radius))
             {
                 if (pgo == null || pgo.rb == null || pgo.GetComponentInParent<ValuableObject>() == null) continue;
-                cargo.Add(pgo);
+                valuables.Add(pgo);
             }
             // The sort puts the nearest first and null entries last, so the cap keeps the closest
             // valuables.
-            cargo.Sort((a, b) =>
+            valuables.Sort((a, b) =>
             {
-                float aa = a != null ? (a.transform.position - transform.position).sqrMagnitude : float.MaxValue;
-                float bb = b != null ? (b.transform.position - transform.position).sqrMagnitude : float.MaxValue;
-                return aa.CompareTo(bb);
+                float sqrDistanceA = a != null ? (a.transform.position - transform.position).sqrMagnitude : float.MaxValue;
+                float sqrDistanceB = b != null ? (b.transform.position - transform.position).sqrMagnitude : float.MaxValue;
+                return sqrDistanceA.CompareTo(sqrDistanceB);
             });
 
-            int launched = Mathf.Min(maxLaunches, cargo.Count);
-            for (int i = 0; i < launched; i++)
+            int echoes = Mathf.Min(maxEchoes, valuables.Count);
+            for (int i = 0; i < echoes; i++)
             {
-                PhysGrabObject obj = cargo[i];
-                if (obj == null) continue;
-                Vector3 origin = FusionShared.ProjectToGround(obj.transform.position);
+                PhysGrabObject valuable = valuables[i];
+                if (valuable == null) continue;
+                Vector3 origin = FusionShared.ProjectToGround(valuable.transform.position);
                 // Echo i starts at 0.35 + i × interval. With an interval of 0.2 the echoes start
                 // at 0.35, 0.55 and 0.75 s.
-                SendBellWave(origin, 0.35f + i * launchInterval, bellBoost, damage, true);
+                SendBellWave(origin, 0.35f + i * echoInterval, echoRadius, damage, true);
             }
-            // This waits past the last echo's start. Three launches at 0.2 gives 1.05 s, against a
+            // This waits past the last echo's start. Three echoes at 0.2 gives 1.05 s, against a
             // last start at 0.75 s.
-            yield return new WaitForSeconds(0.45f + launched * launchInterval);
+            yield return new WaitForSeconds(0.45f + echoes * echoInterval);
             _bellSequenceRunning = false;
         }
 

@@ -112,10 +112,10 @@ namespace Lorrato.MergedEnemyMod
             while (t < 3f)
             {
                 if (go == null) yield break;
-                bool ok = true;
+                bool spawned = true;
                 // A missing field, or a null value, counts as spawned.
-                try { ok = _pgoSpawnedField == null || (bool)(_pgoSpawnedField.GetValue(pgo) ?? true); } catch { }
-                if (rb != null && !rb.isKinematic && ok) break;
+                try { spawned = _pgoSpawnedField == null || (bool)(_pgoSpawnedField.GetValue(pgo) ?? true); } catch { }
+                if (rb != null && !rb.isKinematic && spawned) break;
                 t += Time.deltaTime; yield return null;
             }
             if (go == null) yield break;
