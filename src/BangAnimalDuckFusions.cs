@@ -171,11 +171,11 @@ namespace Lorrato.MergedEnemyMod
         private static int CountNearbyLiveBangers(Vector3 origin, float radius)
         {
             int count = 0;
-            var dir = EnemyDirector.instance;
-            if (dir != null && dir.enemiesSpawned != null)
+            var director = EnemyDirector.instance;
+            if (director != null && director.enemiesSpawned != null)
             {
                 float r2 = radius * radius;
-                foreach (var ep in dir.enemiesSpawned)
+                foreach (var ep in director.enemiesSpawned)
                 {
                     if (ep == null) continue;
                     var bang = ep.GetComponentInChildren<EnemyBang>(true);
@@ -268,16 +268,16 @@ namespace Lorrato.MergedEnemyMod
             if (_belly.Count >= Plugin.GluttonMaxSwallowed.Value) return;
             try
             {
-                Collider[] hs = Physics.OverlapSphere(transform.position, Plugin.GluttonEatRadius.Value);
-                foreach (Collider h in hs)
+                Collider[] hits = Physics.OverlapSphere(transform.position, Plugin.GluttonEatRadius.Value);
+                foreach (Collider hit in hits)
                 {
-                    ValuableObject val = h.GetComponentInParent<ValuableObject>();
-                    if (val == null) continue;
-                    PhysGrabObject pgo = val.GetComponent<PhysGrabObject>();
+                    ValuableObject valuable = hit.GetComponentInParent<ValuableObject>();
+                    if (valuable == null) continue;
+                    PhysGrabObject pgo = valuable.GetComponent<PhysGrabObject>();
                     // Several colliders can belong to one valuable, so the Contains check keeps
                     // any item from being counted twice. Held items are never taken.
                     if (pgo == null || _belly.Contains(pgo) || pgo.grabbed) continue;
-                    if (val.GetComponentInParent<EnemyParent>() != null) continue; // never eat a mimic
+                    if (valuable.GetComponentInParent<EnemyParent>() != null) continue; // never eat a mimic
 
                     _belly.Add(pgo);
                     // gone: no physics, no rendering — it can never escape or jump
@@ -287,33 +287,33 @@ namespace Lorrato.MergedEnemyMod
                     try { pgo.Teleport(new Vector3(pgo.transform.position.x, -3000f, pgo.transform.position.z), Quaternion.identity); }
                     catch { }
 
-                    int points = SizePoints(val);
+                    int points = SizePoints(valuable);
                     if (SemiFunc.IsMultiplayer() && _pv != null)
                         _pv.RPC(nameof(GluttonBuffRPC), RpcTarget.All, points);
                     else
                         GluttonBuffRPC(points);
-                    Plugin.Log.LogInfo($"[Glutton] Swallowed '{val.name}' (+{points}pt, {_belly.Count} in the belly).");
+                    Plugin.Log.LogInfo($"[Glutton] Swallowed '{valuable.name}' (+{points}pt, {_belly.Count} in the belly).");
                     if (_belly.Count >= Plugin.GluttonMaxSwallowed.Value) break; // belly is full; stop this sweep
                 }
             }
             catch { }
         }
 
-        private static int SizePoints(ValuableObject val)
+        private static int SizePoints(ValuableObject valuable)
         {
             try
             {
-                Collider[] cols = val.GetComponentsInChildren<Collider>();
+                Collider[] cols = valuable.GetComponentsInChildren<Collider>();
                 // The largest axis of the combined collider bounds sets the points. For example, a
                 // valuable 1.0 m across gives 3 points and one 0.3 m across gives 1. No colliders,
                 // or any error, gives 1.
                 if (cols.Length == 0) return 1;
-                var b = cols[0].bounds;
-                foreach (Collider c in cols) b.Encapsulate(c.bounds);
-                float m = Mathf.Max(b.size.x, b.size.y, b.size.z);
-                if (m < 0.4f) return 1;
-                if (m < 0.9f) return 2;
-                if (m < 1.6f) return 3;
+                var bounds = cols[0].bounds;
+                foreach (Collider c in cols) bounds.Encapsulate(c.bounds);
+                float largestSide = Mathf.Max(bounds.size.x, bounds.size.y, bounds.size.z);
+                if (largestSide < 0.4f) return 1;
+                if (largestSide < 0.9f) return 2;
+                if (largestSide < 1.6f) return 3;
                 return 4;
             }
             catch { return 1; }
@@ -432,7 +432,7 @@ namespace Lorrato.MergedEnemyMod
         {
             // Only the master moves items. The rest of the method assumes the belly is not empty.
             if (!SemiFunc.IsMasterClientOrSingleplayer() || _belly.Count == 0) return;
-            Vector3 o = transform.position + Vector3.up * 0.5f;
+            Vector3 origin = transform.position + Vector3.up * 0.5f;
             int n = 0;
             foreach (PhysGrabObject p in _belly)
             {
@@ -443,7 +443,7 @@ namespace Lorrato.MergedEnemyMod
                     // point 0.7 m above the Glutton.
                     p.OverrideDeactivateReset();
                     Vector2 r = UnityEngine.Random.insideUnitCircle * 1.2f;
-                    p.Teleport(o + new Vector3(r.x, 0.2f, r.y), Quaternion.identity);
+                    p.Teleport(origin + new Vector3(r.x, 0.2f, r.y), Quaternion.identity);
                     if (withInvincibility) FusionShared.ProtectValuable(p, Plugin.GluttonDropInvincibleSeconds.Value);
                     n++;
                 }
@@ -606,12 +606,12 @@ namespace Lorrato.MergedEnemyMod
         {
             try
             {
-                var dir = EnemyDirector.instance;
+                var director = EnemyDirector.instance;
                 var me = GetComponentInParent<EnemyParent>();
                 var myPgo = me != null ? me.GetComponentInChildren<PhysGrabObject>() : null;
-                if (dir == null || dir.enemiesSpawned == null || myPgo == null) return false;
+                if (director == null || director.enemiesSpawned == null || myPgo == null) return false;
                 var pool = new List<PhysGrabObject>();
-                foreach (var ep in dir.enemiesSpawned)
+                foreach (var ep in director.enemiesSpawned)
                 {
                     if (ep == null || ep == me) continue;
                     var p = ep.GetComponentInChildren<PhysGrabObject>();
@@ -625,10 +625,10 @@ namespace Lorrato.MergedEnemyMod
                 if (target == null)
                 {
                     // no other enemy — fall back to a valuable within 35 m
-                    var safe = FusionShared.PhysObjectsInRadius(transform.position, 35f);
+                    var nearbyValuables = FusionShared.PhysObjectsInRadius(transform.position, 35f);
                     // Only valuables are kept, and the Duck's own grab object is excluded.
-                    safe.RemoveAll(p => p == null || p == myPgo || p.GetComponentInParent<ValuableObject>() == null);
-                    if (safe.Count > 0) target = safe[UnityEngine.Random.Range(0, safe.Count)];
+                    nearbyValuables.RemoveAll(p => p == null || p == myPgo || p.GetComponentInParent<ValuableObject>() == null);
+                    if (nearbyValuables.Count > 0) target = nearbyValuables[UnityEngine.Random.Range(0, nearbyValuables.Count)];
                 }
                 if (target == null)
                 {
@@ -668,10 +668,10 @@ namespace Lorrato.MergedEnemyMod
         // the hunt: every other enemy investigates the prey's position right now
         private void SummonPack(Vector3 pos)
         {
-            var dir = EnemyDirector.instance;
-            if (dir == null || dir.enemiesSpawned == null) return;
+            var director = EnemyDirector.instance;
+            if (director == null || director.enemiesSpawned == null) return;
             EnemyParent me = GetComponentInParent<EnemyParent>();
-            foreach (var ep in dir.enemiesSpawned)
+            foreach (var ep in director.enemiesSpawned)
             {
                 // The Duck's own EnemyParent is skipped, so it is never sent to investigate.
                 if (ep == null || ep == me) continue;

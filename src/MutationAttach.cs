@@ -120,24 +120,24 @@ namespace Lorrato.MergedEnemyMod
         /// Bodies are checked in a fixed order: Wesley, then the vanilla types, with Elsa last.
         /// Only the first matching enemy component is used.
         /// </summary>
-        public static void TryAttach(EnemyParent __instance)
+        public static void TryAttach(EnemyParent parent)
         {
             try
             {
-                if (__instance == null) return;
+                if (parent == null) return;
                 // Without the host's settings the chance and the cap are unknown. The body waits
                 // in the queue for FlushPending instead of rolling.
                 if (!MutationHostSync.TryGet(out MutationGenerationSettings mutationSettings))
                 {
-                    QueuePending(__instance);
+                    QueuePending(parent);
                     return;
                 }
-                int id = EnemyId(__instance);
+                int id = EnemyId(parent);
                 // Wesley definitions are tried before any vanilla branch. Once this returns true,
                 // no vanilla mutation is looked at for this body, even when the Wesley roll
                 // failed.
-                if (TryAttachWesley(__instance, id)) return;
-                EnemyBirthdayBoy bday = __instance.GetComponentInChildren<EnemyBirthdayBoy>();
+                if (TryAttachWesley(parent, id)) return;
+                EnemyBirthdayBoy bday = parent.GetComponentInChildren<EnemyBirthdayBoy>();
                 if (bday != null)
                 {
                     // GetMutationChance has to run before MutatedIds is read, because on a new
@@ -151,10 +151,10 @@ namespace Lorrato.MergedEnemyMod
                         // An id already mutated this level mutates again with no new roll and no
                         // extra budget slot. The fusion check above keeps one body from getting
                         // the component twice.
-                        if (previouslyBoomMutant || ShouldMutate(__instance, boomChance, _boomday.Salt))
+                        if (previouslyBoomMutant || ShouldMutate(parent, boomChance, _boomday.Salt))
                         {
                             bday.gameObject.AddComponent<BoomdayBoyFusion>();
-                            SetMutationName(__instance, "Boomday Boy");
+                            SetMutationName(parent, "Boomday Boy");
                             _boomday.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[BoomdayBoy] A Birthday Boy became a Boomday Boy.");
                         }
@@ -165,7 +165,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyFloater mentalist = __instance.GetComponentInChildren<EnemyFloater>();
+                EnemyFloater mentalist = parent.GetComponentInChildren<EnemyFloater>();
                 if (mentalist != null)
                 {
                     float poltergeistChance = GetMutationChance(_poltergeist);
@@ -173,10 +173,10 @@ namespace Lorrato.MergedEnemyMod
                     bool poltergeistEnabled = Plugin.IsMutationEnabled("Poltergeist");
                     if (mentalist.GetComponent<PoltergeistFusion>() == null && poltergeistEnabled)
                     {
-                        if (previouslyPoltergeist || ShouldMutate(__instance, poltergeistChance, _poltergeist.Salt))
+                        if (previouslyPoltergeist || ShouldMutate(parent, poltergeistChance, _poltergeist.Salt))
                         {
                             mentalist.gameObject.AddComponent<PoltergeistFusion>();
-                            SetMutationName(__instance, "Poltergeist");
+                            SetMutationName(parent, "Poltergeist");
                             _poltergeist.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Poltergeist] A Mentalist mutated into a Poltergeist.");
                         }
@@ -184,7 +184,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyBombThrower bomber = __instance.GetComponentInChildren<EnemyBombThrower>();
+                EnemyBombThrower bomber = parent.GetComponentInChildren<EnemyBombThrower>();
                 if (bomber != null)
                 {
                     float chance = GetMutationChance(_cleanup);
@@ -192,10 +192,10 @@ namespace Lorrato.MergedEnemyMod
                     bool cleanupEnabled = Plugin.IsMutationEnabled("Meltdown Crew");
                     if (bomber.GetComponent<CleanupCrewFusion>() == null && cleanupEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _cleanup.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _cleanup.Salt))
                         {
                             bomber.gameObject.AddComponent<CleanupCrewFusion>();
-                            SetMutationName(__instance, "Meltdown Crew");
+                            SetMutationName(parent, "Meltdown Crew");
                             _cleanup.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[MeltdownCrew] A Cleanup Crew mutated into a Meltdown Crew.");
                         }
@@ -203,7 +203,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyHidden hidden = __instance.GetComponentInChildren<EnemyHidden>();
+                EnemyHidden hidden = parent.GetComponentInChildren<EnemyHidden>();
                 if (hidden != null)
                 {
                     float chance = GetMutationChance(_snatcher);
@@ -211,10 +211,10 @@ namespace Lorrato.MergedEnemyMod
                     bool snatcherEnabled = Plugin.IsMutationEnabled("Snatcher");
                     if (hidden.GetComponent<SnatcherFusion>() == null && snatcherEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _snatcher.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _snatcher.Salt))
                         {
                             hidden.gameObject.AddComponent<SnatcherFusion>();
-                            SetMutationName(__instance, "Snatcher");
+                            SetMutationName(parent, "Snatcher");
                             _snatcher.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Snatcher] A Hidden mutated into a Snatcher.");
                         }
@@ -222,7 +222,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyCeilingEye peeper = __instance.GetComponentInChildren<EnemyCeilingEye>();
+                EnemyCeilingEye peeper = parent.GetComponentInChildren<EnemyCeilingEye>();
                 if (peeper != null)
                 {
                     float chance = GetMutationChance(_deathgaze);
@@ -230,10 +230,10 @@ namespace Lorrato.MergedEnemyMod
                     bool deathgazeEnabled = Plugin.IsMutationEnabled("Deathgaze");
                     if (peeper.GetComponent<PeeperFusion>() == null && deathgazeEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _deathgaze.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _deathgaze.Salt))
                         {
                             peeper.gameObject.AddComponent<PeeperFusion>();
-                            SetMutationName(__instance, "Deathgaze");
+                            SetMutationName(parent, "Deathgaze");
                             _deathgaze.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Deathgaze] A Peeper mutated into a Deathgaze.");
                         }
@@ -241,7 +241,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyHunter hunter = __instance.GetComponentInChildren<EnemyHunter>();
+                EnemyHunter hunter = parent.GetComponentInChildren<EnemyHunter>();
                 if (hunter != null)
                 {
                     float chance = GetMutationChance(_deadeye);
@@ -254,7 +254,7 @@ namespace Lorrato.MergedEnemyMod
                     if (hunter.GetComponent<DeadeyeFusion>() == null &&
                         hunter.GetComponent<RicochetFusion>() == null && anyHunter)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _deadeye.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _deadeye.Salt))
                         {
                             // Deadeye and Ricochet share one roll, one salt and one MutatedIds
                             // map. The variant is then picked from the id, and any result other
@@ -269,7 +269,7 @@ namespace Lorrato.MergedEnemyMod
                                 hunter.gameObject.AddComponent<DeadeyeFusion>();
                             }
                             string name = ricochet ? "Ricochet" : "Deadeye";
-                            SetMutationName(__instance, name);
+                            SetMutationName(parent, name);
                             _deadeye.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[" + name + "] A Huntsman mutated into " + name + ".");
                         }
@@ -279,15 +279,15 @@ namespace Lorrato.MergedEnemyMod
 
                 // A group of four gnomes shares one roll, keyed on the group's first gnome,
                 // and takes four slots of the level's mutant budget.
-                EnemyGnome gnome = __instance.GetComponentInChildren<EnemyGnome>();
+                EnemyGnome gnome = parent.GetComponentInChildren<EnemyGnome>();
                 if (gnome != null)
                 {
                     // All four gnomes of a group use the anchor's id, so they share one roll and
                     // one MutatedIds entry.
-                    EnemyParent anchor = GnomeGroupAnchor(gnome) ?? __instance;
-                    int id2 = EnemyId(anchor);
+                    EnemyParent anchor = GnomeGroupAnchor(gnome) ?? parent;
+                    int anchorId = EnemyId(anchor);
                     float chance = GetMutationChance(_trickster);
-                    bool previouslyMutant = _trickster.MutatedIds.TryGetValue(id2, out bool prior) && prior;
+                    bool previouslyMutant = _trickster.MutatedIds.TryGetValue(anchorId, out bool prior) && prior;
                     bool tricksterEnabled = Plugin.IsMutationEnabled("Trickster");
                     if (gnome.GetComponent<TricksterFusion>() == null && tricksterEnabled)
                     {
@@ -298,19 +298,19 @@ namespace Lorrato.MergedEnemyMod
                         {
                             gnome.gameObject.AddComponent<TricksterFusion>();
                             // The name goes on this gnome's own parent, not on the anchor.
-                            SetMutationName(__instance, "Trickster");
-                            _trickster.MutatedIds[id2] = true;
+                            SetMutationName(parent, "Trickster");
+                            _trickster.MutatedIds[anchorId] = true;
                             Plugin.Log.LogInfo("[Trickster] A four-Gnome group mutated into Tricksters.");
                         }
                     }
                     return;
                 }
 
-                EnemyBang banger = __instance.GetComponentInChildren<EnemyBang>();
+                EnemyBang banger = parent.GetComponentInChildren<EnemyBang>();
                 if (banger != null)
                 {
                     // A Banger spawned by a Big Bang's pack always mutates and is marked as a squad member.
-                    bool squad = BangFusion.ConsumePackSpawn(__instance.transform.position);
+                    bool squad = BangFusion.ConsumePackSpawn(parent.transform.position);
                     // A squad member gets chance 1 and ignores the "Big Bang" toggle. ShouldMutate
                     // still reserves a budget slot for it, so it stays normal once the level cap
                     // is reached.
@@ -319,14 +319,14 @@ namespace Lorrato.MergedEnemyMod
                     bool bangEnabled = squad || Plugin.IsMutationEnabled("Big Bang");
                     if (banger.GetComponent<BangFusion>() == null && bangEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _bang.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _bang.Salt))
                         {
                             banger.gameObject.AddComponent<BangFusion>();
                             if (squad)
                             {
                                 banger.gameObject.AddComponent<BangSquadMemberMarker>();
                             }
-                            SetMutationName(__instance, "Big Bang");
+                            SetMutationName(parent, "Big Bang");
                             _bang.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[BigBang] A Banger mutated into a Big Bang" +
                                 (squad ? " (squad member)" : "") + ".");
@@ -335,7 +335,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyAnimal pig = __instance.GetComponentInChildren<EnemyAnimal>();
+                EnemyAnimal pig = parent.GetComponentInChildren<EnemyAnimal>();
                 if (pig != null)
                 {
                     float chance = GetMutationChance(_animal);
@@ -343,10 +343,10 @@ namespace Lorrato.MergedEnemyMod
                     bool gluttonEnabled = Plugin.IsMutationEnabled("Glutton");
                     if (pig.GetComponent<AnimalFusion>() == null && gluttonEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _animal.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _animal.Salt))
                         {
                             pig.gameObject.AddComponent<AnimalFusion>();
-                            SetMutationName(__instance, "Glutton");
+                            SetMutationName(parent, "Glutton");
                             _animal.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Glutton] An Animal mutated into a Glutton.");
                         }
@@ -354,7 +354,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyDuck apex = __instance.GetComponentInChildren<EnemyDuck>();
+                EnemyDuck apex = parent.GetComponentInChildren<EnemyDuck>();
                 if (apex != null)
                 {
                     float chance = GetMutationChance(_duck);
@@ -362,10 +362,10 @@ namespace Lorrato.MergedEnemyMod
                     bool alphaEnabled = Plugin.IsMutationEnabled("Alpha");
                     if (apex.GetComponent<DuckFusion>() == null && alphaEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _duck.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _duck.Salt))
                         {
                             apex.gameObject.AddComponent<DuckFusion>();
-                            SetMutationName(__instance, "Alpha");
+                            SetMutationName(parent, "Alpha");
                             _duck.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Alpha] An Apex Predator mutated into an Alpha.");
                         }
@@ -373,7 +373,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyTricycle bella = __instance.GetComponentInChildren<EnemyTricycle>();
+                EnemyTricycle bella = parent.GetComponentInChildren<EnemyTricycle>();
                 if (bella != null)
                 {
                     float chance = GetMutationChance(_tricycle);
@@ -381,10 +381,10 @@ namespace Lorrato.MergedEnemyMod
                     bool belladonnaEnabled = Plugin.IsMutationEnabled("Belladonna");
                     if (bella.GetComponent<TricycleFusion>() == null && belladonnaEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _tricycle.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _tricycle.Salt))
                         {
                             bella.gameObject.AddComponent<TricycleFusion>();
-                            SetMutationName(__instance, "Belladonna");
+                            SetMutationName(parent, "Belladonna");
                             _tricycle.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Belladonna] A Bella mutated into a Belladonna.");
                         }
@@ -392,7 +392,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyTumbler flambe = __instance.GetComponentInChildren<EnemyTumbler>();
+                EnemyTumbler flambe = parent.GetComponentInChildren<EnemyTumbler>();
                 if (flambe != null)
                 {
                     float chance = GetMutationChance(_tumbler);
@@ -400,10 +400,10 @@ namespace Lorrato.MergedEnemyMod
                     bool flambeEnabled = Plugin.IsMutationEnabled("Flambe");
                     if (flambe.GetComponent<TumblerFusion>() == null && flambeEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _tumbler.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _tumbler.Salt))
                         {
                             flambe.gameObject.AddComponent<TumblerFusion>();
-                            SetMutationName(__instance, "Flambe");
+                            SetMutationName(parent, "Flambe");
                             _tumbler.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Flambe] A Chef mutated into a Flambe.");
                         }
@@ -411,7 +411,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyRunner redline = __instance.GetComponentInChildren<EnemyRunner>();
+                EnemyRunner redline = parent.GetComponentInChildren<EnemyRunner>();
                 if (redline != null)
                 {
                     float chance = GetMutationChance(_runner);
@@ -419,10 +419,10 @@ namespace Lorrato.MergedEnemyMod
                     bool redlineEnabled = Plugin.IsMutationEnabled("Redline");
                     if (redline.GetComponent<RedlineFusion>() == null && redlineEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _runner.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _runner.Salt))
                         {
                             redline.gameObject.AddComponent<RedlineFusion>();
-                            SetMutationName(__instance, "Redline");
+                            SetMutationName(parent, "Redline");
                             _runner.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Redline] A Reaper mutated into a Redline.");
                         }
@@ -430,7 +430,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyBowtie singularity = __instance.GetComponentInChildren<EnemyBowtie>();
+                EnemyBowtie singularity = parent.GetComponentInChildren<EnemyBowtie>();
                 if (singularity != null)
                 {
                     float chance = GetMutationChance(_bowtie);
@@ -438,10 +438,10 @@ namespace Lorrato.MergedEnemyMod
                     bool singularityEnabled = Plugin.IsMutationEnabled("Singularity");
                     if (singularity.GetComponent<SingularityFusion>() == null && singularityEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _bowtie.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _bowtie.Salt))
                         {
                             singularity.gameObject.AddComponent<SingularityFusion>();
-                            SetMutationName(__instance, "Singularity");
+                            SetMutationName(parent, "Singularity");
                             _bowtie.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Singularity] A Bowtie mutated into a Singularity.");
                         }
@@ -449,7 +449,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemySlowWalker faultline = __instance.GetComponentInChildren<EnemySlowWalker>();
+                EnemySlowWalker faultline = parent.GetComponentInChildren<EnemySlowWalker>();
                 if (faultline != null)
                 {
                     float chance = GetMutationChance(_slowWalker);
@@ -457,10 +457,10 @@ namespace Lorrato.MergedEnemyMod
                     bool faultlineEnabled = Plugin.IsMutationEnabled("Faultline");
                     if (faultline.GetComponent<FaultlineFusion>() == null && faultlineEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _slowWalker.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _slowWalker.Salt))
                         {
                             faultline.gameObject.AddComponent<FaultlineFusion>();
-                            SetMutationName(__instance, "Faultline");
+                            SetMutationName(parent, "Faultline");
                             _slowWalker.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Faultline] A Trudge mutated into a Faultline.");
                         }
@@ -468,7 +468,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyBeamer kaleidoscope = __instance.GetComponentInChildren<EnemyBeamer>();
+                EnemyBeamer kaleidoscope = parent.GetComponentInChildren<EnemyBeamer>();
                 if (kaleidoscope != null)
                 {
                     float chance = GetMutationChance(_beamer);
@@ -476,10 +476,10 @@ namespace Lorrato.MergedEnemyMod
                     bool kaleidoscopeEnabled = Plugin.IsMutationEnabled("Kaleidoscope");
                     if (kaleidoscope.GetComponent<KaleidoscopeFusion>() == null && kaleidoscopeEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _beamer.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _beamer.Salt))
                         {
                             kaleidoscope.gameObject.AddComponent<KaleidoscopeFusion>();
-                            SetMutationName(__instance, "Kaleidoscope");
+                            SetMutationName(parent, "Kaleidoscope");
                             _beamer.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Kaleidoscope] A Clown mutated into a Kaleidoscope.");
                         }
@@ -487,7 +487,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemySpinny houseEdge = __instance.GetComponentInChildren<EnemySpinny>();
+                EnemySpinny houseEdge = parent.GetComponentInChildren<EnemySpinny>();
                 if (houseEdge != null)
                 {
                     float chance = GetMutationChance(_spinny);
@@ -495,10 +495,10 @@ namespace Lorrato.MergedEnemyMod
                     bool houseEdgeEnabled = Plugin.IsMutationEnabled("House Edge");
                     if (houseEdge.GetComponent<HouseEdgeFusion>() == null && houseEdgeEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _spinny.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _spinny.Salt))
                         {
                             houseEdge.gameObject.AddComponent<HouseEdgeFusion>();
-                            SetMutationName(__instance, "House Edge");
+                            SetMutationName(parent, "House Edge");
                             _spinny.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[HouseEdge] A Gambit mutated into the House Edge.");
                         }
@@ -506,7 +506,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyUpscream resonance = __instance.GetComponentInChildren<EnemyUpscream>();
+                EnemyUpscream resonance = parent.GetComponentInChildren<EnemyUpscream>();
                 if (resonance != null)
                 {
                     float chance = GetMutationChance(_upscream);
@@ -514,10 +514,10 @@ namespace Lorrato.MergedEnemyMod
                     bool resonanceEnabled = Plugin.IsMutationEnabled("Resonance");
                     if (resonance.GetComponent<ResonanceFusion>() == null && resonanceEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _upscream.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _upscream.Salt))
                         {
                             resonance.gameObject.AddComponent<ResonanceFusion>();
-                            SetMutationName(__instance, "Resonance");
+                            SetMutationName(parent, "Resonance");
                             _upscream.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Resonance] An Upscream mutated into Resonance.");
                         }
@@ -525,7 +525,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyTick drainMutant = __instance.GetComponentInChildren<EnemyTick>();
+                EnemyTick drainMutant = parent.GetComponentInChildren<EnemyTick>();
                 if (drainMutant != null)
                 {
                     float chance = GetMutationChance(_tick);
@@ -536,7 +536,7 @@ namespace Lorrato.MergedEnemyMod
                     if (drainMutant.GetComponent<BloodBankFusion>() == null &&
                         drainMutant.GetComponent<PowerLeechFusion>() == null && anyTick)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _tick.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _tick.Salt))
                         {
                             // Blood Bank and Power Leech share one roll, one salt and one
                             // MutatedIds map. Any variant result other than 2 gives Blood Bank.
@@ -550,7 +550,7 @@ namespace Lorrato.MergedEnemyMod
                                 drainMutant.gameObject.AddComponent<BloodBankFusion>();
                             }
                             string name = powerLeech ? "Power Leech" : "Blood Bank";
-                            SetMutationName(__instance, name);
+                            SetMutationName(parent, name);
                             _tick.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[" + name + "] A Tick mutated into " + name + ".");
                         }
@@ -558,7 +558,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyValuableThrower railgun = __instance.GetComponentInChildren<EnemyValuableThrower>();
+                EnemyValuableThrower railgun = parent.GetComponentInChildren<EnemyValuableThrower>();
                 if (railgun != null)
                 {
                     float chance = GetMutationChance(_valuableThrower);
@@ -566,10 +566,10 @@ namespace Lorrato.MergedEnemyMod
                     bool railgunEnabled = Plugin.IsMutationEnabled("Railgun");
                     if (railgun.GetComponent<RailgunFusion>() == null && railgunEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _valuableThrower.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _valuableThrower.Salt))
                         {
                             railgun.gameObject.AddComponent<RailgunFusion>();
-                            SetMutationName(__instance, "Railgun");
+                            SetMutationName(parent, "Railgun");
                             _valuableThrower.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Railgun] A Rugrat mutated into a Railgun.");
                         }
@@ -577,7 +577,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyRobe blackout = __instance.GetComponentInChildren<EnemyRobe>();
+                EnemyRobe blackout = parent.GetComponentInChildren<EnemyRobe>();
                 if (blackout != null)
                 {
                     float chance = GetMutationChance(_robe);
@@ -585,10 +585,10 @@ namespace Lorrato.MergedEnemyMod
                     bool blackoutEnabled = Plugin.IsMutationEnabled("Blackout");
                     if (blackout.GetComponent<BlackoutFusion>() == null && blackoutEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _robe.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _robe.Salt))
                         {
                             blackout.gameObject.AddComponent<BlackoutFusion>();
-                            SetMutationName(__instance, "Blackout");
+                            SetMutationName(parent, "Blackout");
                             _robe.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Blackout] A Robe mutated into a Blackout.");
                         }
@@ -596,7 +596,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemySlowMouth contagion = __instance.GetComponentInChildren<EnemySlowMouth>();
+                EnemySlowMouth contagion = parent.GetComponentInChildren<EnemySlowMouth>();
                 if (contagion != null)
                 {
                     float chance = GetMutationChance(_slowMouth);
@@ -604,10 +604,10 @@ namespace Lorrato.MergedEnemyMod
                     bool contagionEnabled = Plugin.IsMutationEnabled("Contagion");
                     if (contagion.GetComponent<ContagionFusion>() == null && contagionEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _slowMouth.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _slowMouth.Salt))
                         {
                             contagion.gameObject.AddComponent<ContagionFusion>();
-                            SetMutationName(__instance, "Contagion");
+                            SetMutationName(parent, "Contagion");
                             _slowMouth.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Contagion] A Spewer mutated into Contagion.");
                         }
@@ -615,7 +615,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyHeadGrabber necroHead = __instance.GetComponentInChildren<EnemyHeadGrabber>();
+                EnemyHeadGrabber necroHead = parent.GetComponentInChildren<EnemyHeadGrabber>();
                 if (necroHead != null)
                 {
                     float chance = GetMutationChance(_headGrabber);
@@ -623,10 +623,10 @@ namespace Lorrato.MergedEnemyMod
                     bool necromancerEnabled = Plugin.IsMutationEnabled("Necromancer");
                     if (necroHead.GetComponent<NecromancerFusion>() == null && necromancerEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _headGrabber.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _headGrabber.Salt))
                         {
                             necroHead.gameObject.AddComponent<NecromancerFusion>();
-                            SetMutationName(__instance, "Necromancer");
+                            SetMutationName(parent, "Necromancer");
                             _headGrabber.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Necromancer] A Head Grabber mutated into a Necromancer.");
                         }
@@ -634,7 +634,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyHeadController chatterjaw = __instance.GetComponentInChildren<EnemyHeadController>();
+                EnemyHeadController chatterjaw = parent.GetComponentInChildren<EnemyHeadController>();
                 if (chatterjaw != null)
                 {
                     float chance = GetMutationChance(_headman);
@@ -642,10 +642,10 @@ namespace Lorrato.MergedEnemyMod
                     bool chatterjawEnabled = Plugin.IsMutationEnabled("Chatterjaw");
                     if (chatterjaw.GetComponent<ChatterjawFusion>() == null && chatterjawEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _headman.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _headman.Salt))
                         {
                             chatterjaw.gameObject.AddComponent<ChatterjawFusion>();
-                            SetMutationName(__instance, "Chatterjaw");
+                            SetMutationName(parent, "Chatterjaw");
                             _headman.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Chatterjaw] A Headman mutated into Chatterjaw.");
                         }
@@ -653,7 +653,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyHeartHugger heartbreak = __instance.GetComponentInChildren<EnemyHeartHugger>();
+                EnemyHeartHugger heartbreak = parent.GetComponentInChildren<EnemyHeartHugger>();
                 if (heartbreak != null)
                 {
                     float chance = GetMutationChance(_heartHugger);
@@ -661,10 +661,10 @@ namespace Lorrato.MergedEnemyMod
                     bool heartbreakEnabled = Plugin.IsMutationEnabled("Heartbreak");
                     if (heartbreak.GetComponent<HeartbreakFusion>() == null && heartbreakEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _heartHugger.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _heartHugger.Salt))
                         {
                             heartbreak.gameObject.AddComponent<HeartbreakFusion>();
-                            SetMutationName(__instance, "Heartbreak");
+                            SetMutationName(parent, "Heartbreak");
                             _heartHugger.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Heartbreak] A Heart Hugger mutated into Heartbreak.");
                         }
@@ -672,7 +672,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyOogly deathlight = __instance.GetComponentInChildren<EnemyOogly>();
+                EnemyOogly deathlight = parent.GetComponentInChildren<EnemyOogly>();
                 if (deathlight != null)
                 {
                     float chance = GetMutationChance(_oogly);
@@ -680,10 +680,10 @@ namespace Lorrato.MergedEnemyMod
                     bool deathlightEnabled = Plugin.IsMutationEnabled("Deathlight");
                     if (deathlight.GetComponent<DeathlightFusion>() == null && deathlightEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _oogly.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _oogly.Salt))
                         {
                             deathlight.gameObject.AddComponent<DeathlightFusion>();
-                            SetMutationName(__instance, "Deathlight");
+                            SetMutationName(parent, "Deathlight");
                             _oogly.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Deathlight] An Oogly mutated into a Deathlight.");
                         }
@@ -691,7 +691,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyShadow aftershock = __instance.GetComponentInChildren<EnemyShadow>();
+                EnemyShadow aftershock = parent.GetComponentInChildren<EnemyShadow>();
                 if (aftershock != null)
                 {
                     float chance = GetMutationChance(_shadow);
@@ -699,10 +699,10 @@ namespace Lorrato.MergedEnemyMod
                     bool aftershockEnabled = Plugin.IsMutationEnabled("Aftershock");
                     if (aftershock.GetComponent<AftershockFusion>() == null && aftershockEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _shadow.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _shadow.Salt))
                         {
                             aftershock.gameObject.AddComponent<AftershockFusion>();
-                            SetMutationName(__instance, "Aftershock");
+                            SetMutationName(parent, "Aftershock");
                             _shadow.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Aftershock] A Loom mutated into an Aftershock.");
                         }
@@ -710,7 +710,7 @@ namespace Lorrato.MergedEnemyMod
                     return;
                 }
 
-                EnemyThinMan parallax = __instance.GetComponentInChildren<EnemyThinMan>();
+                EnemyThinMan parallax = parent.GetComponentInChildren<EnemyThinMan>();
                 if (parallax != null)
                 {
                     float chance = GetMutationChance(_thinMan);
@@ -718,10 +718,10 @@ namespace Lorrato.MergedEnemyMod
                     bool parallaxEnabled = Plugin.IsMutationEnabled("Parallax");
                     if (parallax.GetComponent<ParallaxFusion>() == null && parallaxEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _thinMan.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _thinMan.Salt))
                         {
                             parallax.gameObject.AddComponent<ParallaxFusion>();
-                            SetMutationName(__instance, "Parallax");
+                            SetMutationName(parent, "Parallax");
                             _thinMan.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Parallax] A Shadow Child mutated into a Parallax.");
                         }
@@ -730,7 +730,7 @@ namespace Lorrato.MergedEnemyMod
                 }
 
                 // This is the last branch, so it needs no return.
-                EnemyElsa elsa = __instance.GetComponentInChildren<EnemyElsa>();
+                EnemyElsa elsa = parent.GetComponentInChildren<EnemyElsa>();
                 if (elsa != null)
                 {
                     float chance = GetMutationChance(_elsa);
@@ -738,10 +738,10 @@ namespace Lorrato.MergedEnemyMod
                     bool fenrirEnabled = Plugin.IsMutationEnabled("Fenrir");
                     if (elsa.GetComponent<ElsaFusion>() == null && fenrirEnabled)
                     {
-                        if (previouslyMutant || ShouldMutate(__instance, chance, _elsa.Salt))
+                        if (previouslyMutant || ShouldMutate(parent, chance, _elsa.Salt))
                         {
                             elsa.gameObject.AddComponent<ElsaFusion>();
-                            SetMutationName(__instance, "Fenrir");
+                            SetMutationName(parent, "Fenrir");
                             _elsa.MutatedIds[id] = true;
                             Plugin.Log.LogInfo("[Fenrir] An Elsa mutated into Fenrir.");
                         }
@@ -792,8 +792,8 @@ namespace Lorrato.MergedEnemyMod
             {
                 // The fusion goes on the parent object itself, which is the first place the
                 // existing-fusion check looks.
-                WesleyMutationFusion payload = parent.gameObject.AddComponent<WesleyMutationFusion>();
-                payload.Initialize(definition.Kind);
+                WesleyMutationFusion fusion = parent.gameObject.AddComponent<WesleyMutationFusion>();
+                fusion.Initialize(definition.Kind);
                 SetMutationName(parent, definition.MutantName);
                 state.MutatedIds[id] = true;
                 Plugin.Log.LogInfo("[Wesley Mutations] A " + definition.BaseName + " mutated into " +

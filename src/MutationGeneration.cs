@@ -88,12 +88,12 @@ public sealed class KaleidoscopePrismSweep : MonoBehaviour
         const float turn = Mathf.PI * 2f / 3f;
         // The previous frame's angle is kept so the hit test covers the whole arc swept this
         // frame, not just where the blades end up, and a long frame can't skip over a player.
-        float previousCurrent = _baseAngle + previousSweep * turn;
-        float current = _baseAngle + currentSweep * turn;
+        float previousAngle = _baseAngle + previousSweep * turn;
+        float currentAngle = _baseAngle + currentSweep * turn;
         bool sweeping = currentSweep > 0f;
-        UpdateBlades(current, sweeping);
+        UpdateBlades(currentAngle, sweeping);
         if (sweeping)
-            TestSweptBlades(previousCurrent, current);
+            TestSweptBlades(previousAngle, currentAngle);
 
         if (_age >= _warning + _sweepSeconds)
             Destroy(gameObject);
@@ -437,13 +437,12 @@ internal static class MutationHostSync
         if (Time.realtimeSinceStartup < _nextPublishAttempt) return;
         _nextPublishAttempt = Time.realtimeSinceStartup + 2f;
 
-        Photon.Realtime.Room roomRef = room;
         ExitGames.Client.Photon.Hashtable properties = new()
         {
             { RoomPropertyKey, settings.ToWire() },
             { ReworkPropertyKey, ReworkRules.Snapshot() }
         };
-        if (roomRef.SetCustomProperties(properties) && !_loggedHostRules)
+        if (room.SetCustomProperties(properties) && !_loggedHostRules)
         {
             _loggedHostRules = true;
             Plugin.Log.LogInfo(
@@ -507,7 +506,7 @@ internal static class MutationRules
         h = (h ^ ((int)((uint)h >> 13))) * unchecked((int)0x9E3779B1);
         // The low 24 bits divided by 2^24 give a value in [0, 1). The same id and salt produce the
         // same roll on every client.
-        return ((uint)((h ^ (int)((uint)h >> 16)) & 0xFFFFFF)) / 16777216f;
+        return ((h ^ (int)((uint)h >> 16)) & 0xFFFFFF) / 16777216f;
     }
 
     /// <summary>
