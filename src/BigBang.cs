@@ -168,8 +168,7 @@ namespace Lorrato.MergedEnemyMod
 
                 // The explosion uses the balloon's current transform position, not the _position
                 // key.
-                Vector3 explodeAt = balloon.transform.position;
-                fusion.ExplodeBalloonAt(explodeAt);
+                fusion.ExplodeBalloonAt(balloon.transform.position);
             }
             catch { /* Best-effort: don't break RemoveBalloon */ }
         }

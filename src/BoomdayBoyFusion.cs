@@ -14,7 +14,7 @@ namespace Lorrato.MergedEnemyMod
         // Explosion sizes of the core blast and of one balloon (the balloon chain in Plugin.cs
         // uses 0.7 as well).
         private const float CoreBlastSize = 1.5f;
-        private const float BalloonBlastSize = 0.7f;
+        internal const float BalloonBlastSize = 0.7f;
 
         private EnemyBirthdayBoy _bday;
         private Enemy _enemy;

@@ -904,11 +904,11 @@ public class Plugin : BaseUnityPlugin
 
     public static Item? GetGrenadeItem()
     {
-        bool IsVariant(string p)
+        bool IsVariant(string text)
         {
-            p = p.ToLowerInvariant();
-            return p.Contains("human") || p.Contains("stun") || p.Contains("duct")
-                || p.Contains("rubber") || p.Contains("sticky") || p.Contains("shock");
+            text = text.ToLowerInvariant();
+            return text.Contains("human") || text.Contains("stun") || text.Contains("duct")
+                || text.Contains("rubber") || text.Contains("sticky") || text.Contains("shock");
         }
 
         // The search runs only once per process. Later calls return the cached result, including
@@ -1086,11 +1086,11 @@ public class Plugin : BaseUnityPlugin
             // The template is stored inactive, so each spawned copy has to be switched on before
             // its driver can launch it.
             go.SetActive(true);
-            MeltdownExtraHead? c = go.GetComponent<MeltdownExtraHead>();
-            if (c == null) { Log.LogWarning("[MeltdownCrew] spawned head has no driver component."); return; }
+            MeltdownExtraHead? head = go.GetComponent<MeltdownExtraHead>();
+            if (head == null) { Log.LogWarning("[MeltdownCrew] spawned head has no driver component."); return; }
             // Launch runs only on the client that spawned the head, with the slow or fast speed
             // factor and the throw direction.
-            c.Launch(factor, forward);
+            head.Launch(factor, forward);
             Log.LogInfo($"[MeltdownCrew] spawned extra head (factor {factor}, active={go.activeSelf}) at {pos}.");
         }
         catch (Exception e) { Log.LogError($"[MeltdownCrew] spawn head error: {e}"); }
@@ -1115,27 +1115,27 @@ public class Plugin : BaseUnityPlugin
     /// </summary>
     private static IEnumerator BalloonChainRoutine(List<GameObject> balloons, int damage, GameObject? popEffect, PhotonView? pv)
     {
-        foreach (GameObject b in balloons)
+        foreach (GameObject balloon in balloons)
         {
-            if (b != null)
+            if (balloon != null)
             {
-                Vector3 pos = b.transform.position;
+                Vector3 pos = balloon.transform.position;
                 // In multiplayer the explosion is sent by RPC to every client with a fixed size of
                 // 0.7 and the given damage. If there is no PhotonView, the else branch explodes on
                 // this machine only.
                 if (SemiFunc.IsMultiplayer() && pv != null)
                 {
-                    pv.RPC("BoomdayExplodeRPC", RpcTarget.All, pos, 0.7f, damage);
+                    pv.RPC("BoomdayExplodeRPC", RpcTarget.All, pos, BoomdayBoyFusion.BalloonBlastSize, damage);
                     if (popEffect != null) pv.RPC("BoomdayVfxRPC", RpcTarget.All, pos);
                 }
                 else
                 {
-                    FusionShared.ExplodeAuthoritative(pos, 0.7f, damage, 0, null, null, 1f);
+                    FusionShared.ExplodeAuthoritative(pos, BoomdayBoyFusion.BalloonBlastSize, damage, 0, null, null, 1f);
                     if (popEffect != null) UnityEngine.Object.Instantiate(popEffect, pos, Quaternion.identity);
                 }
                 // The balloon object is removed after its blast has been triggered, so it can't
                 // pop a second time.
-                UnityEngine.Object.Destroy(b);
+                UnityEngine.Object.Destroy(balloon);
             }
             yield return new WaitForSeconds(0.1f);
         }

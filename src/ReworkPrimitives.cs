@@ -126,9 +126,8 @@ internal static class ReworkAccess
         var parent = component.GetComponentInParent<EnemyParent>();
         // Search order: self, then ancestors, then everything under the EnemyParent, including
         // inactive objects.
-        var value = component.GetComponent<T>() ?? component.GetComponentInParent<T>() ??
+        return component.GetComponent<T>() ?? component.GetComponentInParent<T>() ??
             (parent != null ? parent.GetComponentInChildren<T>(true) : component.GetComponentInChildren<T>(true));
-        return value;
     }
 
     internal static PlayerAvatar Player(int id)
