@@ -43,7 +43,7 @@ namespace Lorrato.MergedEnemyMod
             // A facing with no horizontal part normalizes to zero and is rejected here.
             if (direction.sqrMagnitude < 0.5f) return;
             // The cooldown restarts only when a cast is actually sent.
-            _nextCast = ReworkAccess.Now + 9.0;
+            _nextCast = ReworkAccess.Now + ChatterjawRules.Cooldown;
             // Sends the origin and a point one unit ahead; receivers rebuild the direction from
             // them.
             Send(1, new[] { origin, origin + direction }, null, 0f);
@@ -80,12 +80,12 @@ namespace Lorrato.MergedEnemyMod
             points[0] = origin;
             // 130° wedge (±65°) of radius 8.5. Edge points 1..18 are closed through the origin at
             // both ends.
-            for (int i = 0; i <= 17; i++) { float angle = -65f + i * 130f / 17f; points[i + 1] = origin + Quaternion.AngleAxis(angle, Vector3.up) * forward * 8.5f; }
+            for (int i = 0; i <= 17; i++) { float angle = -ChatterjawRules.HalfAngle + i * 130f / 17f; points[i + 1] = origin + Quaternion.AngleAxis(angle, Vector3.up) * forward * ChatterjawRules.Range; }
             points[19] = origin;
             _arc = ReworkVisual.Line(transform, ChatterjawFusion.AuraColor, 0.14f, points);
             Vector3[] teeth = new Vector3[18];
             // Teeth line at radius 8, just inside the edge.
-            for (int i = 0; i < teeth.Length; i++) { float angle = -65f + i * 130f / 17f; teeth[i] = origin + Quaternion.AngleAxis(angle, Vector3.up) * forward * 8.0f; }
+            for (int i = 0; i < teeth.Length; i++) { float angle = -ChatterjawRules.HalfAngle + i * 130f / 17f; teeth[i] = origin + Quaternion.AngleAxis(angle, Vector3.up) * forward * 8.0f; }
             ReworkVisual.Line(transform, Color.white, 0.07f, teeth);
         }
 
@@ -98,8 +98,8 @@ namespace Lorrato.MergedEnemyMod
             if (!_resolved)
             {
                 // Width grows from 0.14 to 0.36 over the 1.3 s telegraph.
-                _arc.widthMultiplier = 0.14f + 0.22f * Mathf.Clamp01((float)(age / 1.3f));
-                if (age >= 1.3f)
+                _arc.widthMultiplier = 0.14f + 0.22f * Mathf.Clamp01((float)(age / ChatterjawRules.Warning));
+                if (age >= ChatterjawRules.Warning)
                 {
                     _resolved = true;
                     // Resolves once. If the first frame past 1.3 s arrives after 1.9 s, no damage
@@ -127,7 +127,7 @@ namespace Lorrato.MergedEnemyMod
                 if (!ReworkAccess.Clear(_origin, ReworkAccess.Chest(target), _source.Root)) continue;
                 // Each client hurts and pushes only its own avatar: 65 damage and a 5-unit impulse
                 // along the bite direction.
-                FusionShared.HurtOwnedPlayer(target, 65, _origin, _source.Enemy);
+                FusionShared.HurtOwnedPlayer(target, ChatterjawRules.Damage, _origin, _source.Enemy);
                 ReworkAccess.Impulse(target, _forward * 5f);
             }
         }

@@ -64,10 +64,10 @@ namespace Lorrato.MergedEnemyMod
                     Mathf.Cos(angle) * radius, 0.12f, Mathf.Sin(angle) * radius));
             }
 
-            GameObject sourceLight = new GameObject("SporeGlow");
-            sourceLight.transform.SetParent(transform, false);
-            sourceLight.transform.localPosition = Vector3.up;
-            _light = sourceLight.AddComponent<Light>();
+            GameObject glowObject = new GameObject("SporeGlow");
+            glowObject.transform.SetParent(transform, false);
+            glowObject.transform.localPosition = Vector3.up;
+            _light = glowObject.AddComponent<Light>();
             _light.type = LightType.Point;
             _light.color = ContagionFusion.AuraColor;
             _light.range = radius * 2f;
@@ -82,10 +82,10 @@ namespace Lorrato.MergedEnemyMod
 
             if (_victim == null)
             {
-                foreach (PlayerAvatar p in FusionShared.AllPlayers())
+                foreach (PlayerAvatar player in FusionShared.AllPlayers())
                 {
                     // The first local avatar found is cached as the only victim.
-                    if (p != null && FusionShared.IsLocalPlayer(p)) { _victim = p; break; }
+                    if (player != null && FusionShared.IsLocalPlayer(player)) { _victim = player; break; }
                 }
             }
 

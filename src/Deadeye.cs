@@ -17,12 +17,12 @@ namespace Lorrato.MergedEnemyMod
         {
             // Only the host sends the beam, and only while the mutation is alive.
             if (!Host || !Living) return;
-            Vector3 d = hit - _hunter.gunTipTransform.position;
+            Vector3 direction = hit - _hunter.gunTipTransform.position;
             // A hit closer than 0.01 m to the gun tip has no usable direction, so the gun's
             // forward direction is used.
-            if (d.sqrMagnitude < .0001f) d = _hunter.gunTipTransform.forward;
+            if (direction.sqrMagnitude < .0001f) direction = _hunter.gunTipTransform.forward;
             // The beam lasts 0.3 to 30 s. Receive enforces the 0.3 s minimum again.
-            Send(1, new[] { _hunter.gunTipTransform.position, d.normalized },
+            Send(1, new[] { _hunter.gunTipTransform.position, direction.normalized },
                 null, Mathf.Clamp(Plugin.DeadeyeBeamSeconds.Value, .3f, 30f));
         }
         protected override void Receive(int kind, Vector3[] points, int[] ids, double time, float value)
@@ -36,14 +36,14 @@ namespace Lorrato.MergedEnemyMod
             GameObject go = Instantiate(native.gameObject);
             go.SetActive(true); Effects.Add(go);
             SemiLaser emitter = go.GetComponent<SemiLaser>();
-            foreach (var c in go.GetComponentsInChildren<HurtCollider>(true))
+            foreach (var hurtCollider in go.GetComponentsInChildren<HurtCollider>(true))
             {
                 // Damage is attributed to this enemy with no causing player. ignoreLocalPlayer is
                 // cleared so the local player can be hit.
-                c.enemyHost = Enemy;
-                ReworkAccess.Write(c, "playerCausingHurt", null);
-                ReworkAccess.Write(c, "playerCausingHurtOverride", null);
-                ReworkAccess.Write(c, "ignoreLocalPlayer", false);
+                hurtCollider.enemyHost = Enemy;
+                ReworkAccess.Write(hurtCollider, "playerCausingHurt", null);
+                ReworkAccess.Write(hurtCollider, "playerCausingHurtOverride", null);
+                ReworkAccess.Write(hurtCollider, "ignoreLocalPlayer", false);
             }
             go.AddComponent<PhotonBlasterBeam>().Initialize(emitter, _hunter.gunTipTransform,
                 points[1], Root, time, Mathf.Max(.3f, value), Plugin.PhotonBlasterRange);
@@ -73,12 +73,12 @@ namespace Lorrato.MergedEnemyMod
             // the enemy's own body and on players are skipped, so only world geometry stops the
             // beam.
             var hits = Physics.RaycastAll(start, _direction, _range, SemiFunc.LayerMaskGetVisionObstruct());
-            foreach (var h in hits)
+            foreach (var rayHit in hits)
             {
-                if (!h.collider || h.collider.transform.IsChildOf(_root) || h.distance >= best) continue;
-                if (h.collider.GetComponentInParent<PlayerAvatar>() || h.collider.GetComponentInParent<PlayerController>() ||
-                    h.collider.GetComponentInParent<PlayerTumble>()) continue;
-                best = h.distance; end = h.point; hit = true;
+                if (!rayHit.collider || rayHit.collider.transform.IsChildOf(_root) || rayHit.distance >= best) continue;
+                if (rayHit.collider.GetComponentInParent<PlayerAvatar>() || rayHit.collider.GetComponentInParent<PlayerController>() ||
+                    rayHit.collider.GetComponentInParent<PlayerTumble>()) continue;
+                best = rayHit.distance; end = rayHit.point; hit = true;
             }
             _laser.LaserActive(start, end, hit);
         }

@@ -35,21 +35,21 @@ namespace Lorrato.MergedEnemyMod
             // The flash fires once per cycle on every client after EyeWarning seconds.
             if (!_fired && _cycle > -99 && phase >= ReworkRules.EyeWarning)
             {
-                _fired = true; var o = _eye.eyeTransform ? _eye.eyeTransform.position : transform.position;
-                ReworkVisual.Burst(o, Color.white, 2f);
+                _fired = true; var eyePosition = _eye.eyeTransform ? _eye.eyeTransform.position : transform.position;
+                ReworkVisual.Burst(eyePosition, Color.white, 2f);
                 _eye.eyeAnim?.SfxLaserBeam();
                 // The local player is hurt only within 25 m, facing the eye, with a clear line of sight.
                 Camera cam = Camera.main;
                 if (cam && !Stunned)
                 {
-                    Vector3 d = o - cam.transform.position;
+                    Vector3 toEye = eyePosition - cam.transform.position;
                     // 625 is 25 m squared. A dot product of at least 0.9 means the eye is within
                     // about 26° of the camera's forward direction. Each client hurts only its own
                     // local player.
-                    if (d.sqrMagnitude <= 625 && Vector3.Dot(cam.transform.forward, d.normalized) >= .9f &&
-                        !FusionShared.HasDefaultCover(cam.transform.position, o, Root, .08f, .45f))
-                        foreach (var p in FusionShared.AllPlayers()) if (ReworkAccess.Alive(p) && FusionShared.IsLocalPlayer(p))
-                                FusionShared.HurtOwnedPlayer(p, ReworkRules.EyeDamage, o, Enemy);
+                    if (toEye.sqrMagnitude <= 625 && Vector3.Dot(cam.transform.forward, toEye.normalized) >= .9f &&
+                        !FusionShared.HasDefaultCover(cam.transform.position, eyePosition, Root, .08f, .45f))
+                        foreach (var player in FusionShared.AllPlayers()) if (ReworkAccess.Alive(player) && FusionShared.IsLocalPlayer(player))
+                                FusionShared.HurtOwnedPlayer(player, ReworkRules.EyeDamage, eyePosition, Enemy);
                 }
             }
             // The cycle ends after EyeWarning + EyeOpen, and a stun cancels it early. Both return

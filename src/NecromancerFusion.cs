@@ -233,7 +233,7 @@ public sealed class NecromancerFusion : ReworkedMutation
 
 public sealed class SpectralSummon : MonoBehaviour
 {
-    private readonly ReworkHitGate _damage = new ReworkHitGate();
+    private readonly ReworkHitGate _hits = new ReworkHitGate();
     private readonly Dictionary<int, double> _grabs = new Dictionary<int, double>();
     private NecromancerFusion _source;
     private int _id, _target;
@@ -316,7 +316,7 @@ public sealed class SpectralSummon : MonoBehaviour
                     ReworkAccess.Chest(player), _source.Root)) continue;
                 if (Kind == 0)
                 {
-                    if (_damage.Take(playerId, ReworkAccess.Now, 1.2))
+                    if (_hits.Take(playerId, ReworkAccess.Now, 1.2))
                         FusionShared.HurtOwnedPlayer(player, 25,
                             transform.position, _source.Enemy);
                 }

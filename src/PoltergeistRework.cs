@@ -69,7 +69,7 @@ public sealed class PossessedRam:MonoBehaviour
     /// The destination overshoots the target by 2 units horizontally, capped at 16: a target 10
     /// away gives 12, one 20 away gives 16.
     /// </summary>
-    internal void Initialize(PoltergeistFusion source,PhysGrabObject item,Vector3 start,Vector3 target,double time){_source=source;_item=item;_physical=item!=null;_origin=_previous=start;_time=time;Vector3 outward=target-start;outward.y=0;_destination=FusionShared.ClipToDefaultCover(start,outward.normalized,Mathf.Min(16,outward.magnitude+2),source.Root,.15f,.18f);_tether=ReworkVisual.Line(transform,PoltergeistFusion.AuraColor,.07f,((Component)source).transform.position,start);ReworkVisual.Line(transform,PoltergeistFusion.AuraColor,.08f,start,_destination);if(item==null)_ghost=ReworkVisual.Shape(transform,PrimitiveType.Cube,start,Vector3.one*.65f,PoltergeistFusion.AuraColor);}
+    internal void Initialize(PoltergeistFusion source,PhysGrabObject item,Vector3 start,Vector3 target,double time){_source=source;_item=item;_physical=item!=null;_origin=_previous=start;_time=time;Vector3 outward=target-start;outward.y=0;_destination=FusionShared.ClipToDefaultCover(start,outward.normalized,Mathf.Min(16,outward.magnitude+2),source.Root,.15f,.18f);_tether=ReworkVisual.Line(transform,PoltergeistFusion.AuraColor,.07f,source.transform.position,start);ReworkVisual.Line(transform,PoltergeistFusion.AuraColor,.08f,start,_destination);if(item==null)_ghost=ReworkVisual.Shape(transform,PrimitiveType.Cube,start,Vector3.one*.65f,PoltergeistFusion.AuraColor);}
     void Update()
     {
         // A physical ram ends as soon as its object is gone or a player grabs it.
@@ -77,7 +77,7 @@ public sealed class PossessedRam:MonoBehaviour
         // A ghost holds at its start until 1.1 seconds, then slides to the destination over 1.5
         // seconds, arriving at 2.6.
         float age=(float)(ReworkAccess.Now-_time);Vector3 current=_item!=null?_item.rb.position:Vector3.Lerp(_origin,_destination,Mathf.Clamp01((age-1.1f)/1.5f));if(_ghost!=null)_ghost.transform.position=current;
-        _tether.SetPosition(0,((Component)_source).transform.position+Vector3.up);_tether.SetPosition(1,current);
+        _tether.SetPosition(0,_source.transform.position+Vector3.up);_tether.SetPosition(1,current);
         // Only the host drives the object. For 1.1 seconds it hovers 0.3 above its start at up to
         // 2 speed, then flies at up to 12. Desired velocity is 7 times the remaining offset, so 1
         // unit away asks for 7. Gravity and impact overrides last 0.15 seconds and are renewed
@@ -97,7 +97,7 @@ public sealed class TricksterFusion:ReworkedMutation
         EnemyGnome _gnome;
         TricksterFusion _leader;readonly List<TricksterFusion> _members=new List<TricksterFusion>();
         int _level;double _next=1;int _hpAtAssembly;Vector3 _strikeOrigin,_strikeEnd;readonly ReworkWindup _strike=new ReworkWindup();LineRenderer _strikeTell;
-        internal bool InTower=>_leader!=null;void Awake(){_gnome=GetComponent<EnemyGnome>();Setup(AuraColor);foreach(HurtCollider collider in ((Component)Root).GetComponentsInChildren<HurtCollider>(true))collider.playerDamage=Mathf.Max(collider.playerDamage,50);_next=ReworkAccess.Now+2;}
+        internal bool InTower=>_leader!=null;void Awake(){_gnome=GetComponent<EnemyGnome>();Setup(AuraColor);foreach(HurtCollider collider in Root.GetComponentsInChildren<HurtCollider>(true))collider.playerDamage=Mathf.Max(collider.playerDamage,50);_next=ReworkAccess.Now+2;}
         int StableId=>View!=null&&View.ViewID!=0?View.ViewID:GetInstanceID();
         List<TricksterFusion> Group(bool eligible=true)
         {
@@ -149,7 +149,7 @@ public sealed class TricksterFusion:ReworkedMutation
             // Released gnomes wait 6 seconds before they can re-form. On the host they head back
             // to a navmesh point within 1 unit of the base.
             if(kind==2){Vector3 safe=transform.position;if(NavMesh.SamplePosition(safe,out NavMeshHit hit,1,-1))safe=hit.position;foreach(TricksterFusion member in _members)if(member!=null){member._leader=null;member._next=time+6;member.CancelStrike();member.ClearEffects();if(Host&&member.Living&&!member.Stunned){ReworkAccess.Write(member._gnome,"moveBackPosition",safe);member._gnome.UpdateState(EnemyGnome.State.MoveBack);}}_members.Clear();}
-            if(kind==3&&points.Length==2){CancelStrike();_strikeOrigin=points[0];_strikeEnd=points[1];_strike.Begin(time,.75);ReworkMaterial effect=Effect<ReworkMaterial>("Trickster tower strike");_strikeTell=ReworkVisual.Line(((Component)effect).transform,AuraColor,.16f,_strikeOrigin,_strikeEnd);ReworkVisual.Sound(_gnome,"soundImpactHeavy",_strikeOrigin);}
+            if(kind==3&&points.Length==2){CancelStrike();_strikeOrigin=points[0];_strikeEnd=points[1];_strike.Begin(time,.75);_strikeTell=ReworkVisual.Line(Effect<ReworkMaterial>("Trickster tower strike").transform,AuraColor,.16f,_strikeOrigin,_strikeEnd);ReworkVisual.Sound(_gnome,"soundImpactHeavy",_strikeOrigin);}
             if(kind==4&&_strike.Resolve())
             {
                 foreach(PlayerAvatar player in FusionShared.AllPlayers())if(ReworkAccess.Alive(player)&&FusionShared.IsLocalPlayer(player)&&FusionShared.DistanceToSegment(ReworkAccess.Chest(player),_strikeOrigin,_strikeEnd)<=1.2f&&ReworkAccess.Clear(_strikeOrigin,ReworkAccess.Chest(player),Root))FusionShared.HurtOwnedPlayer(player,ReworkRules.TowerDamage,_strikeOrigin,Enemy);

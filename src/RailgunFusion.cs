@@ -122,8 +122,8 @@ public class RailgunFusion : MonoBehaviour
                 float multiplier = Mathf.Clamp(Plugin.RailgunSpeedMultiplier.Value, 1f, 3f);
                 // The multiplier is clamped to 1–3 and speed is capped at 40. At 15 m/s ×2 the
                 // result is 30; at 25 m/s ×2 it is capped to 40.
-                float maxSpeed = Mathf.Min(40f, velocity.magnitude * multiplier);
-                projectile.rb.velocity = velocity.normalized * maxSpeed;
+                float boostedSpeed = Mathf.Min(40f, velocity.magnitude * multiplier);
+                projectile.rb.velocity = velocity.normalized * boostedSpeed;
                 yield break;
             }
         }
