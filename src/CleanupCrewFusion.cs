@@ -116,9 +116,9 @@ namespace Lorrato.MergedEnemyMod
                 _rb.AddForce(Vector3.ClampMagnitude(desired - _rb.velocity, homing * Time.fixedDeltaTime), ForceMode.VelocityChange);
             }
             // The horizontal speed is capped at BaseHeadSpeed x factor.
-            Vector3 v = _rb.velocity;
-            Vector3 flat = Vector3.ClampMagnitude(new Vector3(v.x, 0f, v.z), MaxSpeed);
-            _rb.velocity = new Vector3(flat.x, v.y, flat.z);
+            Vector3 velocity = _rb.velocity;
+            Vector3 flat = Vector3.ClampMagnitude(new Vector3(velocity.x, 0f, velocity.z), MaxSpeed);
+            _rb.velocity = new Vector3(flat.x, velocity.y, flat.z);
         }
 
         private void Detonate()

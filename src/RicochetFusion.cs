@@ -21,19 +21,19 @@ namespace Lorrato.MergedEnemyMod
         {
             if (!Host || !Living) return;
             Vector3 from = _hunter.gunTipTransform.position;
-            Vector3 d = hit - from;
-            if (d.sqrMagnitude < .0001f) d = _hunter.gunTipTransform.forward;
-            d.Normalize();
+            Vector3 direction = hit - from;
+            if (direction.sqrMagnitude < .0001f) direction = _hunter.gunTipTransform.forward;
+            direction.Normalize();
             var path = new List<Vector3> { from };
             // Each bounce point is pulled 0.08 m off the wall, so the reflected leg starts clear
             // of it. After the last bounce the leg ends at the next wall.
-            for (int i = 0; i < Bounces && Wall(from, d, out RaycastHit wall); i++)
+            for (int i = 0; i < Bounces && Wall(from, direction, out RaycastHit wall); i++)
             {
-                from = wall.point - d * .08f;
+                from = wall.point - direction * .08f;
                 path.Add(from);
-                d = Vector3.Reflect(d, wall.normal).normalized;
+                direction = Vector3.Reflect(direction, wall.normal).normalized;
             }
-            path.Add(FusionShared.ClipToDefaultCover(from, d, LegLength, Root, .08f, .18f));
+            path.Add(FusionShared.ClipToDefaultCover(from, direction, LegLength, Root, .08f, .18f));
             Send(1, path.ToArray(), null, Mathf.Max(.1f, Plugin.RicochetWarningSeconds.Value));
             Plugin.Log.LogInfo($"[Ricochet] Firing path with {path.Count - 2} bounces: {string.Join(" -> ", path)}.");
         }
@@ -44,11 +44,11 @@ namespace Lorrato.MergedEnemyMod
             wall = default;
             float best = LegLength;
             bool found = false;
-            foreach (var h in Physics.RaycastAll(from, direction, LegLength, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
+            foreach (var hit in Physics.RaycastAll(from, direction, LegLength, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
             {
-                if (!h.collider || h.collider.transform.IsChildOf(Root) || h.distance >= best ||
-                    h.collider.GetComponentInParent<PlayerAvatar>()) continue;
-                best = h.distance; wall = h; found = true;
+                if (!hit.collider || hit.collider.transform.IsChildOf(Root) || hit.distance >= best ||
+                    hit.collider.GetComponentInParent<PlayerAvatar>()) continue;
+                best = hit.distance; wall = hit; found = true;
             }
             return found;
         }

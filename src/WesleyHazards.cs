@@ -124,7 +124,7 @@ namespace Lorrato.MergedEnemyMod
         private float _length;
         private float _halfWidth;
         private int _damage;
-        private int _fired;
+        private int _shotsFired;
         private GUIStyle _style;
 
         internal void Initialize(Vector3 origin, Vector3 forward, Enemy source, float warning, float length, float halfWidth, int damage)
@@ -158,8 +158,8 @@ namespace Lorrato.MergedEnemyMod
             color.a = .45f + .45f * Mathf.Abs(Mathf.Sin(_age * 9f));
             WesleyHazardVisuals.SetColor(_tell, color);
             // Shots fire at the end of the warning and 0.3 s apart.
-            while (_fired < 3 && _age >= _warning + _fired * .3f) Fire(_fired++);
-            for (int i = 0; i < _fired; i++)
+            while (_shotsFired < 3 && _age >= _warning + _shotsFired * .3f) Fire(_shotsFired++);
+            for (int i = 0; i < _shotsFired; i++)
                 if (_shots[i] != null) _shots[i].gameObject.SetActive(_age < _warning + i * .3f + .2f);
             if (_age >= _warning + .6f + .35f) Destroy(gameObject);
         }
@@ -188,7 +188,7 @@ namespace Lorrato.MergedEnemyMod
         private void OnGUI()
         {
             // Shown until the last shot, within the lane length + 2 of the enemy.
-            if (_fired >= 3) return;
+            if (_shotsFired >= 3) return;
             foreach (PlayerAvatar player in FusionShared.AllPlayers())
                 if (player != null && FusionShared.IsLocalPlayer(player) && !FusionShared.IsPlayerDisabled(player) &&
                     WesleyHazardVisuals.HorizontalDistance(player.transform.position, _origin) <= _length + 2f)

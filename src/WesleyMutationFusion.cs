@@ -184,12 +184,12 @@ namespace Lorrato.MergedEnemyMod
         {
             switch (kind)
             {
-                case WesleyMutationKind.Hydroshock: { var o = new GameObject("LorratoWesleyHydroshock"); o.AddComponent<WesleyHydroshockHazard>().Initialize(FusionShared.ProjectToGround(origin), _enemy, warning, extent, damage); return o; }
-                case WesleyMutationKind.Flashpoint: { var o = new GameObject("LorratoWesleyFlashpoint"); o.AddComponent<WesleyFlashpointHazard>().Initialize(target, _enemy, warning, extent, damage); return o; }
-                case WesleyMutationKind.Scrambler: { var o = new GameObject("LorratoWesleyScrambler"); o.AddComponent<WesleyScramblerHazard>().Initialize(FusionShared.ProjectToGround(origin), _enemy, warning, extent, secondary, damage); return o; }
-                case WesleyMutationKind.Crossfire: { var o = new GameObject("LorratoWesleyCrossfire"); o.AddComponent<WesleyCrossfireHazard>().Initialize(target, forward, _enemy, warning, extent, secondary, damage); return o; }
-                case WesleyMutationKind.Barrage: { var o = new GameObject("LorratoWesleyBarrage"); o.AddComponent<WesleyBarrageHazard>().Initialize(origin, forward, _enemy, warning, extent, secondary, damage); return o; }
-                default: { var o = new GameObject("LorratoWesleyEffigy"); o.AddComponent<WesleyEffigyHazard>().Initialize(targetViewId, target, _enemy, warning, extent, damage); return o; }
+                case WesleyMutationKind.Hydroshock: { var hazard = new GameObject("LorratoWesleyHydroshock"); hazard.AddComponent<WesleyHydroshockHazard>().Initialize(FusionShared.ProjectToGround(origin), _enemy, warning, extent, damage); return hazard; }
+                case WesleyMutationKind.Flashpoint: { var hazard = new GameObject("LorratoWesleyFlashpoint"); hazard.AddComponent<WesleyFlashpointHazard>().Initialize(target, _enemy, warning, extent, damage); return hazard; }
+                case WesleyMutationKind.Scrambler: { var hazard = new GameObject("LorratoWesleyScrambler"); hazard.AddComponent<WesleyScramblerHazard>().Initialize(FusionShared.ProjectToGround(origin), _enemy, warning, extent, secondary, damage); return hazard; }
+                case WesleyMutationKind.Crossfire: { var hazard = new GameObject("LorratoWesleyCrossfire"); hazard.AddComponent<WesleyCrossfireHazard>().Initialize(target, forward, _enemy, warning, extent, secondary, damage); return hazard; }
+                case WesleyMutationKind.Barrage: { var hazard = new GameObject("LorratoWesleyBarrage"); hazard.AddComponent<WesleyBarrageHazard>().Initialize(origin, forward, _enemy, warning, extent, secondary, damage); return hazard; }
+                default: { var hazard = new GameObject("LorratoWesleyEffigy"); hazard.AddComponent<WesleyEffigyHazard>().Initialize(targetViewId, target, _enemy, warning, extent, damage); return hazard; }
             }
         }
 
