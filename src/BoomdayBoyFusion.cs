@@ -132,8 +132,8 @@ namespace Lorrato.MergedEnemyMod
             Explode(Center(_enemy, transform), CoreBlastSize, Plugin.BoomdayCoreDamage.Value);
             List<GameObject> balloons = new List<GameObject>();
             if (_bday != null && _bday.balloons != null)
-                foreach (GameObject b in _bday.balloons.Values)
-                    if (b != null) balloons.Add(b);
+                foreach (GameObject balloon in _bday.balloons.Values)
+                    if (balloon != null) balloons.Add(balloon);
             Plugin.StartBalloonChain(balloons, Plugin.BoomdayBalloonDamage.Value, null, _pv);
             Plugin.Log.LogInfo($"[BoomdayBoy] Death blast — {balloons.Count} balloons follow.");
         }

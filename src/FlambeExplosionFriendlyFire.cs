@@ -24,9 +24,9 @@ namespace Lorrato.MergedEnemyMod
             var data = pv != null ? pv.InstantiationData : null;
             if (data != null)
             {
-                foreach (var d in data)
+                foreach (var entry in data)
                 {
-                    if ((d is string tag) && tag == "LorratoFlambeGrenade") return true;
+                    if ((entry is string tag) && tag == Plugin.FlambeGrenadeTag) return true;
                 }
             }
             return false;

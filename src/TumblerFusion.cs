@@ -80,7 +80,7 @@ namespace Lorrato.MergedEnemyMod
                     Vector3 spawnPos = origin + dir * 1.1f;
                     GameObject go;
                     if (SemiFunc.IsMultiplayer())
-                        go = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(grenadeItem.prefab, spawnPos, Quaternion.identity, 0, "LorratoFlambeGrenade");
+                        go = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(grenadeItem.prefab, spawnPos, Quaternion.identity, 0, Plugin.FlambeGrenadeTag);
                     else
                     {
                         go = UnityEngine.Object.Instantiate(grenadeItem.prefab.Prefab, spawnPos, Quaternion.identity);
